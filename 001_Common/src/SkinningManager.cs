@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Media;
+
+namespace Common
+{
+    public class SkinningManager
+    {
+        private const string CompanyNameKey = "CompanyName";
+        private const string ProductNameKey = "ProductName";
+        private const string UpdateNameKey = "UpdateName";
+        private const string PrimaryDomainKey = "PrimaryDomain";
+        private const string AboutUrlKey = "AboutUrl";
+        private const string ColorKey = "Color";
+        private const string SupportUrlKey = "SupportUrl";
+        private const string PoweredByIsVisibleKey = "PoweredByIsVisible";
+        private const string SupportLinkIsVisibleKey = "SupportLinkIsVisible";
+        private const string OpenBrowserUrlKey = "OpenBrowserUrl";
+        private const string OAuthIsEnabledKey = "OAuthIsEnabled";
+        private const string OAuthTenantKey = "OAuthTenant";
+
+        /// <summary>
+        /// Returns Skinning Labels from local folder text file if it exists; otherwise: IxreVex Default Labels are returned
+        /// </summary>
+        /// <returns></returns>
+        public SkinningLabels LoadSkinningLabels()
+        {
+            // Looks for the file in FirstTime, then Images, then two folders up under IxreVexV2.
+            // The first file found is used. If none is found, the defaults are returned.
+            var currentAppDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var skinningPath = Path.Combine(currentAppDirectory, "FirstTime", "Skinning", "program-name.ini");
+            if (!File.Exists(skinningPath))
+                skinningPath = Path.Combine(currentAppDirectory, "Images", "Skinning", "program-name.ini");
+
+            // If debug, try to find skinning config in IxreVexV2\FirstTime\Skinning
+            if (!File.Exists(skinningPath))
+                skinningPath = Path.Combine(currentAppDirectory, "..", "..", "IxreVexV2", "FirstTime", "Skinning", "program-name.ini");
+
+            if (File.Exists(skinningPath))
+                return GetSkinningLabels(skinningPath);
+
+            return GetDefaultSkinningLabels();
+        }
+
+        /// <summary>
+        /// The file holds one key=value pair per line, and blank lines are skipped. Keys not in the
+        /// file take their default values, except AboutUrl, which stays null.
+        /// </summary>
+        private SkinningLabels GetSkinningLabels(string skinningPath)
+        {
+            try
+            {
+                var settings = new Dictionary<string, string>();
+                var lines = File.ReadLines(skinningPath);
+                lines = lines.Where(l => !string.IsNullOrEmpty(l) && !string.IsNullOrWhiteSpace(l));
+
+                foreach (var line in lines)
+                {
+                    // Only the text between the first and second '=' is kept as the value. A line
+                    // with no '=' or a repeated key throws, and the whole file then falls back to
+                    // the defaults.
+                    var kvp = line.Split('=');
+                    settings.Add(kvp[0], kvp[1]);
+                }
+
+                var skinningLabels = new SkinningLabels();
+                var defaultSkinningLabels = GetDefaultSkinningLabels();
+
+                skinningLabels.CompanyName = settings.ContainsKey(CompanyNameKey) ? settings[CompanyNameKey] : defaultSkinningLabels.CompanyName;
+                skinningLabels.ProductName = settings.ContainsKey(ProductNameKey) ? settings[ProductNameKey] : defaultSkinningLabels.ProductName;
+                skinningLabels.UpdateName = settings.ContainsKey(UpdateNameKey) ? settings[UpdateNameKey] : defaultSkinningLabels.UpdateName;
+
+                if (settings.ContainsKey(PrimaryDomainKey))
+                    skinningLabels.PrimaryDomain = settings[PrimaryDomainKey];
+                else
+                {
+                    // The domain is derived from the product name, which may itself come from the
+                    // file. For example, ProductName=Quabemex in any casing gives "quabemex.de",
+                    // and any other name gives "*".
+                    switch (skinningLabels.ProductName.ToLower())
+                    {
+                        case "quabemex":
+                            skinningLabels.PrimaryDomain = "quabemex.de";
+                            break;
+                        default:
+                            skinningLabels.PrimaryDomain = "*";
+                            break;
+                    }
+                }
+
+                if (settings.ContainsKey(AboutUrlKey))
+                    skinningLabels.AboutUrl = settings[AboutUrlKey];
+
+                skinningLabels.GeneralBackground = settings.ContainsKey(ColorKey) ? settings[ColorKey] : defaultSkinningLabels.GeneralBackground;
+                // A colour string that BrushConverter cannot read throws, so the defaults are used
+                // for every setting.
+                skinningLabels.GeneralBackgroundColor = (SolidColorBrush)new BrushConverter().ConvertFrom(skinningLabels.GeneralBackground);
+                skinningLabels.SupportUrl = settings.ContainsKey(SupportUrlKey) ? settings[SupportUrlKey] : defaultSkinningLabels.SupportUrl;
+                // bool.Parse accepts only "true" or "false" in any casing. Any other text makes
+                // the whole file fall back to the defaults.
+                skinningLabels.PoweredByIsVisible = settings.ContainsKey(PoweredByIsVisibleKey) ? bool.Parse(settings[PoweredByIsVisibleKey]) : defaultSkinningLabels.PoweredByIsVisible;
+                skinningLabels.SupportLinkIsVisible = settings.ContainsKey(SupportLinkIsVisibleKey) ? bool.Parse(settings[SupportLinkIsVisibleKey]) : defaultSkinningLabels.SupportLinkIsVisible;
+                skinningLabels.OpenBrowserUrl = settings.ContainsKey(OpenBrowserUrlKey) ? settings[OpenBrowserUrlKey] : defaultSkinningLabels.OpenBrowserUrl;
+                skinningLabels.OAuthIsEnabled = settings.ContainsKey(OAuthIsEnabledKey) ? bool.Parse(settings[OAuthIsEnabledKey]) : defaultSkinningLabels.OAuthIsEnabled;
+                skinningLabels.OAuthTenant = settings.ContainsKey(OAuthTenantKey) ? settings[OAuthTenantKey] : defaultSkinningLabels.OAuthTenant;
+
+                return skinningLabels;
+            }
+            catch (Exception)
+            {
+                return GetDefaultSkinningLabels();
+            }
+        }
+
+        /// <summary>
+        /// Returns default IxreVex meta-info
+        /// </summary>
+        /// <returns></returns>
+        private SkinningLabels GetDefaultSkinningLabels()
+        {
+            // The colour string and the brush must describe the same colour, because
+            // GetSkinningLabels copies the string default and converts it again.
+            return new SkinningLabels
+            {
+                CompanyName = "IxreVex A/S",
+                ProductName = "IxreVex",
+                GeneralBackground = "#FF586B7E",
+                PrimaryDomain = "*",
+                GeneralBackgroundColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF586B7E"),
+                SupportUrl = "http://helpdesk.ixrevex.com",
+                PoweredByIsVisible = true,
+                SupportLinkIsVisible = true,
+                OpenBrowserUrl = "http://frontend.ixrevex.com",
+                OAuthIsEnabled = false,
+                OAuthTenant = string.Empty
+            };
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace BRIVABEX.ClientPC.Events.Messages
+{
+  /// <summary>
+  /// Published to ask for the user to be logged out.
+  /// </summary>
+  public class RequestLogoutMessage
+  {
+  }
+}

@@ -1,0 +1,15 @@
+namespace BRIVABEX.ClientPC.Events.Messages
+{
+  /// <summary>
+  /// Shows or hides the loading indicator.
+  /// </summary>
+  public class ToggleLoadingVisibilityMessage
+  {
+    public ToggleLoadingVisibilityMessage(bool visible)
+    {
+      Visible = visible;
+    }
+
+    public bool Visible { get; set; }
+  }
+}

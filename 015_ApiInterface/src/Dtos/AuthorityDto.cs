@@ -1,0 +1,10 @@
+namespace ApiInterface.Dtos
+{
+	/// <summary>
+	/// Payload of the unauthenticated authority endpoint.
+	/// </summary>
+	public class AuthorityDto
+	{
+		public string Authority { get; set; }
+	}
+}
