@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Media;
+using System.Reflection;
+using Foundation.Logging;
 
-namespace Common
+namespace Common.Skinning
 {
     public class SkinningManager
     {
@@ -20,6 +21,28 @@ namespace Common
         private const string OpenBrowserUrlKey = "OpenBrowserUrl";
         private const string OAuthIsEnabledKey = "OAuthIsEnabled";
         private const string OAuthTenantKey = "OAuthTenant";
+        private const string OpenBrowserIsVisibleKey = "OpenBrowserIsVisible";
+        private const string ForceGlobalAuthKey = "ForceGlobalAuth";
+        private const string OidcAuthorityFromInputKey = "OidcAuthorityFromInput";
+        private const string UmbrellaPlaceholderDomainKey = "UmbrellaPlaceholderDomain";
+        private const string SoftwareRenderingKey = "SoftwareRendering";
+        private const string DenyCopyKey = "DenyCopy";
+        private const string UploadChunkSizeMbKey = "UploadChunkSizeMb";
+        private const string WebInstallerNameKey = "WebInstallerName";
+
+        private readonly ILog _log;
+
+        public SkinningManager()
+        {
+        }
+
+        /// <summary>
+        /// A file that cannot be read is logged to log.
+        /// </summary>
+        public SkinningManager(ILog log)
+        {
+            _log = log;
+        }
 
         /// <summary>
         /// Returns Skinning Labels from local folder text file if it exists; otherwise: IxreVex Default Labels are returned
@@ -58,10 +81,10 @@ namespace Common
 
                 foreach (var line in lines)
                 {
-                    // Only the text between the first and second '=' is kept as the value. A line
-                    // with no '=' or a repeated key throws, and the whole file then falls back to
-                    // the defaults.
-                    var kvp = line.Split('=');
+                    // The value is everything after the first '=', so URLs with '=' in them stay
+                    // whole. A line with no '=' or a repeated key throws, and the whole file then
+                    // falls back to the defaults.
+                    var kvp = line.Split(new[] { '=' }, 2);
                     settings.Add(kvp[0], kvp[1]);
                 }
 
@@ -93,10 +116,7 @@ namespace Common
                 if (settings.ContainsKey(AboutUrlKey))
                     skinningLabels.AboutUrl = settings[AboutUrlKey];
 
-                skinningLabels.GeneralBackground = settings.ContainsKey(ColorKey) ? settings[ColorKey] : defaultSkinningLabels.GeneralBackground;
-                // A colour string that BrushConverter cannot read throws, so the defaults are used
-                // for every setting.
-                skinningLabels.GeneralBackgroundColor = (SolidColorBrush)new BrushConverter().ConvertFrom(skinningLabels.GeneralBackground);
+                skinningLabels.Color = settings.ContainsKey(ColorKey) ? settings[ColorKey] : defaultSkinningLabels.Color;
                 skinningLabels.SupportUrl = settings.ContainsKey(SupportUrlKey) ? settings[SupportUrlKey] : defaultSkinningLabels.SupportUrl;
                 // bool.Parse accepts only "true" or "false" in any casing. Any other text makes
                 // the whole file fall back to the defaults.
@@ -105,11 +125,20 @@ namespace Common
                 skinningLabels.OpenBrowserUrl = settings.ContainsKey(OpenBrowserUrlKey) ? settings[OpenBrowserUrlKey] : defaultSkinningLabels.OpenBrowserUrl;
                 skinningLabels.OAuthIsEnabled = settings.ContainsKey(OAuthIsEnabledKey) ? bool.Parse(settings[OAuthIsEnabledKey]) : defaultSkinningLabels.OAuthIsEnabled;
                 skinningLabels.OAuthTenant = settings.ContainsKey(OAuthTenantKey) ? settings[OAuthTenantKey] : defaultSkinningLabels.OAuthTenant;
+                skinningLabels.OpenBrowserIsVisible = settings.ContainsKey(OpenBrowserIsVisibleKey) ? bool.Parse(settings[OpenBrowserIsVisibleKey]) : defaultSkinningLabels.OpenBrowserIsVisible;
+                skinningLabels.ForceGlobalAuth = settings.ContainsKey(ForceGlobalAuthKey) ? bool.Parse(settings[ForceGlobalAuthKey]) : defaultSkinningLabels.ForceGlobalAuth;
+                skinningLabels.OidcAuthorityFromInput = settings.ContainsKey(OidcAuthorityFromInputKey) ? bool.Parse(settings[OidcAuthorityFromInputKey]) : defaultSkinningLabels.OidcAuthorityFromInput;
+                skinningLabels.UmbrellaPlaceholderDomain = settings.ContainsKey(UmbrellaPlaceholderDomainKey) ? settings[UmbrellaPlaceholderDomainKey] : defaultSkinningLabels.UmbrellaPlaceholderDomain;
+                skinningLabels.SoftwareRendering = settings.ContainsKey(SoftwareRenderingKey) ? bool.Parse(settings[SoftwareRenderingKey]) : defaultSkinningLabels.SoftwareRendering;
+                skinningLabels.DenyCopy = settings.ContainsKey(DenyCopyKey) ? bool.Parse(settings[DenyCopyKey]) : defaultSkinningLabels.DenyCopy;
+                skinningLabels.UploadChunkSizeMb = settings.ContainsKey(UploadChunkSizeMbKey) ? int.Parse(settings[UploadChunkSizeMbKey]) : defaultSkinningLabels.UploadChunkSizeMb;
+                skinningLabels.WebInstallerName = settings.ContainsKey(WebInstallerNameKey) ? settings[WebInstallerNameKey] : defaultSkinningLabels.WebInstallerName;
 
                 return skinningLabels;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log?.LogException(Assembly.GetExecutingAssembly().GetName().Version.ToString(), ex, $"Could not read {skinningPath}");
                 return GetDefaultSkinningLabels();
             }
         }
@@ -120,21 +149,26 @@ namespace Common
         /// <returns></returns>
         private SkinningLabels GetDefaultSkinningLabels()
         {
-            // The colour string and the brush must describe the same colour, because
-            // GetSkinningLabels copies the string default and converts it again.
             return new SkinningLabels
             {
                 CompanyName = "IxreVex A/S",
                 ProductName = "IxreVex",
-                GeneralBackground = "#FF586B7E",
+                Color = "#FF586B7E",
                 PrimaryDomain = "*",
-                GeneralBackgroundColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF586B7E"),
                 SupportUrl = "http://helpdesk.ixrevex.com",
                 PoweredByIsVisible = true,
                 SupportLinkIsVisible = true,
                 OpenBrowserUrl = "http://frontend.ixrevex.com",
                 OAuthIsEnabled = false,
-                OAuthTenant = string.Empty
+                OAuthTenant = string.Empty,
+                OpenBrowserIsVisible = true,
+                ForceGlobalAuth = false,
+                OidcAuthorityFromInput = false,
+                UmbrellaPlaceholderDomain = "yourcompany",
+                SoftwareRendering = false,
+                DenyCopy = false,
+                UploadChunkSizeMb = 10,
+                WebInstallerName = "IxreVexWebInstaller.exe"
             };
         }
     }

@@ -8,17 +8,13 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Common;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 
 namespace PcUninstaller {
-    public class LanguageId {
-        public string Name { get; set; }
-        public string Id { get; set; }
-    }
-
     public partial class MainWindow {
         private readonly InitializeUninstall uninstall;
         private bool buttonActionIsUninstall = true;

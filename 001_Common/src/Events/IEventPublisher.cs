@@ -1,0 +1,7 @@
+namespace Common.Events
+{
+    public interface IEventPublisher
+    {
+        void Publish(object message);
+    }
+}

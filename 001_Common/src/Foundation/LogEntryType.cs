@@ -1,0 +1,14 @@
+namespace Foundation
+{
+    public enum LogEntryType
+    {
+        Info,
+        Information,
+        Debug,
+        Warning,
+        Error,
+        ErrorStackTrace,
+        ErrorMessageBox,
+        ErrorMessageException
+    }
+}
