@@ -11,5 +11,10 @@ namespace Installer.Common {
         Cbfs = 1,
         ShellContextMenu = 2,
         ShellIconOverlay = 4,
+        CommonServices = 8,
+        Office = 16,
+        Thumbnails = 32,
+        Runtime = 64,
+        IxreVex = 128,
     }
 }

@@ -9,7 +9,7 @@ namespace Installer
     /// Log sink that writes to a file. When the file cannot be opened, every write becomes a no-op
     /// instead of failing the install.
     /// </summary>
-    class FileLogger : IInstallerLog
+    class FileLogger : IInstallerLog, IDisposable
     {
         private StreamWriter Stream { get; }
 

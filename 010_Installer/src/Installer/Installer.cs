@@ -134,10 +134,10 @@ namespace Installer
                 {
                     switch (operation())
                     {
-                        case OperationResult.Success:
+                        case OperationResult.Ok:
                             break;
 
-                        case OperationResult.SuccessRestartRequired:
+                        case OperationResult.RestartRequired:
                             // The RestartRequiredComponents and FailedComponents fields are passed
                             // by ref, so AppendTo can add to them in place.
                             component.AppendTo(ref result.RestartRequiredComponents);
