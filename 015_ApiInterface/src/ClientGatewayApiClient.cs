@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Threading.Tasks;
 using ApiInterface.Dtos;
@@ -15,10 +16,10 @@ namespace ApiInterface
 	{
 		public const string InvalidLoginDomainUrl = "Invalid";
 		public const string UndeterminedDomainUrl = "Undetermined";
-		private const string GlobalUrl = "https://global.ixrevex.com/";
+		private static string GlobalUrl => ConfigurationManager.AppSettings["GlobalUrl"] ?? "https://global.ixrevex.com/";
 		private const string PrimaryDomainUrlPath = "getuserdomain.aspx";
 
-		private const string ClientGateWayUrl = "https://clientgateway.";
+		private static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
 		private const string DevicesPath = "api/devices/";
 		private const string TokensPath = "api/domaintokens/";
 		private const string UserProfilePath = "api/users/userprofile/";

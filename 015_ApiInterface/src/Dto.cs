@@ -15,7 +15,7 @@ namespace ApiInterface
     /// Adds the share and internal name to the saved link settings; DaysToExpire counts days,
     /// unlike direct links.
     /// </summary>
-    public class CreatePublicLinkDto : SavePublicLinkDto
+    public class LegacyCreatePublicLinkDto : SavePublicLinkDto
     {
         public string ShareId { get; set; }
         public string InternalName { get; set; }

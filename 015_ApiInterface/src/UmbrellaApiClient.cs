@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using ApiInterface.Dtos;
 
@@ -10,7 +11,7 @@ namespace ApiInterface
 	/// </summary>
 	public class UmbrellaApiClient : ApiClient
 	{
-		private const string ClientGateWayUrl = "https://clientgateway.";
+		private static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
 		private const string DomainExistanceCheckPath = "api/subdomains";
 		private const string AuthorityPath = "api/authority";
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using Common;
@@ -8,17 +9,17 @@ namespace ApiInterface
 {
 	public class UpdateApiClient : ApiClient
 	{
-		private const string BaseUrl = "https://update.ixrevex.com/";
-		private const string NewStructureBaseUrl = "https://update.ixrevex.com/PcClient/install/{0}/";
-		private const string OemVersionCheckUrl = "https://update.ixrevex.com/PcClient/install/{0}/Skinning/version.txt";
-		private const string OemVersionInfosUrl = "https://update.ixrevex.com/PcClient/install/{0}/Skinning/OemVersionInfos.txt";
-		private const string OemDownloadUrl = "https://update.ixrevex.com/PcClient/install/{0}/Skinning/v{1}/skinning.zip";
-		private const string VersionCheckUrl = "https://update.ixrevex.com/PcClient/install/{0}/Version.info";
-		private const string UpdateDownloadUrl = "https://update.ixrevex.com/PcClient/{0}.zip";
-		private const string EntryPointDownloadUrl = "https://update.ixrevex.com/PcClient/install/{0}/EntryPoints/{1}";
-		private const string OldStructureBaseUrl = "https://update.ixrevex.com/PcClient/PCClientSkinning/{0}";
-		private const string OldOemVersionCheckUrl = "https://update.ixrevex.com/PcClient/PCClientSkinning/{0}/version.txt";
-		private const string OldOemDownloadUrl = "https://update.ixrevex.com/PcClient/PCClientSkinning/{0}/v{1}/skinning.zip";
+		private static string BaseUrl => ConfigurationManager.AppSettings["UpdateUrl"] ?? "https://update.ixrevex.com/";
+		private static string NewStructureBaseUrl => BaseUrl + "PcClient/install/{0}/";
+		private static string OemVersionCheckUrl => BaseUrl + "PcClient/install/{0}/Skinning/version.txt";
+		private static string OemVersionInfosUrl => BaseUrl + "PcClient/install/{0}/Skinning/OemVersionInfos.txt";
+		private static string OemDownloadUrl => BaseUrl + "PcClient/install/{0}/Skinning/v{1}/skinning.zip";
+		private static string VersionCheckUrl => BaseUrl + "PcClient/install/{0}/Version.info";
+		private static string UpdateDownloadUrl => BaseUrl + "PcClient/{0}.zip";
+		private static string EntryPointDownloadUrl => BaseUrl + "PcClient/install/{0}/EntryPoints/{1}";
+		private static string OldStructureBaseUrl => BaseUrl + "PcClient/PCClientSkinning/{0}";
+		private static string OldOemVersionCheckUrl => BaseUrl + "PcClient/PCClientSkinning/{0}/version.txt";
+		private static string OldOemDownloadUrl => BaseUrl + "PcClient/PCClientSkinning/{0}/v{1}/skinning.zip";
 
 		public string GetLatestOemVersion(string updateName, bool oldStructure)
 		{

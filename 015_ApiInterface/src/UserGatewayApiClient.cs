@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Threading.Tasks;
 using Common;
 using RestSharp;
@@ -9,7 +10,7 @@ namespace ApiInterface
 {
 	public class UserGatewayApiClient : ApiClient
 	{
-		private const string ClientGateWayUrl = "https://clientgateway.";
+		private static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
 		private const string CompanySettingsPath = "api/users/{0}/companies";
 
 		public UserGatewayApiClient(ITokenHandler tokenHandler) : base(tokenHandler)

@@ -1,6 +1,9 @@
 using System;
 using System.Data.Common;
 using System.Data.Entity;
+using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Infrastructure;
 using System.Data.SQLite;
 using DataAccess.Migrations;
 using DataAccess.Models;
@@ -94,6 +97,20 @@ namespace DataAccess
         {
             SetProviderFactory("System.Data.SQLite", new System.Data.SQLite.EF6.SQLiteProviderFactory());
             SetDefaultConnectionFactory(new SqLiteConnectionFactory());
+            // Without a provider registration in the application config, EF6 finds neither the
+            // factory of an SQLiteConnection nor the provider services: both are given here.
+            SetProviderFactoryResolver(new SqLiteProviderFactoryResolver());
+            SetProviderServices("System.Data.SQLite", (DbProviderServices)System.Data.SQLite.EF6.SQLiteProviderFactory.Instance.GetService(typeof(DbProviderServices)));
+        }
+    }
+
+    public class SqLiteProviderFactoryResolver : IDbProviderFactoryResolver
+    {
+        public DbProviderFactory ResolveProviderFactory(DbConnection connection)
+        {
+            if (connection is SQLiteConnection) return System.Data.SQLite.EF6.SQLiteProviderFactory.Instance;
+            if (connection is EntityConnection) return EntityProviderFactory.Instance;
+            return DbProviderFactories.GetFactory(connection);
         }
     }
 

@@ -1,6 +1,3 @@
-using ApiInterface.Commands;
-
-
 namespace ApiInterface.Dtos
 {
     public class UserDto

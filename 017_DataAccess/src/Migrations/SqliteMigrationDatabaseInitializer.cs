@@ -22,7 +22,7 @@ namespace DataAccess.Migrations
 
         private void Migrate(DbContext context)
         {
-            string migrationDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Migrations\Scripts");
+            string migrationDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Migrations", "Scripts");
             // The scripts must raise user_version themselves; otherwise the same scripts run again
             // on every start.
             int currentVersion = context.Database.SqlQuery<int>("PRAGMA user_version").First();
@@ -32,9 +32,8 @@ namespace DataAccess.Migrations
             if (numTables == 0)
                 context.Database.ExecuteSqlCommand(File.ReadAllText(Path.Combine(migrationDir, @"initial.sql")));
 
-            // Directory.GetFiles has no guaranteed order, so scripts are not sure to run in
-            // version order.
-            foreach (string file in Directory.GetFiles(migrationDir, @"*.sql"))
+            // Directory.GetFiles has no guaranteed order, so the scripts are sorted by version.
+            foreach (string file in Directory.GetFiles(migrationDir, @"*.sql").OrderBy(f => Int32.TryParse(Path.GetFileName(f).Split('.').First(), out int v) ? v : 0))
             {
                 // Only names whose text before the first dot is an integer count; "3.sql" runs
                 // when the version is below 3, and "initial.sql" is skipped here.

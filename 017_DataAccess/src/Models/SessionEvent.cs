@@ -43,6 +43,26 @@ namespace DataAccess.Models
         Lock,
         Unlock,
         LinkCreate,
-        Exit
+        Exit,
+        CreateFolder,
+        NewPublicLink,
+        SessionEnd,
+        ClipboardFileUploaded,
+        ClipboardFileUploadError,
+        ClipboardFileUploadErrorInvalidData,
+        ClipboardFileUploadErrorUnknown,
+        ClipboardFileUploadDeleted,
+        ClipboardFileUploadFailed,
+        ClipboardFileAvailableToDownload,
+        ClipboardFileDownloaded,
+        DownloadFile,
+        NotKnow,
+        LocalAddFile,
+        LocalAddFolder,
+        LocalMoveFile,
+        LocalChangeFolder,
+        LocalDeleteFile,
+        LocalDeleteFolder,
+        LocalUpdateFile
     }
 }

@@ -66,16 +66,12 @@ namespace DataAccess.ShareDataAccess
 
             ctx.Shares.Add(share); // Add new share to the context. The context now tracks the share
 
-            // GetMainShare only recurses through ParentShare and returns null at the root, so as
-            // written mainShare is always null here and currentFiles starts empty.
             ShareDataModel mainShare = GetMainShare(share);
             //Prep 'current files' for correct algorithm
             List<VirtualFileDataModel> currentFiles = mainShare?.Files.ToList() ?? new List<VirtualFileDataModel>();
             //Build file model/tree
             ICollection<VirtualFileDataModel> domainFiles = BuildFileListDataModel(domainShare.Fileshare);
 
-            // With mainShare null, the null-conditional compares null to the share id, which is
-            // false, so every file goes down the sub-share branch.
             bool isMainShare = mainShare?.Id == share.Id;
             foreach (VirtualFileDataModel file in domainFiles)
             {
@@ -189,12 +185,12 @@ namespace DataAccess.ShareDataAccess
         }
 
         /// <summary>
-        /// Recurses up the ParentShare chain; the chain must be finite, since a cycle would
-        /// overflow the stack.
+        /// Recurses up the ParentShare chain to the share that has no parent; the chain must be
+        /// finite, since a cycle would overflow the stack.
         /// </summary>
         private ShareDataModel GetMainShare(ShareDataModel dbShare)
         {
-            ShareDataModel mainShare = null;
+            ShareDataModel mainShare = dbShare;
 
             if (dbShare.ParentShare != null)
             {
