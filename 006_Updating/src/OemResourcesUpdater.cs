@@ -31,7 +31,6 @@ namespace Updating
 			_skinningLabels = skinningLabels;
 			_apiClient = apiClient;
 			_log = log;
-			_apiClient=new UpdateApiClient();
 			_zipPath = Path.Combine(Paths.ProgramDataPath, DownloadedFileName);
 		}
 
@@ -329,7 +328,7 @@ namespace Updating
 			var files = Directory.EnumerateFiles(Paths.SkinningPath,string.Format("*{0}",BackupExtension));
 
 			foreach (var file in files)
-				if (file.Contains(fileName))
+				if (Path.GetFileName(file) == fileName + BackupExtension)
 					return file;
 			return string.Empty;
 		}

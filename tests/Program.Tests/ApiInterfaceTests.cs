@@ -176,6 +176,7 @@ namespace Program.Tests
                             var bytes = Encoding.UTF8.GetBytes(body);
                             context.Response.StatusCode = status;
                             context.Response.ContentType = "application/json";
+                            context.Response.KeepAlive = false;
                             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                             context.Response.Close();
                         }

@@ -60,6 +60,8 @@ namespace Program.Tests
             WriteMarkerProgram(Path.Combine(dir, name + ".exe"));
             File.Copy("/bin/sleep", Path.Combine(dir, name));
             var running = Process.Start(new ProcessStartInfo(Path.Combine(dir, name), "4") { UseShellExecute = false });
+            for (int i = 0; i < 50 && Process.GetProcessesByName(name).Length == 0; i++)
+                Thread.Sleep(100);
 
             var watch = Stopwatch.StartNew();
             Assert.True(Mono(Path.Combine(dir, "UpdateSettings.exe"), name).WaitForExit(60000));

@@ -1,6 +1,5 @@
 using Common;
 
-using Common.Extensions;
 using Foundation.Logging;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
