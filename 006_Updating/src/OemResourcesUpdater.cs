@@ -220,7 +220,7 @@ namespace Updating
 					{
 						try
 						{
-							if (!entry.FileName.Contains(GraphicSubFolder) && !entry.FileName.Contains(IniFileName))
+							if (entry.IsDirectory || (!entry.FileName.Contains(GraphicSubFolder) && !entry.FileName.Contains(IniFileName)))
 							{
 								continue;
 							}

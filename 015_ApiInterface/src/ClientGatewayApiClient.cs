@@ -53,10 +53,8 @@ namespace ApiInterface
 			{
 				var jsonResponse = GetString(requestInfo);
 
-				// The prefix check lowercases the id but Replace does not, so a mixed-case id
-				// leaves the prefix in place.
-				if (jsonResponse.StartsWith(userId.ToLower()))
-					domainUrl = jsonResponse.Replace(userId + ",", "");
+				if (jsonResponse.StartsWith(userId + ",", StringComparison.OrdinalIgnoreCase))
+					domainUrl = jsonResponse.Substring(userId.Length + 1);
 			}
 			catch (WebException we)
 			{

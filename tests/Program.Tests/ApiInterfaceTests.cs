@@ -44,7 +44,7 @@ namespace Program.Tests
         {
             string domain = null;
             using (var server = new Listener(r =>
-                r.Path == "/getuserdomain.aspx" ? (200, Uri.UnescapeDataString(r.Query) == "useremail=ann@example.com" ? "ann@example.com," + domain : "unknown") :
+                r.Path == "/getuserdomain.aspx" ? (200, Uri.UnescapeDataString(r.Query).Equals("useremail=ann@example.com", StringComparison.OrdinalIgnoreCase) ? "ann@example.com," + domain : "unknown") :
                 r.Path.StartsWith("/api/devices/") && r.Method == "PUT" ? (201, "") :
                 r.Path == "/api/domaintokens/" ? (200, "{\"Data\":{\"DomainTokens\":[{\"DomainUrl\":\"" + domain + "\",\"DomainToken\":\"dt\"}],\"WipeDevice\":false},\"Message\":\"Ok.\"}") :
                 (404, "")))
@@ -55,6 +55,7 @@ namespace Program.Tests
                 var client = new ClientGatewayApiClient(new Tokens());
 
                 Assert.Equal(domain, client.GetPrimaryDomainUrl("ann@example.com"));
+                Assert.Equal(domain, client.GetPrimaryDomainUrl("Ann@Example.com"));
                 Assert.Equal(ClientGatewayApiClient.InvalidLoginDomainUrl, client.GetPrimaryDomainUrl("bob@example.com"));
                 Assert.True(client.CreateDeviceAssociation("dev1", domain, new DeviceDto { UserName = "ann@example.com", DeviceName = "pc1" }));
                 var tokens = await client.GetTokensAsync(domain, new DomainTokenRequestDto { UserName = "ann@example.com", DeviceId = "dev1" });

@@ -88,6 +88,7 @@ namespace Program.Tests
             var zip = new MemoryStream();
             using (var archive = new ZipFile())
             {
+                archive.AddDirectoryByName("Skin/ClientGraphic");
                 archive.AddEntry("Skin/ClientGraphic/logo.png", "new");
                 archive.AddEntry("program-name.ini", "ProductName=New");
                 archive.AddEntry("readme.txt", "not branding");
