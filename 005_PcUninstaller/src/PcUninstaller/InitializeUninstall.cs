@@ -311,8 +311,8 @@ namespace PcUninstaller
         }
 
         /// <summary>
-        /// Points the IxrevexV2 Run value at this uninstaller, so it runs again at the next logon
-        /// after a restart. The main application's entry with the same name is removed first.
+        /// Adds the IxrevexUninstall Run value pointing at this uninstaller, so it runs again at
+        /// the next logon after a restart. The main application's IxrevexV2 entry is removed first.
         /// </summary>
         private void SetAutoStart()
         {
@@ -356,7 +356,7 @@ namespace PcUninstaller
                     }
                     string location = Assembly.GetExecutingAssembly().Location;
                     WriteTolog(string.Format("AddRegistryStartupValue-> Adding {0} to {1}", location, subKey));
-                    registryKey.SetValue("IxrevexV2", location);
+                    registryKey.SetValue("IxrevexUninstall", location);
                 }
             }
             catch (Exception ex)
@@ -1249,8 +1249,8 @@ namespace PcUninstaller
         }
 
         /// <summary>
-        /// Arguments at index 1 and later are read. "/s" and "/abort" are flags stored under the
-        /// text as typed, with the slash. Any other argument takes the next one as its value and is
+        /// Arguments at index 1 and later are read. "/s" and "/abort" are flags stored lower-cased,
+        /// with the slash. Any other argument takes the next one as its value and is
         /// stored lower-cased with all "/" removed, e.g. "/Path X" gives "path" = "x". A missing
         /// value or a duplicate key throws and makes the whole parse return false.
         /// </summary>
@@ -1266,7 +1266,7 @@ namespace PcUninstaller
                     string text = commandLineArgs[i].ToLower();
                     if (text.Equals("/s") || text.Equals("/abort"))
                     {
-                        arguments.Add(commandLineArgs[i], string.Empty);
+                        arguments.Add(text, string.Empty);
                     }
                     else if (i >= 0 && i < commandLineArgs.Length)
                     {

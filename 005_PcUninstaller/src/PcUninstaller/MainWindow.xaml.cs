@@ -32,8 +32,8 @@ namespace PcUninstaller {
                 uninstall = new InitializeUninstall();
                 uninstall.RequestNoPromptShutdown += NoPromptShutdown;
 
-                UninstallerButton.Content = uninstall.GetText("l_Uninstall");
-                DisplayTest2.Text = uninstall.GetText("l_UninstallMessage");
+                UninstallerButton.Content = uninstall.GetText("l_Uninstall", null);
+                DisplayTest2.Text = uninstall.GetText("l_UninstallMessage", null);
 
                 string[] arguments = Environment.GetCommandLineArgs();
                 // Silent mode uninstalls with the window hidden and no button click. The match is
@@ -41,6 +41,8 @@ namespace PcUninstaller {
                 if (arguments.Contains("/s")) {
                     Hide();
                     uninstall.Uninstall();
+                    // The hidden window is never closed, so the program ends here.
+                    NoPromptShutdown();
                 }
             }
             catch (Exception e) {
@@ -55,10 +57,10 @@ namespace PcUninstaller {
                 // down with no prompt.
                 runner.RunActionAsAdmin(string.Empty, () => {
                     uninstall.Uninstall();
-                    DisplayTest2.Text = uninstall.GetText("l_UninstalledSuccess");
+                    DisplayTest2.Text = uninstall.GetText("l_UninstalledSuccess", null);
                     buttonActionIsUninstall = false;
-                    UninstallerButton.Content = uninstall.GetText("lbl_ok");
-                }, uninstall.GetText("AdminRestart"));
+                    UninstallerButton.Content = uninstall.GetText("lbl_ok", null);
+                }, uninstall.GetText("AdminRestart", null));
             }
             else {
                 NoPromptShutdown();
@@ -135,7 +137,7 @@ namespace PcUninstaller {
             if (File.Exists(iconFile)) {
                 // Extract the icon from the associated file.
                 try {
-                    Icon newIcon = Icon.ExtractAssociatedIcon(iconFile);
+                    Icon newIcon = System.Drawing.Icon.ExtractAssociatedIcon(iconFile);
                     using (Bitmap bitmap = newIcon.ToBitmap()) {
                         MemoryStream memstream = new MemoryStream();
                         bitmap.Save(memstream, ImageFormat.Png);
@@ -158,7 +160,7 @@ namespace PcUninstaller {
         /// Yes removes autostart and lets the close proceed. Anything else cancels it.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e) {
-            string text = uninstall.GetText("l_UninstallCancelMessage");
+            string text = uninstall.GetText("l_UninstallCancelMessage", null);
 
             MessageBoxResult result = MessageBox.Show(text, "",
                 MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -173,7 +175,7 @@ namespace PcUninstaller {
 
         private void MainWindow_OnSourceInitialized(object sender, EventArgs e) {
             AdminRunner runner = new AdminRunner();
-            bool isAdmin = runner.EnsureRunningAsAdmin(string.Empty, uninstall.GetText("AdminRestart"));
+            bool isAdmin = runner.EnsureRunningAsAdmin(string.Empty, uninstall.GetText("AdminRestart", null));
             // Closing here still raises Window_Closing.
             if (!isAdmin)
                 Close();

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows;
 using ApiInterface;
 using Common;
+using Common.Skinning;
 using Ionic.Zip;
 using Localization.Cultures;
 using Newtonsoft.Json;
@@ -410,7 +411,7 @@ namespace CloudUpdater
             try
             {
                 var directories = Directory.GetDirectories(installationDirectory);
-                var languageSpesificDirs = directories.Where(d => d.Contains('-'));
+                var languageSpesificDirs = directories.Where(d => Path.GetFileName(d).Contains('-'));
                 foreach (var directory in languageSpesificDirs)
                 {
                     var dirInfo = new DirectoryInfo(directory);

@@ -301,8 +301,8 @@ namespace IxreVex.Shell.ContextMenu
 
             this.Click += Execute;
 
-            // NoAction entries are shown but greyed out.
-            IsEnabled = _actionType != ClientPC.IPC.ActionType.NoAction;
+            // None entries are shown but greyed out.
+            IsEnabled = _actionType != ClientPC.IPC.ActionType.None;
         }
 
         private void Execute()
