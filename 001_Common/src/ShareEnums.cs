@@ -8,7 +8,8 @@ namespace Common
         Unknown,
         None,
         R,
-        ReadOnly
+        ReadOnly,
+        Guest
     }
 
     public enum ShareShareRights

@@ -1,5 +1,4 @@
 using Common;
-using OblaRo.RestApi.Response;
 
 namespace OblaRo
 {

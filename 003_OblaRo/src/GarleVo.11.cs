@@ -13,7 +13,6 @@ using System.Timers;
 using System.Windows;
 using ApiInterface;
 using callback.CBFSConnect;
-using Cbfs.Common;
 using Common;
 using Common.Events;
 using Common.Events.Messages;
@@ -25,13 +24,8 @@ using GatewayConnect;
 using Newtonsoft.Json;
 using RestSharp;
 using OblaRo.DeviceId;
-using OblaRo.Exceptions;
-using OblaRo.LogqueLogging;
-using OblaRo.Managers.File;
-using OblaRo.RestApi.Response;
 using OblaRo.Tracing;
-using OblaRo.Utils.Extensions;
-using ByteSize = OblaRo.Utils.ByteSize;
+using ByteSize = ByteSizeLib.ByteSize;
 
 namespace OblaRo
 {
@@ -599,7 +593,7 @@ namespace OblaRo
                 ActionType = MapActionTypeFromClientJournalEventType(clientJournalEventType, !(file.Attributes.HasFlag(FileAttributes.Directory)), false),
                 SizeInBytes = file.EndOfFile,
                 ErrorMessage = errorMessage
-            });
+            }, false);
         }
 
         private void LogSessionUploadStart(RfVirtualFile file, ClientJournalEventType clientJournalEventType)
@@ -636,7 +630,7 @@ namespace OblaRo
                     IsPendingTransfer = true,
                     CreationDate = DateTime.Now,
 
-                });
+                }, false);
             }
             catch (Exception ex)
             {
@@ -661,7 +655,7 @@ namespace OblaRo
                 Cancelled = true,
                 IsPendingTransfer = false,
                 IsDeleted = true
-            });
+            }, false);
         }
 
         /// <summary>

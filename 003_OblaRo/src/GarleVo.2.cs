@@ -1,30 +1,15 @@
-using CBFSConnect;
 using Common;
-using Common.AccountService;
-using Common.Configuration;
 using Common.Events;
 using Common.Events.Messages;
-using Common.Logginging;
 using Common.Skinning;
 using DataAccess.Interfaces;
 using DataAccess.Models;
-using DataAccess.Models.Filters;
 using Foundation;
-using Foundation.IO;
 using Foundation.Logging;
 using GatewayConnect;
 using Newtonsoft.Json;
 using OblaRo.DeviceId;
-using OblaRo.EnterpriseDownload;
-using OblaRo.ReprioritisedAccessToken;
-using OblaRo.Resources;
-using OblaRo.ServerNotification.Connection;
-using OblaRo.ServerNotification.Connection.Exceptions;
-using OblaRo.ServerNotification.Messaging;
 using OblaRo.Tracing;
-using OblaRo.Upload;
-using OblaRo.Upload.FileStreamUploadState;
-using OblaRo.UploadChange;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -750,12 +735,12 @@ namespace OblaRo
                 if (webException != null)
                 {
                     LogShareDebug("IDE001: " + fileText + " " + webException.Status + " - " + webException.Message,
-                        virtualFile.ManagedShare, log: true, LogEntryType.Error);
+                        virtualFile.ManagedShare, includeStack: true, LogEntryType.Error);
                 }
                 else
                 {
                     LogShareDebug("IDE002: " + fileText + " " + e.Message,
-                        virtualFile.ManagedShare, log: true, LogEntryType.Error);
+                        virtualFile.ManagedShare, includeStack: true, LogEntryType.Error);
                 }
 
                 virtualFile.LocalPos = 0;
@@ -846,7 +831,7 @@ namespace OblaRo
                     + Environment.NewLine
                     + "Path : " + urlString + "  " + Environment.NewLine + "Error: " + we.Message);
 
-                LogShareDebug(message, virtualFile.ManagedShare, log: true, LogEntryType.Warning);
+                LogShareDebug(message, virtualFile.ManagedShare, includeStack: true, LogEntryType.Warning);
 
                 LogSessionDownloadEnd(virtualFile, message);
 
@@ -860,7 +845,7 @@ namespace OblaRo
                     + Environment.NewLine
                     + "Path : " + urlString + "  " + Environment.NewLine + "Error: " + e.Message);
 
-                LogShareDebug(message, virtualFile.ManagedShare, log: true, LogEntryType.Warning);
+                LogShareDebug(message, virtualFile.ManagedShare, includeStack: true, LogEntryType.Warning);
 
                 LogSessionDownloadEnd(virtualFile, message);
 

@@ -22,7 +22,6 @@ using ApiInterface;
 using Common;
 using Common.Events;
 using Common.Events.Messages;
-using Common.Extensions;
 using Common.Skinning;
 using DataAccess.Interfaces;
 using Foundation;

@@ -12,15 +12,7 @@ using Foundation.Logging;
 using GatewayConnect;
 using Newtonsoft.Json;
 using Common;
-using Ace;
-using ApiInterface.Outgoing;
-using RestSharp.Extensions.MonoHttp;
-using Tools;
-using RFSpaceConsoleExtentions;
-using cbFileProviderDemo;
-using WindowsContextMenu;
 using System.Windows;
-using ContextMenu = cbFileProviderDemo.ContextMenu;
 using System.Reflection;
 using OblaRo.VirtualDriveManagement;
 
@@ -169,7 +161,7 @@ namespace OblaRo
             {
                 vFile.PublicName = vFile.PublicName.Trim();
             }
-            if (vFile.Sync != VirtualFileSyncActionRFVsF.AlwaysOnline)
+            if (vFile.Sync != SyncType.None)
             {
                 //might get lost (download and store)
                 if (vFile.InternalName != "none" && vFile.Local == false && !vFile.Attributes.HasFlag(FileAttributes.Directory)
@@ -418,7 +410,7 @@ namespace OblaRo
                     foreach (var hubConnector in DomainConnections)
                     {
                         var connector = hubConnector.Value;
-                        if (connector.NetworkState != GatewayConnector.NetworkStates.Connected)
+                        if (connector.NetworkState != GatewayConnector.NetworkStates.Online)
                         {
                             checkAllConnectionsWerIsGoodBeforeMovingFilesAround = false;
                             Log.LogError("CLR100 move is false connector: {0} is {1}", connector.ParentHub, connector.NetworkState);
@@ -834,7 +826,7 @@ namespace OblaRo
         /// Returns the cache path of a file from its DiskName, under the share id folder. A null
         /// DiskName gives the share folder itself.
         /// </summary>
-        private string FilePathD(VirtualFile virtualFile, bool createDir)
+        private string FilePathD(VirtualFile virtualFile, bool createDir = false)
         {
 
             string cachedFilePath = "";

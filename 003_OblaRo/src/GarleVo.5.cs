@@ -14,14 +14,10 @@ using Common;
 using Common.Events;
 using Common.Events.Messages;
 using Common.Skinning;
-using Foundation.Di;
 using Foundation.Logging;
-using Foundation.Net;
-using Foundation.Sys;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using RestSharp;
-using RFDataAccess;
 using OblaRo.VirtualDriveManagement;
 
 namespace OblaRo
@@ -199,7 +195,7 @@ namespace OblaRo
 
             // Files marked for sync and files with pending changes are never freed, whatever their
             // dates are.
-            if (virtualFile.Sync != SyncModes.NotMarked)
+            if (virtualFile.Sync != SyncType.None)
             {
                 delete = false;
                 return delete;

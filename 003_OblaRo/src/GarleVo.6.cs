@@ -13,21 +13,12 @@ namespace OblaRo
     using callback.CBFSConnect;
 
     using Common;
-    using Common.API;
-    using Common.DocumentProtection;
     using Common.Events;
     using Common.Events.Messages;
-    using Common.ExceptionsThatDontRequireUserAction;
-    using Common.Extensions;
-    using Common.FileLocking;
     using Common.Skinning;
 
-    using DataAccess.Security.Permissions;
 
-    using Foundation.Diagnostics;
     using Foundation.Logging;
-    using Foundation.Types;
-    using Foundation.Types.Threading;
 
     using OblaRo.VirtualDriveManagement;
 
@@ -313,7 +304,7 @@ namespace OblaRo
                 // remove from source parent.
                 virtualFile.Parent?.Context.Remove(virtualFile);
                 virtualFile.Parent = null;
-                NotifyDriveFile(virtualFile, ShellIconsAndNames.NotifyEvents.Delete);
+                NotifyDriveFile(virtualFile, 2);
             }
             catch (Exception ex)
             {
@@ -524,9 +515,7 @@ namespace OblaRo
                             {
                                 vFile.Local = false;
                                 vFile.LocalPos = filepath.Length;
-                                // AND with Offline keeps only the Offline bit and clears every
-                                // other attribute.
-                                vFile.Attributes = vFile.Attributes & FileAttributes.Offline;
+                                vFile.Attributes = vFile.Attributes | FileAttributes.Offline;
                                 FilesystemChanged = true;
                             }
                         }
@@ -1013,7 +1002,8 @@ namespace OblaRo
         {
             try
             {
-                return System.IO.Path.GetFileName(fullpath);
+                // Drive paths are written with backslashes; on Windows this is the same path.
+                return System.IO.Path.GetFileName(fullpath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
             }
             catch (Exception ex)
             {
@@ -1042,7 +1032,7 @@ namespace OblaRo
         /// the same InternalName, or to the given file if there is none. A null file publishes the
         /// notice without one.
         /// </summary>
-        private void AddToastEventUi(ToastEvent toastEvent, VirtualFile vFile)
+        private void AddToastEventUi(ToastEvent toastEvent, VirtualFile vFile = null)
         {
             if (vFile == null)
             {
@@ -1051,7 +1041,7 @@ namespace OblaRo
             }
 
             var containingShares = GetContainingShares(vFile);
-            var ownedShare = containingShares.FirstOrDefault(s => s.ShareAcl.AclType != ShareAccessType.Guest);
+            var ownedShare = containingShares.FirstOrDefault(s => s.ShareAcl.AclType != ACLType.Guest);
        
             if (ownedShare != null)
             {

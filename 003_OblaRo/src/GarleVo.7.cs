@@ -14,9 +14,7 @@ using callback.CBFSConnect;
 using Common;
 using Common.Events;
 using Common.Events.Messages;
-using Common.Logging;
 using Common.Skinning;
-using Foundation.BaseExtentions;
 using Foundation.Logging;
 using GatewayConnect;
 using Newtonsoft.Json;
@@ -24,7 +22,6 @@ using Newtonsoft.Json.Linq;
 using OblaRo.DeviceId;
 using RestSharp;
 using File = System.IO.File;
-using FingerPrint = Common.FingerPrint;
 
 namespace OblaRo
 {
@@ -612,7 +609,7 @@ namespace OblaRo
                     var oldShare = Shares.FirstOrDefault(s => s.ShareId == Share.ShareId);
                     if (oldShare != null)
                     {
-                        if (connector.NetworkState == GatewayConnector.NetworkStates.Up)
+                        if (connector.NetworkState == GatewayConnector.NetworkStates.Online)
                         {
                             Share.Online = true;
                             Share.Status = ManagedShareStatusCodes.Ok;

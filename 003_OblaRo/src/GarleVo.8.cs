@@ -24,7 +24,7 @@ namespace OblaRo
     {
         #region GARLEVO PRIVATEMETHODS
 
-        private void AddLocalJournalEvent(VirtualFile virtualFile, ClientJournalEventType clientJournalEventType, string oldName)
+        private void AddLocalJournalEvent(VirtualFile virtualFile, ClientJournalEventType clientJournalEventType, string oldName = "")
         {
             using (CoreTrace.TraceAddLocalJournalEvent(virtualFile, clientJournalEventType, oldName))
             {

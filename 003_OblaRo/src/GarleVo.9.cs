@@ -356,15 +356,6 @@ namespace OblaRo
         }
 
 
-        public enum SubApllyJournalType
-        {
-            BothMatches,
-            OnlyInternalNameId,
-            OnlyParrentId,
-            RenameDirectoryEvent,
-            DoNothing
-        }
-
         public void AppendSubShareLog(int messageType, ManagedShare subshare, ClientJournalEvent clientJournalEvent, SubApllyJournalType applyType = SubApllyJournalType.DoNothing)
         {
             try

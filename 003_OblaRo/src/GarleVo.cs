@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Shell;
 using Common;
 using Foundation;
 using Foundation.Logging;
@@ -22,7 +21,6 @@ namespace OblaRo
         private DateTime cancelDownloadTime;
         private DateTime DownloadlastInfoN;
         private BlockingCollection<string> DownloadRecievedMessageBufferN;
-        private TaskbarItemInfo DownloadtaskbarItemInfoN;
         private AdvancedWebClient DownloadwebClientN;
         private ManagedShare DownloadShareN;
         private string DownloadPath;
@@ -47,7 +45,6 @@ namespace OblaRo
         private string uploadFilenameTmp;
         
         private BlockingCollection<string> DownloadRecievedMessageBuffer;
-        private TaskbarItemInfo DownloadtaskbarItemInfo;
         private AdvancedWebClient DownloadwebClient;
         private ManagedShare DownloadShare;
         private string Downloadpath;

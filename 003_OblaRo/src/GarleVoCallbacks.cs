@@ -14,7 +14,7 @@ namespace OblaRo
         /// Writes a per-event debug record. It runs only in debug mode or when the product name
         /// contains "beta"; otherwise it returns before doing any I/O.
         /// </summary>
-        private void DebugLogEvent(string eventName, string fileName, string input, string output, string message, string operationId)
+        private void DebugLogEvent(string eventName, string fileName, string input, string output, string message = "", string operationId = "")
         {
             if (!_configurationManager.Configuration.DebugMode
                 && !_skinningLabels.ProductName.ToLowerInvariant().Contains("beta"))
@@ -318,7 +318,7 @@ namespace OblaRo
                         // desktop.ini, are marked with the Device flag.
                         if (!vfile.Local) attribs = vfile.Attributes | FileAttributes.Offline;
                         if (!vfile.PublicName.Equals("desktop.ini"))
-                            if (vfile.IsFileLocked) attribs = vfile.Attributes | FileAttributes.Device;
+                            if (vfile.IsFileLocked) attribs |= FileAttributes.Device;
                     }
 
                     if (vfile.ManagedShare.ShareAcl.AclType == ACLType.R 

@@ -1,21 +1,9 @@
 #region Imports
 
-using apiInterface.Infrastructure.Events.ValueObjects;
-using Cbfs;
-using Cbfs.Common.Events;
-using Cbfs.Common.Events.Messages;
-using Cbfs.Common.OAuth;
-using Cbfs.Common.RequestResponses;
-using Cbfs.Common.Tracing;
 using Common;
-using Common.Buffers;
 using Common.Events;
 using Common.Events.Messages;
-using Common.Helpers;
-using Common.Rest;
 using Foundation.Logging;
-using GatewayConnect.Infrastructure;
-using GatewayConnect.Signalr;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using Newtonsoft.Json;
@@ -32,8 +20,6 @@ using System.Reflection;
 using System.Threading;
 using System.Web;
 using System.Windows;
-using static Common.Basics.Basics;
-using static Common.Helpers.Helper;
 
 #endregion Imports
 
@@ -140,7 +126,7 @@ namespace OblaRo
                                         catch (Exception ex)
                                         {
                                             ShareLog.AddMessage(virtualFile.ManagedShare.AliasName, LogSeverity.Error, "Delete local file failed: " + ex.Message);
-                                            LogShareDebug("DEL001 Delete failed: ", virtualFile.ManagedShare, true, LogEntryType.Error);
+                                            LogShareDebug("DEL001 Delete failed: ", virtualFile.ManagedShare, true, Foundation.LogEntryType.Error);
                                             fs?.Close();
                                             // While the file stays locked, the user keeps seeing
                                             // the conflict prompt. It is cleared again on the next
@@ -256,7 +242,7 @@ namespace OblaRo
             // Empty files (EndOfFile 0) get no metadata notification, which matches the download
             // queue skipping them.
             if (!catchup && virtualFile.EndOfFile > 0)
-                NotifyDriveFile(virtualFile, NotifyDiskType.ChangeMetadataUpdate);
+                NotifyDriveFile(virtualFile, 3);
 
             if (!catchup)
                 virtualFile.FolderPath = GetVirtuelPath(virtualFile.Parent);
@@ -634,7 +620,7 @@ namespace OblaRo
                 tph = localVirtuelFile.ManagedShare.VFileIdIndex[parentId];
                 tph.AddFile(localVirtuelFile);
                 localVirtuelFile.ParrentId = parentId;
-                NotifyDriveFile(localVirtuelFile, NotifyDiskType.ChangedParrentUpdate);
+                NotifyDriveFile(localVirtuelFile, 1);
             }
         }
 
@@ -684,7 +670,7 @@ namespace OblaRo
                     {
                         virtualFile.Sync = SyncType.Idle;
                     }
-                    NotifyDriveFile(virtualFile, NotifyDiskType.RefreshSingleFile);
+                    NotifyDriveFile(virtualFile, 4);
                     managedShare.Downloadtotal = 0;
                     if (!FilesystemChanged)
                     {
@@ -703,7 +689,7 @@ namespace OblaRo
             }
             catch (Exception AEx)
             {
-                LogSpaceManagerDebug("Error processing download queue", AEx.Message, true, LogEntryType.Error);
+                LogSpaceManagerDebug("Error processing download queue", AEx.Message, true, Foundation.LogEntryType.Error);
             }
 
             // These run even after an exception, so the in-progress flag can never stay stuck.

@@ -8,7 +8,6 @@ using Common;
 using GatewayConnect;
 using Newtonsoft.Json;
 using RestSharp;
-using UploadBlackListState = Common.UploadBlackListState;
 
 
 namespace OblaRo
@@ -16,17 +15,12 @@ namespace OblaRo
 	using System.Runtime.CompilerServices;
 	using System.Xml.Serialization;
 	using ApiInterface;
-	using Cbfs;
 	using Common.Events;
 	using Common.Events.Messages;
-	using Common.Exceptions;
 	using DataAccess;
-	using DataAccess.Contracts;
 	using Foundation;
-	using Foundation.Extensions;
 	using Foundation.Logging;
 	using Microsoft.Win32;
-	using PresentationFramework.Toast;
 	using System.Collections.Concurrent;
 
 	public partial class GarleVo
@@ -361,7 +355,7 @@ namespace OblaRo
 						if (journal.ClientJournalEventType == ClientJournalEventType.LockDel)
 						{
 							// reset creation time field or last file change wont sync
-							this.CnangeCreateTimeInFilesJournal(managedShare, alreadyExistingVirtualFile);
+							MoveCreateTimeOnFilesJournals(managedShare, alreadyExistingVirtualFile);
 
 							// The lock store is looked up by public name, not id, so two files
 							// with the same name may match the same entry.

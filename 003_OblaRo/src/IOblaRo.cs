@@ -80,6 +80,7 @@ namespace OblaRo
         string GetVirtuelPath(Common.RfVirtualFile rfVirtualFile);
         string GetVirtuelPath(Common.VirtualFile valueParent);
         bool IsUploadPaused();
+        List<Common.ManagedShare> GetSharesList();
     }
 
     /// <summary>

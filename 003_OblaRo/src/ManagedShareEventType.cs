@@ -9,6 +9,14 @@ namespace OblaRo {
         Status,
         Download,
         Upload,
-        ShareEvent
+        ShareEvent,
+        Add,
+        CategoryProgress,
+        DetailsUpdated,
+        File,
+        LastRecieveChanged,
+        LocalFileTransmitted,
+        NetworkEvent,
+        RefreshAndReplaceItems
     }
 }

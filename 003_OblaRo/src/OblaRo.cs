@@ -50,6 +50,7 @@ namespace OblaRo
     {
         Offline = 0,
         Online,
+        OfflinePowerline,
     }
 
     internal enum MailConfigurationType

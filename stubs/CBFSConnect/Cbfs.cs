@@ -12,7 +12,7 @@ using Microsoft.Win32;
 
 namespace callback.CBFSConnect
 {
-    public class Cbfs
+    public partial class Cbfs
     {
         private const int SERVICE_RUNNING = 4;
         private const int ERROR_FILE_NOT_FOUND = 2;

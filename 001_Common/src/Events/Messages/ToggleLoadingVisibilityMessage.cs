@@ -1,4 +1,4 @@
-namespace BRIVABEX.ClientPC.Events.Messages
+namespace Common.Events.Messages
 {
   /// <summary>
   /// Shows or hides the loading indicator.

@@ -1,4 +1,4 @@
-namespace BRIVABEX.ClientPC.Events.Messages
+namespace Common.Events.Messages
 {
   /// <summary>
   /// Published to ask for the user to be logged out.
