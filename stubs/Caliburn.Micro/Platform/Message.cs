@@ -1,0 +1,68 @@
+// Stand-in for Caliburn.Micro 3 (WPF side): the attached properties views set in XAML under
+// xmlns "http://www.caliburnproject.org". Message.Attach, as PublicLinkView uses it:
+// "[Event Click] = [Action Ok]" (several joined by ';'), or "Method(parameters)" on the element's
+// usual event. View.Model: the content control shows the view of the view model it is set to (the
+// conventions use it for content controls and items).
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("http://www.caliburnproject.org", "Caliburn.Micro")]
+
+namespace Caliburn.Micro
+{
+    public static class Message
+    {
+        public static readonly DependencyProperty AttachProperty =
+            DependencyProperty.RegisterAttached("Attach", typeof(string), typeof(Message), new PropertyMetadata(null, OnAttachChanged));
+
+        private static readonly Regex Trigger = new Regex(
+            @"^\s*(?:\[\s*Event\s+(?<event>\w+)\s*\]\s*=\s*\[\s*Action\s+(?<method>\w+)\s*(?:\((?<parameters>[^)]*)\))?\s*\]|(?<method>\w+)\s*(?:\((?<parameters>[^)]*)\))?)\s*$");
+
+        public static void SetAttach(DependencyObject d, string attachText) => d.SetValue(AttachProperty, attachText);
+
+        public static string GetAttach(DependencyObject d) => (string)d.GetValue(AttachProperty);
+
+        private static void OnAttachChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(d is FrameworkElement element) || !(e.NewValue is string text)) return;
+
+            foreach (var message in text.Split(';').Where(m => !string.IsNullOrWhiteSpace(m)))
+            {
+                var match = Trigger.Match(message);
+                if (!match.Success) throw new XamlParseException($"Message.Attach cannot read '{message}'.");
+
+                var parameters = match.Groups["parameters"].Value.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
+                var eventName = match.Groups["event"].Success ? match.Groups["event"].Value : Conventions.EventOf(element);
+                ActionHook.Attach(element, eventName, match.Groups["method"].Value, parameters);
+            }
+        }
+    }
+
+    public static class View
+    {
+        public static readonly DependencyProperty ModelProperty =
+            DependencyProperty.RegisterAttached("Model", typeof(object), typeof(View), new PropertyMetadata(null, OnModelChanged));
+
+        public static void SetModel(DependencyObject d, object model) => d.SetValue(ModelProperty, model);
+
+        public static object GetModel(DependencyObject d) => d.GetValue(ModelProperty);
+
+        private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(d is ContentControl host) || e.OldValue == e.NewValue) return;
+
+            if (e.NewValue == null)
+            {
+                host.Content = null;
+                return;
+            }
+
+            var view = ViewLocator.LocateForModel(e.NewValue, host, null);
+            host.Content = view;
+            ViewModelBinder.Bind(e.NewValue, view, null);
+        }
+    }
+}
