@@ -8,6 +8,15 @@ namespace BRIVABEX.ClientPC
     public partial class App : Application
     {
         /// <summary>
+        /// The bootstrapper hooks Startup in its constructor, so it is created before the
+        /// generated Main runs the application.
+        /// </summary>
+        public App()
+        {
+            new Bootstrapper();
+        }
+
+        /// <summary>
         /// Puts the skin colour into application resources under the key "SkinningColor" so views
         /// can bind to it. The cast assumes the colour string converts to a solid colour; any other
         /// brush type or an unparsable string throws here, during startup.

@@ -23,6 +23,7 @@ using DataAccess.ShareDataAccess;
 using IdentityModel.OidcClient.Browser;
 using Localization;
 using Localization.Cultures;
+using LocalizationHandler = Localization.LocalizationHandler;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;
 using Microsoft.Win32;
@@ -302,9 +303,6 @@ namespace BRIVABEX.ClientPC
 			_Container.Singleton<ShareColorManager>();
 			_Container.Singleton<UpdateApiClient>();
 			_Container.Singleton<PublicLinkManager>();
-			// This singleton registration comes after the IMemoryCache instance registered in
-			// RegisterInitializedComponents.
-			_Container.Singleton<IMemoryCache, MemoryCache>();
 		}
 
 		private void RegisterServices()
@@ -322,7 +320,7 @@ namespace BRIVABEX.ClientPC
 			// The cache is built right away so it shares the registered options singleton.
 			_Container.RegisterInstance(typeof(IMemoryCache), null, new MemoryCache(_Container.GetInstance<IOptions<MemoryCacheOptions>>()));
 			_Container.Singleton<IEventAggregator, EventAggregator>();
-			_Container.RegisterInstance(typeof(ILog), null, _Container.GetInstance<SeriLogInterfacer>().UiLog);
+			_Container.RegisterInstance(typeof(Foundation.Logging.ILog), null, _Container.GetInstance<SeriLogInterfacer>().UiLog);
 			_Container.Singleton<SkinningManager>();
 			_Container.RegisterInstance(typeof(SkinningLabels), null, _Container.GetInstance<SkinningManager>().LoadSkinningLabels());
 			_Container.Singleton<SqliteShareWriter>();

@@ -47,7 +47,7 @@ namespace BRIVABEX.ClientPC.IPC {
             VirtualFile vFile = null;
             // Returns null when the path is not known to the space manager; every caller treats
             // null as "do nothing".
-            return _spaceManager.FindVirtualFile(fileSystemPath, out vFile) ? vFile : null;
+            return _spaceManager.FindVirtualFile(fileSystemPath, ref vFile) ? vFile : null;
         }
 
         public void Download(string path) {

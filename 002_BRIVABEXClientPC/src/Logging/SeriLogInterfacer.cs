@@ -15,12 +15,12 @@ namespace BRIVABEX.ClientPC.Logging
     public class SeriLogInterfacer
     {
         private const string LogFolder = "NewClientLogs";
-        private const string SpaceManagerLogFileName = @"SpaceManager\SpaceManager.log";
-        private const string HubLogFileName = @"Hub\Hub.log";
-        private const string ShareLogFileName = @"Share\Share.log";
-        private const string TotalFailureLogFileName = @"TotalFailure\TotalFailure.log";
-        private const string UiLogFileName = @"Ui\Ui.log";
-        private const string InstallationManagerLogFileName = @"InstallationManager\InstallationManager.log";
+        private static readonly string SpaceManagerLogFileName = Path.Combine("SpaceManager", "SpaceManager.log");
+        private static readonly string HubLogFileName = Path.Combine("Hub", "Hub.log");
+        private static readonly string ShareLogFileName = Path.Combine("Share", "Share.log");
+        private static readonly string TotalFailureLogFileName = Path.Combine("TotalFailure", "TotalFailure.log");
+        private static readonly string UiLogFileName = Path.Combine("Ui", "Ui.log");
+        private static readonly string InstallationManagerLogFileName = Path.Combine("InstallationManager", "InstallationManager.log");
 
         public SeriLogInterfacer(string logsLocation)
         {

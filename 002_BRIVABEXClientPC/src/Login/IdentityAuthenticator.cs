@@ -282,10 +282,10 @@ namespace BRIVABEX.ClientPC.Login
             var deviceNameBuilder = new DeviceIdBuilder()
                     .AddMachineName();
             var deviceOsBuilder = new DeviceIdBuilder()
-                    .AddOSVersion();
+                    .AddOsVersion();
 
-            var deviceName = HttpUtility.UrlEncode(deviceNameBuilder.Components.FirstOrDefault()?.GetValue());
-            var deviceOs = HttpUtility.UrlEncode(deviceOsBuilder.Components.FirstOrDefault()?.GetValue());
+            var deviceName = HttpUtility.UrlEncode(deviceNameBuilder.Components.Values.FirstOrDefault()?.GetValue());
+            var deviceOs = HttpUtility.UrlEncode(deviceOsBuilder.Components.Values.FirstOrDefault()?.GetValue());
 
             acrValues += $" deviceName:{deviceName}";
             acrValues += $" deviceType:0";

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -11,9 +12,10 @@ namespace BRIVABEX.ClientPC.Login
 {
     public class LoginAuthenticator
     {
-        public LoginAuthenticator(ClientGatewayApiClient apiClient, ClientPcConfigurationManager configManager, IDeviceIdProvider deviceIdProvider)
+        public LoginAuthenticator(ClientGatewayApiClient apiClient, ClientPcConfigurationManager configManager, IDeviceIdProvider deviceIdProvider, ITokenHandler tokenHandler)
         {
             _apiClient = apiClient;
+            _tokenHandler = tokenHandler;
             _configManager = configManager;
             _deviceIdProvider = deviceIdProvider;
         }
@@ -50,6 +52,10 @@ namespace BRIVABEX.ClientPC.Login
             // by URL and is null when no token matches PrimaryDomainUrl.
             _tokens = new TokenContainer(tokenResult.DomainTokens);
             _tokens.PrimaryDomainToken = _tokens[PrimaryDomainUrl];
+            // The API clients and the core authenticate with the primary domain's token.
+            _tokenHandler.PrimaryDomain = PrimaryDomainUrl;
+            _tokenHandler.SecondaryDomains = _tokens.Tokens.Select(t => t.DomainUrl).Where(d => d != PrimaryDomainUrl).ToList();
+            _tokenHandler.SetAccessToken(_tokens.PrimaryDomainToken?.DomainToken, DateTime.MaxValue);
             return AuthenticationResult.Authenticated;
         }
 
@@ -120,6 +126,7 @@ namespace BRIVABEX.ClientPC.Login
         private readonly ClientGatewayApiClient _apiClient;
         private readonly ClientPcConfigurationManager _configManager;
         private readonly IDeviceIdProvider _deviceIdProvider;
+        private readonly ITokenHandler _tokenHandler;
         private TokenContainer _tokens;
     }
 

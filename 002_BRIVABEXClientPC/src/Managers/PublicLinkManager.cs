@@ -65,7 +65,7 @@ namespace BRIVABEX.ClientPC.Managers
         // The file name is URL-encoded because it becomes the mailto subject; spaces or '&' would
         // otherwise cut the query apart.
         var shareFileUrl = HttpUtility.UrlEncode(fileName);
-        var link = HttpUtility.HtmlEncode(publicLink);
+        var link = HttpUtility.UrlEncode(publicLink);
         // The trailing %0D%0A puts a line break after the link in the mail body.
         var emailUrl = "mailto:?&subject=" + string.Format("{0}&body={1}%0D%0A", shareFileUrl, link);
         Process.Start(emailUrl);

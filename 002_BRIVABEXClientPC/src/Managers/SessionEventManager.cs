@@ -11,6 +11,7 @@ using DataAccess.Interfaces;
 using DataAccess.Models;
 using Localization.Cultures;
 using Serilog;
+using SessionEvent = DataAccess.Models.SessionEvent;
 
 namespace BRIVABEX.ClientPC.Managers
 {
@@ -149,7 +150,7 @@ namespace BRIVABEX.ClientPC.Managers
             // Write the session event
             exportFile.WriteLine(
               $"{sessionEvent.Id},{sessionEvent.FileId},{SessionEventLocalizationConstants.actionTypeDictionary[sessionEvent.ActionType]}," +
-              $"{sessionEvent.FileName},{sessionEvent.FilePath},{fileSize},{creationDate},{startTime},{endTime},{errorMessage},{isCancelled}");
+              $"{StringToCSVCell(sessionEvent.FileName ?? string.Empty)},{StringToCSVCell(sessionEvent.FilePath ?? string.Empty)},{fileSize},{creationDate},{startTime},{endTime},{errorMessage},{isCancelled}");
 
             // Avoid memory buildup
             if (entryCount % 10 == 0)

@@ -33,7 +33,20 @@ namespace BRIVABEX.ClientPC.Models
                 { ActionType.Lock, Resources.l_LockFile },
                 { ActionType.Unlock, Resources.l_UnlockFile },
                 { ActionType.NewPublicLink, Resources.l_NewPublicLink },
-                { ActionType.Exit, Resources.l_Exit }
+                { ActionType.Exit, Resources.l_Exit },
+                // The names the store and the core use for the same actions.
+                { ActionType.FolderCreate, Resources.l_CreateFolder },
+                { ActionType.LinkCreate, Resources.l_NewPublicLink },
+                { ActionType.SessionEnd, Resources.l_Exit },
+                { ActionType.DownloadFile, Resources.l_download },
+                { ActionType.NotKnow, Resources.l_upload },
+                { ActionType.LocalAddFile, Resources.l_FileCreate },
+                { ActionType.LocalAddFolder, Resources.l_CreateFolder },
+                { ActionType.LocalMoveFile, Resources.l_FileRename },
+                { ActionType.LocalChangeFolder, Resources.l_FolderRename },
+                { ActionType.LocalDeleteFile, Resources.l_FileDelete },
+                { ActionType.LocalDeleteFolder, Resources.l_FolderDelete },
+                { ActionType.LocalUpdateFile, Resources.l_FileUpdate }
             };
 
 
@@ -74,7 +87,20 @@ namespace BRIVABEX.ClientPC.Models
             { ActionType.Lock, Resources.l_LockFile },
             { ActionType.Unlock, Resources.l_UnlockFile },
             { ActionType.NewPublicLink, Resources.l_NewPublicLink },
-            { ActionType.Exit, Resources.l_Exit }
+            { ActionType.Exit, Resources.l_Exit },
+            // The names the store and the core use for the same actions.
+            { ActionType.FolderCreate, Resources.l_CreateFolder },
+            { ActionType.LinkCreate, Resources.l_NewPublicLink },
+            { ActionType.SessionEnd, Resources.l_Exit },
+            { ActionType.DownloadFile, Resources.l_download },
+            { ActionType.NotKnow, Resources.l_upload },
+            { ActionType.LocalAddFile, Resources.l_FileCreate },
+            { ActionType.LocalAddFolder, Resources.l_CreateFolder },
+            { ActionType.LocalMoveFile, Resources.l_FileRename },
+            { ActionType.LocalChangeFolder, Resources.l_FolderRename },
+            { ActionType.LocalDeleteFile, Resources.l_FileDelete },
+            { ActionType.LocalDeleteFolder, Resources.l_FolderDelete },
+            { ActionType.LocalUpdateFile, Resources.l_FileUpdate }
         };
 
 

@@ -6,6 +6,7 @@ using Caliburn.Micro;
 using BRIVABEX.ClientPC.Events.Messages;
 using BRIVABEX.ClientPC.ViewModels;
 using Common;
+using Common.Events.Messages;
 using Localization.Cultures;
 using Serilog;
 
@@ -17,7 +18,8 @@ namespace BRIVABEX.ClientPC.UIL
   /// </summary>
   public class ToastManager : IToastManager,
                               IHandle<CanCloseToastContainerMessage>,
-                              IHandle<FileInfoToastToggleMessage>
+                              IHandle<FileInfoToastToggleMessage>,
+                              IHandle<ShowOfflineToastMessage>
   {
     private readonly IEventAggregator _eventAggregator;
     private readonly ClientPcConfigurationManager _configurationManager;
@@ -25,8 +27,10 @@ namespace BRIVABEX.ClientPC.UIL
     private bool _running;
     private bool _canCloseToastContainer;
 
-    public ToastManager(ToastContainerViewModel toastContainer, IEventAggregator eventAggregator, ClientPcConfigurationManager configurationManager)
+    public ToastManager(ToastContainerViewModel toastContainer, IEventAggregator eventAggregator, ClientPcConfigurationManager configurationManager,
+      ToastEventHandler toastEventHandler)
     {
+      toastEventHandler.ToastManager = this;
       _eventAggregator = eventAggregator;
       _configurationManager = configurationManager;
       _eventAggregator.Subscribe(this);
@@ -163,6 +167,12 @@ namespace BRIVABEX.ClientPC.UIL
     {
       if (!message.IsOn)
         _toastContainer.Clear();
+    }
+
+    public void Handle(ShowOfflineToastMessage message)
+    {
+      ShowToastContainer();
+      _toastContainer.ShowOfflineToast();
     }
   }
 }

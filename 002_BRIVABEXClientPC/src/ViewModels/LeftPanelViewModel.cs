@@ -201,7 +201,7 @@ namespace BRIVABEX.ClientPC.ViewModels
             else
             {
                 bitmap = new BitmapImage(
-                    new Uri("pack://application:,,,/BRIVABEX.ClientPC;component/Images/Avatar.png"));
+                    new Uri("pack://application:,,,/CM.ClientPC;component/Images/Avatar.png"));
             }
 
             bitmap.Freeze();

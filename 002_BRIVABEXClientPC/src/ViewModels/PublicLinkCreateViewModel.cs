@@ -1,4 +1,4 @@
-using BRIVABEX.Common.Skinning;
+using Common.Skinning;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,9 +44,9 @@ namespace BRIVABEX.ClientPC.ViewModels
 
         private readonly LinkTypeOption[] _possibleLinkTypeOptions =
         {
-            new LinkTypeOption(ApiInterface.Dtos.LinkTypes.DownloadAndPreview),
-            new LinkTypeOption(ApiInterface.Dtos.LinkTypes.PreviewOnly),
-            new LinkTypeOption(ApiInterface.Dtos.LinkTypes.DownloadOnly),
+            new LinkTypeOption(ApiInterface.Dtos.LinkTypes.PreviewDownload),
+            new LinkTypeOption(ApiInterface.Dtos.LinkTypes.Preview),
+            new LinkTypeOption(ApiInterface.Dtos.LinkTypes.Download),
         };
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace BRIVABEX.ClientPC.ViewModels
 
                 // Preview-only links cannot be downloaded, so the limit is locked and set to the
                 // last option, which is unlimited when no company limit applies.
-                if (_selectedLinkTypeOption != null && _selectedLinkTypeOption.Type == ApiInterface.Dtos.LinkTypes.PreviewOnly)
+                if (_selectedLinkTypeOption != null && _selectedLinkTypeOption.Type == ApiInterface.Dtos.LinkTypes.Preview)
                 {
                     DownloadLimitIsEnabled = false;
                     // DownloadLimitOptions must be populated before this runs, or LastOrDefault
@@ -393,7 +393,7 @@ namespace BRIVABEX.ClientPC.ViewModels
                     var collaborators = _mailListViewModel.EmailList.Select(e => new ApiInterface.Dtos.Collaborator(e)).ToList();
                     options.DownloadLimit = SelectedDownloadLimitOption.Value;
                     options.Collaborators = collaborators;
-                    options.SharingOptions = _mailListViewModel.IsEnabled ? ApiInterface.Dtos.LinkSharingOptions.ShareOnlyWithPeopleOnList : ApiInterface.Dtos.LinkSharingOptions.ShareOnlyWith5Times;
+                    options.SharingOptions = _mailListViewModel.IsEnabled ? ApiInterface.Dtos.LinkSharingOptions.CollaboratorsOnly : ApiInterface.Dtos.LinkSharingOptions.AnyoneWithLink;
                 }
 
                 PublicLinkSettings = options;
@@ -454,11 +454,11 @@ namespace BRIVABEX.ClientPC.ViewModels
                 {
                     switch(Type)
                     {
-                        case ApiInterface.Dtos.LinkTypes.DownloadOnly:
+                        case ApiInterface.Dtos.LinkTypes.Download:
                             return Localization.Cultures.Resources.l_download;
-                        case ApiInterface.Dtos.LinkTypes.PreviewOnly:
+                        case ApiInterface.Dtos.LinkTypes.Preview:
                             return Localization.Cultures.Resources.lbl_preview;
-                        case ApiInterface.Dtos.LinkTypes.DownloadAndPreview:
+                        case ApiInterface.Dtos.LinkTypes.PreviewDownload:
                             return Localization.Cultures.Resources.l_previewAndDownload;
                         // An unlisted link type shows a blank entry rather than throwing.
                         default:

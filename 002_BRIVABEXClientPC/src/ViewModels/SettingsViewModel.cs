@@ -7,6 +7,7 @@ using Common;
 using Common.Skinning;
 using Localization;
 using Localization.Cultures;
+using LocalizationHandler = Localization.LocalizationHandler;
 using Serilog;
 using System;
 using System.Collections.Generic;

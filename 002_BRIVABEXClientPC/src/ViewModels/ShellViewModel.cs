@@ -35,6 +35,7 @@ using Serilog;
 using Serilog.Events;
 using Updating.UpdateChecking;
 using Cultures = Localization.Cultures.Resources;
+using SessionEvent = DataAccess.Models.SessionEvent;
 
 namespace BRIVABEX.ClientPC.ViewModels
 {
@@ -217,8 +218,8 @@ namespace BRIVABEX.ClientPC.ViewModels
                 else
                 {
                     // Toggle=false always closes the prompt and clears the flag, even if no prompt
-                    // was shown.
-                    _conflictPrompt.Close();
+                    // was shown. The message arrives off the UI thread, and the window closes on it.
+                    Execute.OnUIThread(_conflictPrompt.Close);
                     _showingConflictPrompt = false;
                 }
             }
@@ -810,7 +811,7 @@ namespace BRIVABEX.ClientPC.ViewModels
             Image shareIcon = new Image
             {
                 Source = new BitmapImage(
-                            new Uri("pack://application:,,,/BRIVABEX.ClientPC;component/Images/ContextMenu/Share.png"))
+                            new Uri("pack://application:,,,/CM.ClientPC;component/Images/ContextMenu/Share.png"))
             };
 
             ShareMenuItems.Add(new MenuItem()

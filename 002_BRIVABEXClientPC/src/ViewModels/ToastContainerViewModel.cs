@@ -10,6 +10,7 @@ namespace BRIVABEX.ClientPC.ViewModels
     using Caliburn.Micro;
     using Localization;
     using Localization.Cultures;
+    using LocalizationHandler = Localization.LocalizationHandler;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Data;
 using BRIVABEX.ClientPC.ViewModels;
 using BRIVABEX.ClientPC.UIL;
-using BRIVABEX.ClientPC.Utils;
 using BRIVABEX.ClientPC.Models;
 using BRIVABEX.ClientPC.Controls;
 

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using BRIVABEX.ClientPC.Controls;
 using System.Windows.Controls;
 using Button=System.Windows.Controls.Button;
-using Keyboard=BRIVABEX.ClientPC.Utils.Keyboard;
 using BRIVABEX.ClientPC.UIL;
 
 namespace BRIVABEX.ClientPC.Views
@@ -39,6 +38,16 @@ namespace BRIVABEX.ClientPC.Views
         private void EventSetter_OnHandler(object sender, System.Windows.RequestBringIntoViewEventArgs e)
         {
             e.Handled = true;
+        }
+
+        private void Row_OnMouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            ((ShareListViewModel)DataContext).OpenShare(((DataGridRow)sender).Item);
+        }
+
+        private void FolderIcon_OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            ((ShareListViewModel)DataContext).EditShare(((FolderIcon)sender).DataContext);
         }
 
         // Same behavior as right-click on a share in server storage

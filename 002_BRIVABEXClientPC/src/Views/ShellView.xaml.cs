@@ -17,7 +17,7 @@ namespace BRIVABEX.ClientPC.Views
             MyNotifyIcon.Icon = IconProvider.GetIcon();
 
             _taskbarOverlay = new BitmapImage(
-                new Uri("pack://application:,,,/BRIVABEX.ClientPC;component/Images/Download_Taskbar.png"));
+                new Uri("pack://application:,,,/CM.ClientPC;component/Images/Download_Taskbar.png"));
         }
 
         /// <summary>

@@ -1,0 +1,10 @@
+namespace BRIVABEX.ClientPC.Views
+{
+    public partial class ConflictPromptView
+    {
+        public ConflictPromptView()
+        {
+            InitializeComponent();
+        }
+    }
+}

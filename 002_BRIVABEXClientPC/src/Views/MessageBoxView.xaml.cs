@@ -1,0 +1,10 @@
+namespace BRIVABEX.ClientPC.Views
+{
+    public partial class MessageBoxView
+    {
+        public MessageBoxView()
+        {
+            InitializeComponent();
+        }
+    }
+}
