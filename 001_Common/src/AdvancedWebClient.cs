@@ -18,6 +18,11 @@ namespace Common
 
         public bool Compress { get; set; }
 
+        /// <summary>
+        /// When above 0, asks for the bytes from this position on (a resumed download).
+        /// </summary>
+        public long RangeFrom { get; set; }
+
         protected override WebRequest GetWebRequest(Uri address)
         {
             var request = base.GetWebRequest(address);
@@ -29,6 +34,8 @@ namespace Common
                 httpRequest.CookieContainer = r_container;
                 if (Compress)
                     httpRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                if (RangeFrom > 0)
+                    httpRequest.AddRange(RangeFrom);
             }
 
             return request;

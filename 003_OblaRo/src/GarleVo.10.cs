@@ -66,7 +66,7 @@ namespace OblaRo
                                     // A failure in a marker action is only shown to the user. The
                                     // marker journal is still removed below, so it does not
                                     // repeat.
-                                    MessageBox.Show(e.Message);
+                                    ShowMessageBox(e.Message);
                                 }
 
                                 managedShare.LocalClientJournals.Remove(localJournal);

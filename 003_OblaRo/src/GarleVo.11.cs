@@ -51,8 +51,9 @@ namespace OblaRo
 
                 // This check runs before anything else, including the early exits further down.
                 InternalNameCheck(fileJournalEvent.RfVirtualFile, fileJournalEvent.ClientJournalEventType);
+                var eventType = FileServiceEventType(fileJournalEvent.ClientJournalEventType);
 
-                if ((fileJournalEvent.ClientJournalEventType == ClientJournalEventType.LocalAdd) || (fileJournalEvent.ClientJournalEventType == ClientJournalEventType.LocalUpdate))
+                if ((eventType == ClientJournalEventType.LocalAdd) || (eventType == ClientJournalEventType.LocalUpdate))
                 {
                     if (!string.IsNullOrEmpty(fileJournalEvent.RfVirtualFile.UploadName))
                     {
@@ -114,7 +115,7 @@ namespace OblaRo
                     responseContent = FileUploadNewApi(fileJournalEvent, fileJournalEvent.UploadUrl, managedShare);
                     return responseContent;
                 }
-                string requestUrl = $"https://filecache01.{(managedShare.GatewayConnector as GatewayConnector).UserDomain.Domain.Url}";
+                string requestUrl = $"{FileCacheUrl}{(managedShare.GatewayConnector as GatewayConnector).UserDomain.Domain.Url}";
 
                 ShareLog.AddMessage(managedShare.AliasName, LogSeverity.Debug,$"SendFileJournalEventNewApi RequestUrl: {requestUrl}");
 
@@ -122,7 +123,7 @@ namespace OblaRo
                 string endPointPath;
                 // Add uses POST on the collection, delete uses DELETE on the item, and every other
                 // event type uses PUT on the item.
-                switch (fileJournalEvent.ClientJournalEventType)
+                switch (eventType)
                 {
                     case ClientJournalEventType.LocalAdd:
                         method = Method.POST;
@@ -161,8 +162,8 @@ namespace OblaRo
                 // Any add or update with content counts here, not only large files. Such events
                 // get an upload URL back and then send their bytes; a zero-length file finishes
                 // with this one call.
-                bool isLargeCreate = fileJournalEvent.RfVirtualFile.EndOfFile > 0 && (fileJournalEvent.ClientJournalEventType == ClientJournalEventType.LocalAdd ||
-                                                                                      fileJournalEvent.ClientJournalEventType == ClientJournalEventType.LocalUpdate);
+                bool isLargeCreate = fileJournalEvent.RfVirtualFile.EndOfFile > 0 && (eventType == ClientJournalEventType.LocalAdd ||
+                                                                                      eventType == ClientJournalEventType.LocalUpdate);
                 if (response.ErrorException != null)
                 {
                     throw response.ErrorException;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using Common;
@@ -25,6 +26,39 @@ namespace OblaRo
     public partial class GarleVo
     {
         private readonly Dictionary<string, DateTime> _fileLockMessageTimes = new Dictionary<string, DateTime>();
+
+        private static string ClientGatewayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
+        private static string FileCacheUrl => ConfigurationManager.AppSettings["FileCacheUrl"] ?? "https://filecache01.";
+
+        /// <summary>
+        /// Local journals name a change as the drive saw it; the file service names the same
+        /// changes LocalAdd, LocalUpdate, LocalDelete and LocalMove.
+        /// </summary>
+        private static ClientJournalEventType FileServiceEventType(ClientJournalEventType type)
+        {
+            switch (type)
+            {
+                case ClientJournalEventType.Create:
+                    return ClientJournalEventType.LocalAdd;
+                case ClientJournalEventType.Update:
+                    return ClientJournalEventType.LocalUpdate;
+                case ClientJournalEventType.Delete:
+                    return ClientJournalEventType.LocalDelete;
+                case ClientJournalEventType.Rename:
+                    return ClientJournalEventType.LocalMove;
+                default:
+                    return type;
+            }
+        }
+
+        /// <summary>
+        /// The WPF message box, in a method of its own: a method that names it cannot be compiled
+        /// where WPF is absent (under Mono), so the upload path calls it through here.
+        /// </summary>
+        private static void ShowMessageBox(string message)
+        {
+            System.Windows.MessageBox.Show(message);
+        }
 
         public List<ManagedShare> GetSharesList()
         {

@@ -591,6 +591,7 @@ namespace OblaRo
 
                     ShareLog.AddMessage(virtualFile.ManagedShare.AliasName, LogSeverity.Debug,
                             "DirectFileDownload of file, path:" + urlString);
+                    client.RangeFrom = virtualFile.LocalPos;
 
                     using (Stream stream = client.OpenRead(urlString))
                     using (FileStream bufferWrite = File.Open(fullname, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
@@ -600,7 +601,7 @@ namespace OblaRo
 
                         // Writing resumes at LocalPos and the running total starts there, so
                         // LocalPos counts bytes from the start of the file, not bytes of this
-                        // request. The request itself has no range header.
+                        // request, which asks for the bytes from LocalPos on.
                         bufferWrite.Position = virtualFile.LocalPos;
                         totalLen = virtualFile.LocalPos;
 

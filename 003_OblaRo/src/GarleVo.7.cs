@@ -322,7 +322,7 @@ namespace OblaRo
         }
         private void StartGateWay(UserDomain userDomain)
         {
-            string Endpoint = "https://clientgateway." + userDomain.Domain.Url + "/";
+            string Endpoint = ClientGatewayUrl + userDomain.Domain.Url + "/";
             GatewayConnector connection = null;
             if (!DomainConnections.TryGetValue(Endpoint, out connection))
             {
@@ -612,7 +612,7 @@ namespace OblaRo
                         if (connector.NetworkState == GatewayConnector.NetworkStates.Online)
                         {
                             Share.Online = true;
-                            Share.Status = ManagedShareStatusCodes.Ok;
+                            Share.Status = ManagedShareStatusCodes.Active;
                         }
                         else
                         {
@@ -761,11 +761,11 @@ namespace OblaRo
                                 }
 
                                 // With a TransmitId already set, no catch-up is queued and the
-                                // status goes straight to Ok.
+                                // status goes straight to Active.
                                 if (client.TransmitId != null)
                                 {
                                     //Dont know where this sould be heandled, think we have issues when restarting the app
-                                    client.Status = ManagedShareStatusCodes.Ok;
+                                    client.Status = ManagedShareStatusCodes.Active;
                                     ShareLog.AddMessage($"{client.AliasName}_Spacemanager", LogSeverity.WarningLog, $"Keeping current transmissionId: {client.TransmitId}");
                                 }
                                 else
@@ -790,7 +790,7 @@ namespace OblaRo
                                         client.LastRecieve = DateTime.Now;
                                     }
 
-                                    client.Status = ManagedShareStatusCodes.PerformingUpDownLoading;
+                                    client.Status = ManagedShareStatusCodes.Active;
                                 }
 
                                 client.Online = true;

@@ -604,7 +604,7 @@ namespace OblaRo
 						BatchSize = 10000
 					};
 
-					var baseUri = new Uri($"https://clientgateway.{gatewayConnector.UserDomain.Domain.Url}", UriKind.Absolute);
+					var baseUri = new Uri($"{ClientGatewayUrl}{gatewayConnector.UserDomain.Domain.Url}", UriKind.Absolute);
 					var relativeAddress = new Uri($"api/shares/{managedShare.ShareId}/metadata", UriKind.Relative);
 
 					var address = new Uri(baseUri, relativeAddress);
@@ -628,7 +628,7 @@ namespace OblaRo
 					ShareLog.AddMessage(managedShare.AliasName, LogSeverity.Success, $"Got CatchUp, Entries: {catchupResponseData?.VirtualFiles.Count}");
 
 					int count = catchupResponseData?.VirtualFiles.Count ?? 0;
-					// This early return skips the status reset to Syncing and the event message at
+					// This early return skips the status reset to Active and the event message at
 					// the end, so the share stays in Catchuping.
 					if (count == 0) return true;
 					while (count > 0)
@@ -706,7 +706,7 @@ namespace OblaRo
 						Log.LogException(MethodBase.GetCurrentMethod().DeclaringType?.Assembly.GetName().Version.ToString(), ex, "clear incomming Q failed?");
 					}
 
-					managedShare.Status = ManagedShareStatusCodes.Syncing;
+					managedShare.Status = ManagedShareStatusCodes.Active;
 					managedShare.LastRecieve = DateTime.Now;
 					this._eventPublisher.Publish(new SetShareStateMessage(managedShare.ShareId, false, ShareState.ReadyToDownload));
 				}

@@ -161,7 +161,7 @@ namespace Program.Tests
             return null;
         }
 
-        private class Host : IGarleVoLog, ILog, IMultiItemLogWithSeverity, IEventPublisher
+        internal class Host : IGarleVoLog, ILog, IMultiItemLogWithSeverity, IEventPublisher
         {
             public ILog SpaceManagerLog => this;
             public IMultiItemLogWithSeverity HubLog => this;

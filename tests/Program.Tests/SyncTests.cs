@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using callback.CBFSConnect;
+using ApiInterface;
+using Common;
+using Common.Skinning;
+using DataAccess.Interfaces;
+using DataAccess.Models;
+using GatewayConnect;
+using Newtonsoft.Json;
+using OblaRo;
+using OblaRo.DeviceId;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The core's sync jobs, started as the client starts them after login (StartServices,
+    /// StartLogin), against a gateway and file cache on 127.0.0.1. The stored share "Docs" (s1) is
+    /// in the login answer with a new share "Team" (s2); its catch-up comes in two pages. No SignalR
+    /// hub runs here, so envelopes are handed to the core as the connector's receive task hands them.
+    /// They run alone, after the others: they mount a drive beside CoreTests' and change appSettings.
+    /// </summary>
+    [Collection(nameof(SyncTests))]
+    public class SyncTests : IDisposable
+    {
+        private const string Profile = "{\"Data\":{\"LoginToken\":\"TokenOK\",\"Cookie\":\"c1\",\"SharingCompanies\":[],\"ManagedShares\":["
+            + "{\"ShareId\":\"s1\",\"ShareName\":\"Docs\",\"SharePath\":\"s1\",\"ShareAcl\":{}},{\"ShareId\":\"s2\",\"ShareName\":\"Team\",\"SharePath\":\"s2\",\"ShareAcl\":{}}]}}";
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private readonly List<(string Method, string Path, string Range, string Body)> _requests = new List<(string, string, string, string)>();
+        private readonly TestServer _server;
+        private readonly ClientPcConfigurationManager _config;
+        private readonly GarleVo _core;
+        private readonly Cbfs _drive;
+        private readonly ManagedShare _docs;
+        private int _uploads;
+
+        public SyncTests()
+        {
+            _server = new TestServer(Answer);
+            ApiInterfaceTests.SetAppSetting("ClientGatewayUrl", "http://");
+            ApiInterfaceTests.SetAppSetting("FileCacheUrl", "http://");
+            ApiInterfaceTests.SetAppSetting("DownloadUrlPath", "http://{0}/api/shares/{1}/files/{2}/content");
+            _config = new ClientPcConfigurationManager(null, Path.Combine(_dir, "ClientPcConfiguration.cfg"));
+            _config.Configuration.DriveLetter = "Y:";
+            _config.Configuration.DisableIncomingFilesToasts = true;
+            var docs = new VirtualFile("Docs") { Attributes = FileAttributes.Directory };
+            docs.AddFile(new VirtualFile("b.txt") { InternalName = "b1", UploadName = "ub1", EndOfFile = 11, Attributes = FileAttributes.Offline });
+            docs.AddFile(new VirtualFile("old.txt") { InternalName = "o1", UploadName = "uo1", EndOfFile = 1 });
+            var share = new ManagedShare { ShareId = "s1", ShareName = "Docs", AliasName = "Docs", SharePath = "s1", ShareAcl = new ShareACL(), Fileshare = docs };
+            Directory.CreateDirectory(Path.Combine(_dir, "s1"));
+            File.WriteAllText(Path.Combine(_dir, "s1", "Share.bin"), JsonConvert.SerializeObject(share));
+            File.WriteAllText(Path.Combine(_dir, "SharesList.db"), "[\"s1\"]");
+            Directory.CreateDirectory(Path.Combine(_config.Configuration.TempFilePath, "s1"));
+            File.WriteAllText(Path.Combine(_config.Configuration.TempFilePath, "s1", "ub1"), "hello");
+
+            var host = new CoreTests.Host();
+            var tokens = new Tokens { PrimaryDomain = _server.Url.Substring(7).TrimEnd('/'), SecondaryDomains = new List<string>() };
+            var labels = new SkinningLabels { ProductName = "IxreVex Drive", OAuthIsEnabled = true, UploadChunkSizeMb = 1 };
+            _core = new GarleVo(host, new Sessions(), tokens, new DeviceIdProvider(labels, _config), host, new FolderIconSetter(new FolderIconManager(), _config),
+                _config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
+            _core.StartServices();
+            _core.StartLogin();
+            _core.Started = true;
+            _drive = Cbfs.Mounted.Single(d => d.MountingPoints.Any(m => m.StartsWith("Y:")));
+            _docs = _core.Shares.Single(s => s.ShareId == "s1");
+            Assert.True(Wait(() => _docs.LastApplyedJournalTick == 2 && _docs.Status == ManagedShareStatusCodes.Active), "login and catch-up");
+        }
+
+        public void Dispose()
+        {
+            _core.CloseGarleVo(true);
+            // Under Mono, closing a listener while a late request is in hand can block for good.
+            System.Threading.Tasks.Task.Run(() => _server.Dispose()).Wait(5000);
+            Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void Login_ConnectsToTheDomain_AndStoresTheSharesOfItsAnswer()
+        {
+            var connector = (GatewayConnector)_docs.GatewayConnector;
+            Assert.Equal(_server.Url, connector.ParentHub);
+            Assert.Contains(_requests, r => r.Path == "/api/client/fullprofile");
+            Assert.Equal(new[] { "Docs", "Team" }, _core.Shares.Select(s => s.Fileshare.PublicName).OrderBy(n => n));
+            Assert.Same(connector, _core.Shares.Single(s => s.ShareId == "s2").GatewayConnector);
+            Assert.True(Wait(() => File.ReadAllText(Path.Combine(_dir, "SharesList.db")).Contains("s2")));
+            Assert.True(File.Exists(Path.Combine(_dir, "s2", "Share.bin")));
+        }
+
+        [Fact]
+        public void CatchUp_AppliesBothPages()
+        {
+            Assert.Equal(new[] { "b.txt", "c1.txt", "c2.txt" }, _docs.Fileshare.Context.mFileList.Select(f => f.PublicName).OrderBy(n => n));
+            Assert.Equal(new[] { "-1", "1", "2" }, _requests.Where(r => r.Path == "/api/shares/s1/metadata").Select(r => r.Body.Split(':', ',')[1]));
+        }
+
+        [Fact]
+        public void IncomingJournal_AddsTheFileToTheShareAndTheDrive()
+        {
+            var connector = (GatewayConnector)_docs.GatewayConnector;
+            var file = new RfVirtualFile { ShareId = "s1", ParrentId = "s1", InternalName = "n1", PublicName = "in.txt", UploadName = "un1", EndOfFile = 2, Tick = 3 };
+            var journal = new ClientJournalEvent { ClientJournalEventType = ClientJournalEventType.Create, RfVirtualFile = file, ShareTick = 3, DeviceId = "other" };
+            var handler = (Action<Envelope, GatewayConnector>)typeof(GatewayConnector).GetProperty("ReceiverCallbackAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
+            handler(new Envelope { MessageType = MessageType.ClientJournal, Message = JsonConvert.SerializeObject(journal) }, connector);
+
+            Assert.True(Wait(() => _docs.LastApplyedJournalTick == 3));
+            Assert.Equal(2, _docs.VFileIdIndex["n1"].EndOfFile);
+            var e = new CbfsEnumerateDirectoryEventArgs { DirectoryName = @"\Docs", Mask = "in.txt", Restart = true };
+            Assert.True(_drive.Raise(e).FileFound);
+            Assert.Equal("in.txt", e.FileName);
+        }
+
+        [Fact]
+        public void NewLocalFile_IsCreatedOnTheServer_AndUploadedInChunksFromWhereTheServerStands()
+        {
+            var create = _drive.Raise(new CbfsCreateFileEventArgs { FileName = @"\Docs\new.txt", Attributes = (long)FileAttributes.Normal });
+            _drive.Raise(new CbfsSetFileSizeEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, Size = 3 });
+            var data = Marshal.AllocHGlobal(3);
+            Marshal.Copy(Encoding.ASCII.GetBytes("abc"), 0, data, 3);
+            _drive.Raise(new CbfsWriteFileEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, BytesToWrite = 3, Buffer = data });
+            Marshal.FreeHGlobal(data);
+            _drive.Raise(new CbfsCloseFileEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext });
+
+            Assert.True(Wait(() => _uploads == 2 && _docs.LocalClientJournals.Count == 0, 30));
+            var post = _requests.Single(r => r.Method == "POST" && r.Path == "/api/shares/s1/files/");
+            Assert.Contains("\"PublicName\":\"new.txt\"", post.Body);
+            Assert.Equal(new[] { "abc", "bc" }, _requests.Where(r => r.Path == "/upload/1").Select(r => r.Body));
+        }
+
+        [Fact]
+        public void Read_OfAPartlyCachedFile_DownloadsTheRestIntoTheCache()
+        {
+            var buffer = Marshal.AllocHGlobal(11);
+            var e = _drive.Raise(new CbfsReadFileEventArgs { FileName = @"\Docs\b.txt", BytesToRead = 11, Buffer = buffer });
+            Marshal.FreeHGlobal(buffer);
+
+            Assert.Equal(11, e.BytesRead);
+            Assert.Equal("hello world", File.ReadAllText(Path.Combine(_config.Configuration.TempFilePath, "s1", "ub1")));
+            Assert.Equal("bytes=5-", _requests.Single(r => r.Path == "/api/shares/s1/files/ub1/content").Range);
+        }
+
+        [Fact]
+        public void LockFromTheMenu_SendsALockEvent()
+        {
+            _core.LockFileFromRightClickMenu(@"\Docs\b.txt", true);
+
+            var request = _requests.Single(r => r.Method == "PUT" && r.Path == "/api/shares/s1/files/b1/");
+            Assert.Matches($"\"ClientJournalEventType\":({(int)ClientJournalEventType.LockFile}|\"LockFile\")", request.Body);
+            var file = _docs.VFileIdIndex["b1"];
+            Assert.True(file.IsFileLocked && file.Attributes.HasFlag(FileAttributes.Device));
+            Assert.Equal("ann", file.FileLock.LockedBy);
+        }
+
+        private byte[] Answer(System.Net.HttpListenerContext c)
+        {
+            var body = new StreamReader(c.Request.InputStream).ReadToEnd();
+            lock (_requests) _requests.Add((c.Request.HttpMethod, c.Request.Url.AbsolutePath, c.Request.Headers["Range"], body));
+            c.Response.ContentType = "application/json";
+            var answer = Serve(c.Request.Url.AbsolutePath, body, c.Response);
+            return answer == null ? null : Encoding.UTF8.GetBytes(answer);
+        }
+
+        private string Serve(string path, string body, System.Net.HttpListenerResponse response)
+        {
+            switch (path)
+            {
+                case "/":
+                    return "";
+                case "/api/client/fullprofile":
+                    return Profile;
+                case "/api/shares/s1/metadata":
+                    return body.Contains("\"FromTick\":-1") ? Page(1, Entry("c1", 1)) : body.Contains("\"FromTick\":1,") ? Page(2, Entry("c2", 2), Entry("o1", 2, true)) : Page(2);
+                case "/api/shares/s2/metadata":
+                    return Page(0);
+                case "/api/shares/s1/files/":
+                    return "{\"Code\":\"Success\",\"Data\":{\"Url\":\"" + _server.Url + "upload/1\"}}";
+                case "/upload/1":
+                    response.StatusCode = ++_uploads == 1 ? 400 : 200;
+                    return _uploads == 1 ? "{\"Code\":\"BadRange\",\"Data\":{\"CurrentPosition\":1}}" : "{\"Code\":\"Success\",\"Data\":{\"ClientJournalEvent\":{\"RfVirtualFile\":{\"Tick\":1}}}}";
+                case "/api/shares/s1/files/ub1/content":
+                    response.StatusCode = 206;
+                    return " world";
+                case "/api/shares/s1/files/b1/":
+                    return "{\"Code\":\"Success\",\"Data\":{\"ClientJournalEvent\":{\"RfVirtualFile\":{\"FileLock\":{\"IsLocked\":true,\"LockedBy\":\"ann\"}}}}}";
+                default:
+                    return null;
+            }
+        }
+
+        private static string Entry(string id, int tick, bool deleted = false) =>
+            JsonConvert.SerializeObject(new RfVirtualFileJsonData { Id = id, ParentId = "s1", ShareId = "s1", PublicName = id + ".txt", UploadName = "u" + id, EndOfFile = 4, ShareTick = tick, Deleted = deleted });
+
+        private static string Page(int largestTick, params string[] files) =>
+            $"{{\"Data\":{{\"LargestTick\":{largestTick},\"VirtualFiles\":[{string.Join(",", files)}]}}}}";
+
+        private static bool Wait(Func<bool> done, int seconds = 20)
+        {
+            for (var i = 0; i < seconds * 10; i++, Thread.Sleep(100))
+                if (done())
+                    return true;
+            return false;
+        }
+
+        private class Tokens : ITokenHandler
+        {
+            public string PrimaryDomain { get; set; }
+            public List<string> SecondaryDomains { get; set; }
+            public string RefreshToken { get; set; }
+            public string GetAccessToken(bool forceRefresh = false) => "at1";
+            public void SetAccessToken(string accessToken, DateTime expiration) { }
+            public void Reset() { }
+        }
+
+        private class Sessions : ISessionEventManager
+        {
+            public void PushSessionEvent(SessionEvent sessionEvent, bool start) { }
+            public List<SessionEvent> GetSessionEvents(IList<ActionType> actionTypes, bool onlyErrors, bool isIncomplete, int pageNumber, int pageLength, bool noCache) => null;
+            public int GetPageCount(IList<ActionType> actionTypes, bool onlyErrors, bool isIncomplete, int pageLength) => 0;
+            public void Start() { }
+            public void Stop() { }
+            public void SaveSessionLogs(string fileName, IList<ActionType> actionTypes, bool onlyErrors, bool isIncomplete) { }
+            public void ClearSessionEvents() { }
+        }
+    }
+
+    [CollectionDefinition(nameof(SyncTests), DisableParallelization = true)]
+    public class SyncTestsCollection
+    {
+    }
+}
