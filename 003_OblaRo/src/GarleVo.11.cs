@@ -669,7 +669,7 @@ namespace OblaRo
                 return DataAccess.Models.ActionType.DownloadFile;
 
             var ret = DataAccess.Models.ActionType.NotKnow;
-            switch (clientJournalEventType)
+            switch (FileServiceEventType(clientJournalEventType))
             {
                 case ClientJournalEventType.LocalAdd:
                     ret = isFile ? DataAccess.Models.ActionType.LocalAddFile : DataAccess.Models.ActionType.LocalAddFolder;

@@ -40,6 +40,7 @@ namespace Program.Tests
         private readonly Cbfs _drive;
         private readonly ManagedShare _docs;
         private int _uploads;
+        private readonly Sessions _sessions = new Sessions();
 
         public SyncTests()
         {
@@ -63,7 +64,7 @@ namespace Program.Tests
             var host = new CoreTests.Host();
             var tokens = new Tokens { PrimaryDomain = _server.Url.Substring(7).TrimEnd('/'), SecondaryDomains = new List<string>() };
             var labels = new SkinningLabels { ProductName = "IxreVex Drive", OAuthIsEnabled = true, UploadChunkSizeMb = 1 };
-            _core = new GarleVo(host, new Sessions(), tokens, new DeviceIdProvider(labels, _config), host, new FolderIconSetter(new FolderIconManager(), _config),
+            _core = new GarleVo(host, _sessions, tokens, new DeviceIdProvider(labels, _config), host, new FolderIconSetter(new FolderIconManager(), _config),
                 _config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
             _core.StartServices();
             _core.StartLogin();
@@ -131,6 +132,7 @@ namespace Program.Tests
             var post = _requests.Single(r => r.Method == "POST" && r.Path == "/api/shares/s1/files/");
             Assert.Contains("\"PublicName\":\"new.txt\"", post.Body);
             Assert.Equal(new[] { "abc", "bc" }, _requests.Where(r => r.Path == "/upload/1").Select(r => r.Body));
+            lock (_sessions.Pushed) Assert.Contains(_sessions.Pushed, s => s.FileName == "new.txt" && s.ActionType == ActionType.LocalAddFile);
         }
 
         [Fact]
@@ -219,7 +221,8 @@ namespace Program.Tests
 
         private class Sessions : ISessionEventManager
         {
-            public void PushSessionEvent(SessionEvent sessionEvent, bool start) { }
+            public readonly List<SessionEvent> Pushed = new List<SessionEvent>();
+            public void PushSessionEvent(SessionEvent sessionEvent, bool start) { lock (Pushed) Pushed.Add(sessionEvent); }
             public List<SessionEvent> GetSessionEvents(IList<ActionType> actionTypes, bool onlyErrors, bool isIncomplete, int pageNumber, int pageLength, bool noCache) => null;
             public int GetPageCount(IList<ActionType> actionTypes, bool onlyErrors, bool isIncomplete, int pageLength) => 0;
             public void Start() { }
