@@ -27,7 +27,6 @@ namespace OblaRo
     {
         private readonly Dictionary<string, DateTime> _fileLockMessageTimes = new Dictionary<string, DateTime>();
 
-        private static string ClientGatewayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
         private static string FileCacheUrl => ConfigurationManager.AppSettings["FileCacheUrl"] ?? "https://filecache01.";
 
         /// <summary>

@@ -322,7 +322,7 @@ namespace OblaRo
         }
         private void StartGateWay(UserDomain userDomain)
         {
-            string Endpoint = ClientGatewayUrl + userDomain.Domain.Url + "/";
+            string Endpoint = ApiInterface.ClientGatewayApiClient.ClientGateWayUrl + userDomain.Domain.Url + "/";
             GatewayConnector connection = null;
             if (!DomainConnections.TryGetValue(Endpoint, out connection))
             {
@@ -781,7 +781,7 @@ namespace OblaRo
                                     {
                                         client.ClientJournalQueue.Add(new ClientJournalEvent()
                                         {
-                                            ClientJournalEventType = ClientJournalEventType.JournalCatchUp
+                                            ClientJournalEventType = ClientJournalEventType.CatchUpNeeded
                                         });
                                         RecieveSleep.Add("GO");
                                     }

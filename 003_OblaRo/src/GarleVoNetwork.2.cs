@@ -341,7 +341,7 @@ namespace OblaRo
                                                     managedShare.ClientJournalQueue.Remove(clientJournalEvent);
                                                     continue;
                                                 }
-                                                if (clientJournalEvent.ClientJournalEventType == ClientJournalEventType.CatchUpNeeded || clientJournalEvent.ClientJournalEventType == ClientJournalEventType.JournalCatchUp)
+                                                if (clientJournalEvent.ClientJournalEventType == ClientJournalEventType.CatchUpNeeded)
                                                 {
                                                     // If CatchUp fails, the journal stays at the head of
                                                     // the queue. The 30-second sleep happens while the

@@ -604,7 +604,7 @@ namespace OblaRo
 						BatchSize = 10000
 					};
 
-					var baseUri = new Uri($"{ClientGatewayUrl}{gatewayConnector.UserDomain.Domain.Url}", UriKind.Absolute);
+					var baseUri = new Uri($"{ClientGatewayApiClient.ClientGateWayUrl}{gatewayConnector.UserDomain.Domain.Url}", UriKind.Absolute);
 					var relativeAddress = new Uri($"api/shares/{managedShare.ShareId}/metadata", UriKind.Relative);
 
 					var address = new Uri(baseUri, relativeAddress);

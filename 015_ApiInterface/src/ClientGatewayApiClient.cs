@@ -19,7 +19,7 @@ namespace ApiInterface
 		private static string GlobalUrl => ConfigurationManager.AppSettings["GlobalUrl"] ?? "https://global.ixrevex.com/";
 		private const string PrimaryDomainUrlPath = "getuserdomain.aspx";
 
-		private static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
+		public static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
 		private const string DevicesPath = "api/devices/";
 		private const string TokensPath = "api/domaintokens/";
 		private const string UserProfilePath = "api/users/userprofile/";

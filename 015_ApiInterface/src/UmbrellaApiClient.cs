@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Net;
 using ApiInterface.Dtos;
 
@@ -11,7 +10,6 @@ namespace ApiInterface
 	/// </summary>
 	public class UmbrellaApiClient : ApiClient
 	{
-		private static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
 		private const string DomainExistanceCheckPath = "api/subdomains";
 		private const string AuthorityPath = "api/authority";
 
@@ -19,7 +17,7 @@ namespace ApiInterface
 		{
 			var httpRequestInfo = new HttpRequestInfo()
 			{
-				BaseUrl = $"{ClientGateWayUrl}{defaultDomain}",
+				BaseUrl = $"{ClientGatewayApiClient.ClientGateWayUrl}{defaultDomain}",
 				Path = $"{DomainExistanceCheckPath}/{input}",
 				NeedsAuthentication = false
 			};
@@ -34,7 +32,7 @@ namespace ApiInterface
 		{
 			var httpRequestInfo = new HttpRequestInfo()
 			{
-				BaseUrl = $"{ClientGateWayUrl}{defaultDomain}",
+				BaseUrl = $"{ClientGatewayApiClient.ClientGateWayUrl}{defaultDomain}",
 				Path = AuthorityPath,
 				NeedsAuthentication = false
 			};

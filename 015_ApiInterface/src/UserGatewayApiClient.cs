@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Threading.Tasks;
 using Common;
 using RestSharp;
@@ -10,7 +9,6 @@ namespace ApiInterface
 {
 	public class UserGatewayApiClient : ApiClient
 	{
-		private static string ClientGateWayUrl => ConfigurationManager.AppSettings["ClientGatewayUrl"] ?? "https://clientgateway.";
 		private const string CompanySettingsPath = "api/users/{0}/companies";
 
 		public UserGatewayApiClient(ITokenHandler tokenHandler) : base(tokenHandler)
@@ -25,7 +23,7 @@ namespace ApiInterface
 		{
 			var requestInfo = new HttpRequestInfo()
 			{
-				BaseUrl = $"{ClientGateWayUrl}{domainUrl}",
+				BaseUrl = $"{ClientGatewayApiClient.ClientGateWayUrl}{domainUrl}",
 				Path = String.Format(CompanySettingsPath, userId),
 				HttpMethod = Method.GET,
 				UrlParams = new Dictionary<string, string>()

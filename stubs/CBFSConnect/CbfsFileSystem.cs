@@ -30,14 +30,10 @@ namespace callback.CBFSConnect
         public string FileSystemName { get; set; }
 
         /// <summary>The product guid given to Initialize; null before.</summary>
-        public string ProductGuid { get; private set; }
+        private string _productGuid;
         public bool StoragePresent { get; private set; }
         public bool Active { get; private set; }
         public List<string> MountingPoints { get; } = new List<string>();
-        /// <summary>The directory-change notifications sent to the system (path, action).</summary>
-        public List<KeyValuePair<string, int>> Notifications { get; } = new List<KeyValuePair<string, int>>();
-        /// <summary>What GetOriginatorProcessName answers: the process that caused the current event.</summary>
-        public string OriginatorProcessName { get; set; } = Process.GetCurrentProcess().ProcessName;
 
         public event EventHandler<CbfsMountEventArgs> OnMount { add => AddHandler(value); remove => RemoveHandler(value); }
         public event EventHandler<CbfsUnmountEventArgs> OnUnmount { add => AddHandler(value); remove => RemoveHandler(value); }
@@ -63,12 +59,12 @@ namespace callback.CBFSConnect
 
         public void Initialize(string productGuid)
         {
-            ProductGuid = productGuid;
+            _productGuid = productGuid;
         }
 
         public void CreateStorage()
         {
-            if (ProductGuid == null)
+            if (_productGuid == null)
                 throw new CBFSConnectCbfsException(ERROR_INVALID_FUNCTION, "Incorrect function: Initialize was not called");
             StoragePresent = true;
         }
@@ -136,15 +132,13 @@ namespace callback.CBFSConnect
 
         public string GetOriginatorProcessName()
         {
-            return OriginatorProcessName;
+            // Here every event is raised by the host process itself.
+            return Process.GetCurrentProcess().ProcessName;
         }
 
         public bool NotifyDirectoryChange(string fileName, int action, bool wait)
         {
-            if (!Active)
-                return false;
-            Notifications.Add(new KeyValuePair<string, int>(fileName, action));
-            return true;
+            return Active;
         }
 
         /// <summary>

@@ -2,8 +2,8 @@
 // callers (Conductor<Screen> with ActivateItem / ActiveItem, and Conductor<IScreen>.Collection.
 // OneActive with Items). Conductor<T> holds one item and closes the previous one when it switches;
 // OneActive keeps its items, deactivating (not closing) the one it leaves. An item is activated
-// only while its conductor is active, and follows the conductor's activation.
-using System.Linq;
+// only while its conductor is active, and follows the conductor's activation. Conductor<T> passes
+// its deactivation on to its item; OneActive does not (its subclasses override OnDeactivate).
 
 namespace Caliburn.Micro
 {
@@ -73,18 +73,6 @@ namespace Caliburn.Micro
                 {
                     if (newItem != null && !Items.Contains(newItem)) Items.Add(newItem);
                     return newItem;
-                }
-
-                protected override void OnDeactivate(bool close)
-                {
-                    if (!close)
-                    {
-                        (ActiveItem as IScreen)?.Deactivate(false);
-                        return;
-                    }
-
-                    foreach (var item in Items.OfType<IScreen>()) item.Deactivate(true);
-                    Items.Clear();
                 }
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for Caliburn.Micro 3: the base of bindable objects, written from the callers (view
-// models and models call NotifyOfPropertyChange(() => Property)). The change is raised on the UI
-// thread, through Execute.
+// models and models call NotifyOfPropertyChange(() => Property); the string form is internal, for
+// the stand-in's own screens). The change is raised on the UI thread, through Execute.
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
@@ -11,7 +11,7 @@ namespace Caliburn.Micro
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public void NotifyOfPropertyChange(string propertyName)
+        internal void NotifyOfPropertyChange(string propertyName)
         {
             var handler = PropertyChanged;
             if (handler != null) Execute.OnUIThread(() => handler(this, new PropertyChangedEventArgs(propertyName)));

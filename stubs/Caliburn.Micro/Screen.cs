@@ -1,12 +1,10 @@
-// Stand-in for Caliburn.Micro 3: the screen (a view model with a life cycle and views), written
+// Stand-in for Caliburn.Micro 3: the screen (a view model with a life cycle and a view), written
 // from the callers (view models override OnActivate, OnDeactivate(bool), OnViewLoaded, OnViewReady
-// and call GetView and TryClose). Activation runs OnActivate once until the screen is deactivated;
-// deactivating with close forgets its views. The WPF side attaches views and reports when they are
-// loaded and ready.
+// and call GetView() and TryClose). Activation runs OnActivate once until the screen is
+// deactivated; deactivating with close forgets the view. The WPF side attaches the view (the last
+// one bound) and reports when it is loaded and ready.
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 
 namespace Caliburn.Micro
 {
@@ -23,8 +21,7 @@ namespace Caliburn.Micro
 
     public class Screen : PropertyChangedBase, IScreen
     {
-        private static readonly object DefaultContext = new object();
-        private readonly Dictionary<object, object> _views = new Dictionary<object, object>();
+        private object _view;
         private string _displayName;
         private bool _isActive;
         private bool _isInitialized;
@@ -74,7 +71,7 @@ namespace Caliburn.Micro
 
             IsActive = false;
             OnDeactivate(close);
-            if (close) _views.Clear();
+            if (close) _view = null;
         }
 
         protected virtual void OnActivate()
@@ -86,13 +83,9 @@ namespace Caliburn.Micro
         }
 
         /// <summary>
-        /// The view attached for the context, or null.
+        /// The attached view, or null.
         /// </summary>
-        public object GetView(object context = null)
-        {
-            _views.TryGetValue(context ?? DefaultContext, out var view);
-            return view;
-        }
+        public object GetView() => _view;
 
         /// <summary>
         /// Called once the view is loaded.
@@ -109,40 +102,24 @@ namespace Caliburn.Micro
         }
 
         /// <summary>
-        /// Closes the screen's window (with the dialog result, if given) or popup.
+        /// Closes the screen's window (with the dialog result, if given): every caller's view is a
+        /// window.
         /// </summary>
         public void TryClose(bool? dialogResult = null)
         {
             Execute.OnUIThread(() =>
             {
-                foreach (var view in _views.Values.ToList())
-                {
-                    var viewType = view.GetType();
-                    var resultProperty = dialogResult == null ? null : viewType.GetProperty("DialogResult");
-                    if (resultProperty != null)
-                    {
-                        resultProperty.SetValue(view, dialogResult, null);
-                        return;
-                    }
+                var view = _view;
+                if (view == null) return;
 
-                    var closeMethod = viewType.GetMethod("Close", Type.EmptyTypes);
-                    if (closeMethod != null)
-                    {
-                        closeMethod.Invoke(view, null);
-                        return;
-                    }
-
-                    var isOpenProperty = viewType.GetProperty("IsOpen");
-                    if (isOpenProperty != null)
-                    {
-                        isOpenProperty.SetValue(view, false, null);
-                        return;
-                    }
-                }
+                var viewType = view.GetType();
+                var resultProperty = dialogResult == null ? null : viewType.GetProperty("DialogResult");
+                if (resultProperty != null) resultProperty.SetValue(view, dialogResult, null);
+                else viewType.GetMethod("Close", Type.EmptyTypes)?.Invoke(view, null);
             });
         }
 
-        internal void AttachView(object view, object context) => _views[context ?? DefaultContext] = view;
+        internal void AttachView(object view) => _view = view;
 
         internal void ViewLoaded(object view) => OnViewLoaded(view);
 

@@ -1,8 +1,9 @@
 // Stand-in for Caliburn.Micro 3: the dependency container, written from the callers (Bootstrapper
-// registers singletons and instances and resolves through it). A singleton is built on first
+// registers singletons and instances and resolves through it). Entries are keyed by service type
+// only: the callers register with a null key and resolve with none. A singleton is built on first
 // request through its public constructor with the most parameters, each argument resolved from the
 // container (null when its type is not registered). Registering the same service twice makes
-// resolving it fail, as in Caliburn.Micro.
+// resolving it fail, as in Caliburn.Micro. BuildUp injects nothing: nothing asks for it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,17 +12,20 @@ namespace Caliburn.Micro
 {
     public class SimpleContainer
     {
-        private readonly List<Entry> _entries = new List<Entry>();
+        private readonly Dictionary<Type, List<Func<SimpleContainer, object>>> _entries = new Dictionary<Type, List<Func<SimpleContainer, object>>>();
 
+        /// <summary>
+        /// The key is not used (the callers pass null).
+        /// </summary>
         public void RegisterInstance(Type service, string key, object implementation) =>
-            GetOrCreateEntry(service, key).Add(container => implementation);
+            GetOrCreateEntry(service).Add(container => implementation);
 
         public SimpleContainer Singleton<TImplementation>() => Singleton<TImplementation, TImplementation>();
 
         public SimpleContainer Singleton<TService, TImplementation>() where TImplementation : TService
         {
             object singleton = null;
-            GetOrCreateEntry(typeof(TService), null).Add(container => singleton ?? (singleton = container.BuildInstance(typeof(TImplementation))));
+            GetOrCreateEntry(typeof(TService)).Add(container => singleton ?? (singleton = container.BuildInstance(typeof(TImplementation))));
             return this;
         }
 
@@ -31,33 +35,28 @@ namespace Caliburn.Micro
             return this;
         }
 
-        public TService GetInstance<TService>(string key = null) => (TService)GetInstance(typeof(TService), key);
+        public TService GetInstance<TService>() => (TService)GetInstance(typeof(TService), null);
 
         /// <summary>
-        /// Null when nothing is registered for the service.
+        /// Null when nothing is registered for the service. The key is not used (the callers pass
+        /// null).
         /// </summary>
         public object GetInstance(Type service, string key)
         {
-            var entry = GetEntry(service, key);
-            if (entry == null) return null;
-            if (entry.Count != 1) throw new Exception($"Multiple entries for service {service} and key {key}.");
+            if (!_entries.TryGetValue(service, out var entry)) return null;
+            if (entry.Count != 1) throw new Exception($"Multiple entries for service {service}.");
 
             return entry[0](this);
         }
 
         public IEnumerable<object> GetAllInstances(Type service) =>
-            GetEntry(service, null)?.Select(handler => handler(this)).ToArray() ?? new object[0];
+            _entries.TryGetValue(service, out var entry) ? entry.Select(handler => handler(this)).ToArray() : new object[0];
 
         /// <summary>
-        /// Sets each public read-write property of an interface type to the registered instance.
+        /// Injects nothing: no caller needs property injection.
         /// </summary>
         public void BuildUp(object instance)
         {
-            foreach (var property in instance.GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.PropertyType.IsInterface))
-            {
-                var injection = GetAllInstances(property.PropertyType).FirstOrDefault();
-                if (injection != null) property.SetValue(instance, injection, null);
-            }
         }
 
         private object BuildInstance(Type type)
@@ -68,30 +67,10 @@ namespace Caliburn.Micro
             return constructor.Invoke(constructor.GetParameters().Select(p => GetInstance(p.ParameterType, null)).ToArray());
         }
 
-        private Entry GetOrCreateEntry(Type service, string key)
+        private List<Func<SimpleContainer, object>> GetOrCreateEntry(Type service)
         {
-            var entry = GetEntry(service, key);
-            if (entry == null) _entries.Add(entry = new Entry { Service = service, Key = key });
+            if (!_entries.TryGetValue(service, out var entry)) _entries[service] = entry = new List<Func<SimpleContainer, object>>();
             return entry;
-        }
-
-        /// <summary>
-        /// Without a key, an entry registered without a key comes first, then any entry of the
-        /// service.
-        /// </summary>
-        private Entry GetEntry(Type service, string key)
-        {
-            if (key == null)
-                return _entries.FirstOrDefault(e => e.Service == service && e.Key == null) ?? _entries.FirstOrDefault(e => e.Service == service);
-
-            return _entries.FirstOrDefault(e => e.Service == service && e.Key == key);
-        }
-
-        private class Entry : List<Func<SimpleContainer, object>>
-        {
-            public Type Service { get; set; }
-
-            public string Key { get; set; }
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for CefSharp: the global browser runtime and its settings, written from the callers
 // (Bootstrapper.InitializeCef, OAuthView, IdentityAuthenticator). No Chromium runs: Initialize
-// marks the runtime initialized, the request context keeps preferences, the cookie store is
-// empty. These types touch no WPF type.
+// marks the runtime initialized, the request context accepts preferences without keeping them
+// (nothing reads them), the cookie store is empty. These types touch no WPF type.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -75,11 +75,8 @@ namespace CefSharp
 
         private class RequestContext : IRequestContext
         {
-            private readonly Dictionary<string, object> _preferences = new Dictionary<string, object>();
-
             public bool SetPreference(string name, object value, out string error)
             {
-                lock (_preferences) _preferences[name] = value;
                 error = null;
                 return true;
             }

@@ -1,8 +1,9 @@
 // Stand-in for CefSharp: the browser's handler interfaces and the objects they are given, written
 // from the callers (OAuthView sets a request handler, which reports each navigation to the view,
-// and a context-menu handler). Only the members these handlers need are here. CefSharp names the
-// browser instance IBrowser; here it is ICefBrowser, because the callers import both CefSharp and
-// IdentityModel.OidcClient.Browser and mean the latter by IBrowser. These types touch no WPF type.
+// and a context-menu handler; the stand-in browser calls neither). Only the members these handlers
+// and the view's event handlers need are here. CefSharp names the browser instance IBrowser; here
+// it is ICefBrowser, because the callers import both CefSharp and IdentityModel.OidcClient.Browser
+// and mean the latter by IBrowser. These types touch no WPF type.
 namespace CefSharp
 {
     /// <summary>
@@ -54,24 +55,19 @@ namespace CefSharp
         void OnBeforeContextMenu(IWebBrowser chromiumWebBrowser, ICefBrowser browser, IFrame frame, IMenuModel model);
     }
 
+    /// <summary>
+    /// The browser control raises no load error, so nothing builds these.
+    /// </summary>
     public class LoadErrorEventArgs : System.EventArgs
     {
-        public LoadErrorEventArgs(CefErrorCode errorCode)
-        {
-            ErrorCode = errorCode;
-        }
-
         public CefErrorCode ErrorCode { get; }
     }
 
+    /// <summary>
+    /// The browser control loads nothing, so nothing builds these.
+    /// </summary>
     public class LoadingStateChangedEventArgs : System.EventArgs
     {
-        public LoadingStateChangedEventArgs(ICefBrowser browser, bool isLoading)
-        {
-            Browser = browser;
-            IsLoading = isLoading;
-        }
-
         public ICefBrowser Browser { get; }
 
         public bool IsLoading { get; }

@@ -88,7 +88,7 @@ namespace Program.Tests
             public void AddMessage(string itemId, LogSeverity severity, string message) { }
         }
 
-        private class Tokens : ITokenHandler
+        internal class Tokens : ITokenHandler
         {
             public string PrimaryDomain { get; set; }
             public List<string> SecondaryDomains { get; set; }

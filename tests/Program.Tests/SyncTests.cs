@@ -62,7 +62,7 @@ namespace Program.Tests
             File.WriteAllText(Path.Combine(_config.Configuration.TempFilePath, "s1", "ub1"), "hello");
 
             var host = new CoreTests.Host();
-            var tokens = new Tokens { PrimaryDomain = _server.Url.Substring(7).TrimEnd('/'), SecondaryDomains = new List<string>() };
+            var tokens = new GatewayConnectTests.Tokens { PrimaryDomain = _server.Url.Substring(7).TrimEnd('/'), SecondaryDomains = new List<string>() };
             var labels = new SkinningLabels { ProductName = "IxreVex Drive", OAuthIsEnabled = true, UploadChunkSizeMb = 1 };
             _core = new GarleVo(host, _sessions, tokens, new DeviceIdProvider(labels, _config), host, new FolderIconSetter(new FolderIconManager(), _config),
                 _config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
@@ -207,16 +207,6 @@ namespace Program.Tests
                 if (done())
                     return true;
             return false;
-        }
-
-        private class Tokens : ITokenHandler
-        {
-            public string PrimaryDomain { get; set; }
-            public List<string> SecondaryDomains { get; set; }
-            public string RefreshToken { get; set; }
-            public string GetAccessToken(bool forceRefresh = false) => "at1";
-            public void SetAccessToken(string accessToken, DateTime expiration) { }
-            public void Reset() { }
         }
 
         private class Sessions : ISessionEventManager

@@ -70,38 +70,15 @@ namespace BRIVABEX.ClientPC.Models
             ExportFailed = Resources.l_Failed;
         }
         /// <summary>
-        /// Lookups by action type throw for any ActionType that has no entry here. Keep this in
-        /// step with the same list in RefreshTranslations.
+        /// Lookups by action type throw for any ActionType that has no entry here. It is filled
+        /// by RefreshTranslations, first when the type is used.
         /// </summary>
-        public static IDictionary<ActionType, string> actionTypeDictionary = new Dictionary<ActionType, string>()
+        public static IDictionary<ActionType, string> actionTypeDictionary;
+
+        static SessionEventLocalizationConstants()
         {
-            { ActionType.CreateFolder, Resources.l_CreateFolder },
-            { ActionType.FolderDelete, Resources.l_FolderDelete },
-            { ActionType.FolderRename, Resources.l_FolderRename },
-            { ActionType.FileCreate, Resources.l_FileCreate },
-            { ActionType.FileDelete, Resources.l_FileDelete },
-            { ActionType.FileRename, Resources.l_FileRename },
-            { ActionType.FileUpdate, Resources.l_FileUpdate },
-            { ActionType.Download, Resources.l_download },
-            { ActionType.Upload, Resources.l_upload },
-            { ActionType.Lock, Resources.l_LockFile },
-            { ActionType.Unlock, Resources.l_UnlockFile },
-            { ActionType.NewPublicLink, Resources.l_NewPublicLink },
-            { ActionType.Exit, Resources.l_Exit },
-            // The names the store and the core use for the same actions.
-            { ActionType.FolderCreate, Resources.l_CreateFolder },
-            { ActionType.LinkCreate, Resources.l_NewPublicLink },
-            { ActionType.SessionEnd, Resources.l_Exit },
-            { ActionType.DownloadFile, Resources.l_download },
-            { ActionType.NotKnow, Resources.l_upload },
-            { ActionType.LocalAddFile, Resources.l_FileCreate },
-            { ActionType.LocalAddFolder, Resources.l_CreateFolder },
-            { ActionType.LocalMoveFile, Resources.l_FileRename },
-            { ActionType.LocalChangeFolder, Resources.l_FolderRename },
-            { ActionType.LocalDeleteFile, Resources.l_FileDelete },
-            { ActionType.LocalDeleteFolder, Resources.l_FolderDelete },
-            { ActionType.LocalUpdateFile, Resources.l_FileUpdate }
-        };
+            RefreshTranslations();
+        }
 
 
         public static string ExportLogId = Resources.l_ExportLogId;

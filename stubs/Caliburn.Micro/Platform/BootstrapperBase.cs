@@ -1,6 +1,7 @@
 // Stand-in for Caliburn.Micro 3 (WPF side): the bootstrapper base, written from the caller
 // (Bootstrapper). Initialize puts Execute on the WPF dispatcher, hooks the application's Startup,
-// DispatcherUnhandledException and Exit to the overrides, and runs Configure.
+// DispatcherUnhandledException and Exit to the overrides, and runs Configure. DisplayRootViewFor
+// takes the window manager from GetInstance (the caller always registers one).
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -10,12 +11,13 @@ namespace Caliburn.Micro
 {
     public class BootstrapperBase
     {
-        private readonly bool _useApplication;
         private bool _isInitialized;
 
+        /// <summary>
+        /// The caller passes true (use the application); nothing else is supported.
+        /// </summary>
         protected BootstrapperBase(bool useApplication = true)
         {
-            _useApplication = useApplication;
         }
 
         public void Initialize()
@@ -26,7 +28,7 @@ namespace Caliburn.Micro
             Execute.UiThread = new DispatcherUiThread(Dispatcher.CurrentDispatcher);
 
             var application = Application.Current;
-            if (_useApplication && application != null)
+            if (application != null)
             {
                 application.Startup += OnStartup;
                 application.DispatcherUnhandledException += OnUnhandledException;
@@ -65,7 +67,7 @@ namespace Caliburn.Micro
         /// </summary>
         protected void DisplayRootViewFor<TViewModel>(IDictionary<string, object> settings = null)
         {
-            var windowManager = GetInstance(typeof(IWindowManager), null) as IWindowManager ?? new WindowManager();
+            var windowManager = (IWindowManager)GetInstance(typeof(IWindowManager), null);
             windowManager.ShowWindow(GetInstance(typeof(TViewModel), null), null, settings);
         }
     }

@@ -1,10 +1,11 @@
 // Stand-in for Caliburn.Micro 3 (WPF side): Caliburn's binding conventions for named elements.
-// Each kind of element has its usual property and event: a check box binds IsChecked and acts on
-// Click, a button acts on Click, a text box binds Text, a selector (combo box, tab control, data
-// grid) binds ItemsSource and its SelectedItem to Active/Selected/Current<singular name>, a content
-// control shows the view of the view model it is bound to, any other element binds Visibility (a
-// bool becomes Visible/Collapsed). Items that are view models are shown through their views, tab
-// headers show DisplayName.
+// Each kind of element has its usual property: a check box binds IsChecked, a button Content, a
+// text box Text, a text block Text, an image Source, a selector (combo box, tab control, data grid)
+// binds ItemsSource and its SelectedItem to Active/Selected<name without the final s>, another
+// items control ItemsSource, a content control shows the view of the view model it is bound to,
+// any other element binds Visibility (a bool becomes Visible/Collapsed). Items that are view models
+// are shown through their views, tab headers show DisplayName. An element named like a method
+// calls it on Click (ViewModelBinder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,14 +19,12 @@ namespace Caliburn.Micro
 {
     internal static class Conventions
     {
-        private static readonly string[] SpecialValues = { "$eventargs", "$datacontext", "$source", "$this" };
+        /// <summary>
+        /// The event on which an element named like a method calls it.
+        /// </summary>
+        public const string ActionEvent = "Click";
+
         private static DataTemplate _itemTemplate;
-
-        public static bool IsSpecialValue(string token) => SpecialValues.Contains(token.ToLowerInvariant());
-
-        public static DependencyProperty PropertyOf(FrameworkElement element) => ConventionOf(element).Property;
-
-        public static string EventOf(FrameworkElement element) => ConventionOf(element).Event;
 
         /// <summary>
         /// The named elements of the view, not those inside another view (user control or window).
@@ -45,36 +44,30 @@ namespace Caliburn.Micro
 
         public static void BindProperty(Type viewModelType, FrameworkElement element, PropertyInfo property)
         {
-            var target = PropertyOf(element);
-            if (target == View.ModelProperty && (((ContentControl)element).ContentTemplate != null || ((ContentControl)element).ContentTemplateSelector != null))
-                target = ContentControl.ContentProperty;
-            if (!SetBinding(element, target, property)) return;
+            if (!SetBinding(element, PropertyOf(element), property)) return;
 
             if (element is Selector selector)
             {
-                var singular = property.Name.EndsWith("ies") ? property.Name.Substring(0, property.Name.Length - 3) + "y" : property.Name.TrimEnd('s');
-                var selected = new[] { "Active", "Selected", "Current" }.Select(prefix => viewModelType.GetProperty(prefix + singular)).FirstOrDefault(p => p != null);
+                var singular = property.Name.TrimEnd('s');
+                var selected = new[] { "Active", "Selected" }.Select(prefix => viewModelType.GetProperty(prefix + singular)).FirstOrDefault(p => p != null);
                 if (selected != null) SetBinding(selector, Selector.SelectedItemProperty, selected);
             }
 
             if (element is ItemsControl itemsControl) ApplyItemTemplate(itemsControl, property);
         }
 
-        private static (DependencyProperty Property, string Event) ConventionOf(FrameworkElement element)
+        private static DependencyProperty PropertyOf(FrameworkElement element)
         {
             switch (element)
             {
-                case ToggleButton _: return (ToggleButton.IsCheckedProperty, "Click");
-                case ButtonBase _: return (ContentControl.ContentProperty, "Click");
-                case TextBox _: return (TextBox.TextProperty, "TextChanged");
-                case TextBlock _: return (TextBlock.TextProperty, "DataContextChanged");
-                case Image _: return (Image.SourceProperty, "MouseLeftButtonUp");
-                case ProgressBar _: return (RangeBase.ValueProperty, "ValueChanged");
-                case Selector _: return (ItemsControl.ItemsSourceProperty, "SelectionChanged");
-                case ItemsControl _: return (ItemsControl.ItemsSourceProperty, "Loaded");
-                case UserControl _: return (UIElement.VisibilityProperty, "Loaded");
-                case ContentControl _: return (View.ModelProperty, "Loaded");
-                default: return (UIElement.VisibilityProperty, "Loaded");
+                case ToggleButton _: return ToggleButton.IsCheckedProperty;
+                case ButtonBase _: return ContentControl.ContentProperty;
+                case TextBox _: return TextBox.TextProperty;
+                case TextBlock _: return TextBlock.TextProperty;
+                case Image _: return Image.SourceProperty;
+                case ItemsControl _: return ItemsControl.ItemsSourceProperty;
+                case ContentControl _: return View.ModelProperty;
+                default: return UIElement.VisibilityProperty;
             }
         }
 

@@ -1,8 +1,8 @@
-// Stand-in for Caliburn.Micro 3 (WPF side): the attached properties views set in XAML under
-// xmlns "http://www.caliburnproject.org". Message.Attach, as PublicLinkView uses it:
-// "[Event Click] = [Action Ok]" (several joined by ';'), or "Method(parameters)" on the element's
-// usual event. View.Model: the content control shows the view of the view model it is set to (the
-// conventions use it for content controls and items).
+// Stand-in for Caliburn.Micro 3 (WPF side): the attached property views set in XAML under xmlns
+// "http://www.caliburnproject.org", and the one the conventions use. Message.Attach, in the only
+// form the views use: "[Event MouseLeave] = [Action HideOptions]" (several joined by ';'); the
+// method takes no parameters. View.Model (internal): the content control shows the view of the
+// view model it is set to (the conventions use it for content controls and items).
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -18,8 +18,7 @@ namespace Caliburn.Micro
         public static readonly DependencyProperty AttachProperty =
             DependencyProperty.RegisterAttached("Attach", typeof(string), typeof(Message), new PropertyMetadata(null, OnAttachChanged));
 
-        private static readonly Regex Trigger = new Regex(
-            @"^\s*(?:\[\s*Event\s+(?<event>\w+)\s*\]\s*=\s*\[\s*Action\s+(?<method>\w+)\s*(?:\((?<parameters>[^)]*)\))?\s*\]|(?<method>\w+)\s*(?:\((?<parameters>[^)]*)\))?)\s*$");
+        private static readonly Regex Trigger = new Regex(@"^\s*\[\s*Event\s+(?<event>\w+)\s*\]\s*=\s*\[\s*Action\s+(?<method>\w+)\s*\]\s*$");
 
         public static void SetAttach(DependencyObject d, string attachText) => d.SetValue(AttachProperty, attachText);
 
@@ -34,21 +33,15 @@ namespace Caliburn.Micro
                 var match = Trigger.Match(message);
                 if (!match.Success) throw new XamlParseException($"Message.Attach cannot read '{message}'.");
 
-                var parameters = match.Groups["parameters"].Value.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
-                var eventName = match.Groups["event"].Success ? match.Groups["event"].Value : Conventions.EventOf(element);
-                ActionHook.Attach(element, eventName, match.Groups["method"].Value, parameters);
+                ActionHook.Attach(element, match.Groups["event"].Value, match.Groups["method"].Value);
             }
         }
     }
 
-    public static class View
+    internal static class View
     {
         public static readonly DependencyProperty ModelProperty =
             DependencyProperty.RegisterAttached("Model", typeof(object), typeof(View), new PropertyMetadata(null, OnModelChanged));
-
-        public static void SetModel(DependencyObject d, object model) => d.SetValue(ModelProperty, model);
-
-        public static object GetModel(DependencyObject d) => d.GetValue(ModelProperty);
 
         private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -60,9 +53,9 @@ namespace Caliburn.Micro
                 return;
             }
 
-            var view = ViewLocator.LocateForModel(e.NewValue, host, null);
+            var view = ViewLocator.LocateForModel(e.NewValue, host);
             host.Content = view;
-            ViewModelBinder.Bind(e.NewValue, view, null);
+            ViewModelBinder.Bind(e.NewValue, view);
         }
     }
 }

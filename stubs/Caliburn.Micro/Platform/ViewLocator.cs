@@ -1,11 +1,10 @@
 // Stand-in for Caliburn.Micro 3 (WPF side): finds the view for a view model, written from the
 // callers (Bootstrapper adds NameTransformer rules; the window manager and View.Model ask for
 // views). The name comes from the rules, else from the convention X.ViewModels.NameViewModel ->
-// X.Views.NameView (or NameView beside the view model); the type is looked up in the view model's
-// assembly and the program's. A view the screen already has is used again when it is free.
+// X.Views.NameView; the type is looked up in the view model's assembly. A view the screen already
+// has is used again when it is free.
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,9 +18,9 @@ namespace Caliburn.Micro
         /// <summary>
         /// Without a view type, the view is a text block showing the model.
         /// </summary>
-        internal static UIElement LocateForModel(object model, ContentControl host, object context)
+        internal static UIElement LocateForModel(object model, ContentControl host)
         {
-            if ((model as Screen)?.GetView(context) is FrameworkElement cached && !(cached is Window))
+            if ((model as Screen)?.GetView() is FrameworkElement cached && !(cached is Window))
             {
                 if (cached.Parent is ContentControl oldHost && oldHost != host) oldHost.Content = null;
                 if (cached.Parent == null || cached.Parent == host) return cached;
@@ -34,11 +33,9 @@ namespace Caliburn.Micro
         private static Type LocateTypeForModelType(Type modelType)
         {
             var name = modelType.FullName;
-            var candidates = NameTransformer.Transform(name)
-                .Concat(new[] { Regex.Replace(name.Replace(".ViewModels.", ".Views."), "Model$", ""), Regex.Replace(name, "Model$", "") });
-            var assemblies = new[] { modelType.Assembly, Assembly.GetEntryAssembly() }.Where(a => a != null).Distinct().ToList();
+            var candidates = NameTransformer.Transform(name).Concat(new[] { Regex.Replace(name.Replace(".ViewModels.", ".Views."), "Model$", "") });
 
-            return candidates.SelectMany(candidate => assemblies.Select(assembly => assembly.GetType(candidate)))
+            return candidates.Select(candidate => modelType.Assembly.GetType(candidate))
                 .FirstOrDefault(type => type != null && !type.IsAbstract && typeof(UIElement).IsAssignableFrom(type) && type != modelType);
         }
     }

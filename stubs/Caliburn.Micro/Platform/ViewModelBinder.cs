@@ -1,8 +1,9 @@
 // Stand-in for Caliburn.Micro 3 (WPF side): binds a view to its view model. The view's DataContext
 // becomes the view model; the screen gets the view and hears when it is loaded and ready. Named
-// elements are bound by Caliburn's conventions: an element named like a public method calls it on
-// the element's usual event (Click for buttons), enabled by a Can<Name> property if there is one;
-// an element named like a property binds its usual property to it (see Conventions).
+// elements are bound by Caliburn's conventions: an element named like a public method without
+// parameters calls it on Click, enabled by a Can<Name> property if there is one; an element named
+// like a property binds its usual property to it (see Conventions).
+using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
@@ -14,12 +15,8 @@ namespace Caliburn.Micro
         private static readonly DependencyProperty ConventionsAppliedProperty =
             DependencyProperty.RegisterAttached("ConventionsApplied", typeof(bool), typeof(ViewModelBinder));
 
-        /// <summary>
-        /// window: the window the window manager wrapped the view in, if any.
-        /// </summary>
-        public static void Bind(object viewModel, UIElement view, object context, Window window = null)
+        public static void Bind(object viewModel, UIElement view)
         {
-            if (window != null) window.DataContext = viewModel;
             if (!(view is FrameworkElement element)) return;
 
             element.DataContext = viewModel;
@@ -31,7 +28,7 @@ namespace Caliburn.Micro
 
             if (!(viewModel is Screen screen)) return;
 
-            screen.AttachView((object)window ?? element, context);
+            screen.AttachView(element);
             if (element.IsLoaded) screen.ViewLoaded(element);
             else element.Loaded += OnLoaded;
             screen.WhenActive(() => element.LayoutUpdated += OnLayoutUpdated);
@@ -42,24 +39,22 @@ namespace Caliburn.Micro
                 screen.ViewLoaded(element);
             }
 
-            void OnLayoutUpdated(object sender, System.EventArgs e)
+            void OnLayoutUpdated(object sender, EventArgs e)
             {
                 element.LayoutUpdated -= OnLayoutUpdated;
                 screen.ViewReady(element);
             }
         }
 
-        private static void ApplyConventions(System.Type viewModelType, FrameworkElement view)
+        private static void ApplyConventions(Type viewModelType, FrameworkElement view)
         {
             foreach (var element in Conventions.NamedElements(view))
             {
                 var method = viewModelType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                    .FirstOrDefault(m => m.Name == element.Name && !m.IsSpecialName);
+                    .FirstOrDefault(m => m.Name == element.Name && !m.IsSpecialName && m.GetParameters().Length == 0);
                 if (method != null)
                 {
-                    if (Message.GetAttach(element) == null)
-                        ActionHook.Attach(element, Conventions.EventOf(element), method.Name,
-                            method.GetParameters().Select(p => Conventions.IsSpecialValue("$" + p.Name) ? "$" + p.Name : p.Name).ToArray());
+                    if (Message.GetAttach(element) == null) ActionHook.Attach(element, Conventions.ActionEvent, method.Name);
                     continue;
                 }
 

@@ -1,6 +1,7 @@
 // Stand-in for Caliburn.Micro 3 (WPF side): the window manager. It finds the view model's view
-// (ViewLocator), wraps a view that is no window in one, binds the two (ViewModelBinder), sets the
-// settings on the window, activates the screen and deactivates (closes) it when the window closes.
+// (ViewLocator), which is a window for every view model the callers show, binds the two
+// (ViewModelBinder), sets the settings on the window, activates the screen and deactivates (closes)
+// it when the window closes. The callers pass no context; it is not used.
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -10,25 +11,19 @@ namespace Caliburn.Micro
 {
     public class WindowManager : IWindowManager
     {
-        public virtual bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null) =>
-            CreateWindow(rootModel, true, context, settings).ShowDialog();
+        public bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null) =>
+            CreateWindow(rootModel, true, settings).ShowDialog();
 
-        public virtual void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null) =>
-            CreateWindow(rootModel, false, context, settings).Show();
+        public void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null) =>
+            CreateWindow(rootModel, false, settings).Show();
 
-        protected virtual Window CreateWindow(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)
+        private static Window CreateWindow(object rootModel, bool isDialog, IDictionary<string, object> settings)
         {
-            var view = ViewLocator.LocateForModel(rootModel, null, context);
-            var window = view as Window;
+            var window = (Window)ViewLocator.LocateForModel(rootModel, null);
             var owner = isDialog ? InferOwnerOf(window) : null;
-            if (window == null)
-            {
-                window = new Window { Content = view, SizeToContent = SizeToContent.WidthAndHeight };
-                window.WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
-            }
             if (owner != null) window.Owner = owner;
 
-            ViewModelBinder.Bind(rootModel, view, context, window);
+            ViewModelBinder.Bind(rootModel, window);
 
             if (string.IsNullOrEmpty(window.Title) && rootModel is IScreen && BindingOperations.GetBindingBase(window, Window.TitleProperty) == null)
                 window.SetBinding(Window.TitleProperty, new Binding(nameof(IScreen.DisplayName)) { Mode = BindingMode.OneWay });
