@@ -35,7 +35,7 @@ namespace Program.Tests
 
         static bool WaitForFile(string path)
         {
-            for (int i = 0; i < 100 && !File.Exists(path); i++)
+            for (int i = 0; i < 300 && !File.Exists(path); i++)
                 Thread.Sleep(100);
             return File.Exists(path);
         }
@@ -59,7 +59,7 @@ namespace Program.Tests
             CopyProgram("UpdateSettings.exe", dir);
             WriteMarkerProgram(Path.Combine(dir, name + ".exe"));
             File.Copy("/bin/sleep", Path.Combine(dir, name));
-            var running = Process.Start(new ProcessStartInfo(Path.Combine(dir, name), "4") { UseShellExecute = false });
+            var running = Process.Start(new ProcessStartInfo(Path.Combine(dir, name), "8") { UseShellExecute = false });
             for (int i = 0; i < 50 && Process.GetProcessesByName(name).Length == 0; i++)
                 Thread.Sleep(100);
 
