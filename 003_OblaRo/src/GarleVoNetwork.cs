@@ -628,9 +628,8 @@ namespace OblaRo
 					ShareLog.AddMessage(managedShare.AliasName, LogSeverity.Success, $"Got CatchUp, Entries: {catchupResponseData?.VirtualFiles.Count}");
 
 					int count = catchupResponseData?.VirtualFiles.Count ?? 0;
-					// This early return skips the status reset to Active and the event message at
-					// the end, so the share stays in Catchuping.
-					if (count == 0) return true;
+					// Nothing new: the share is up to date and ready, as at the end of a full run.
+					if (count == 0) { managedShare.Status = ManagedShareStatusCodes.Active; return true; }
 					while (count > 0)
 					{
 						if (catchupResponseData != null)

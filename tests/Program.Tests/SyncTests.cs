@@ -77,8 +77,8 @@ namespace Program.Tests
         public void Dispose()
         {
             _core.CloseGarleVo(true);
-            // Under Mono, closing a listener while a late request is in hand can block for good.
-            System.Threading.Tasks.Task.Run(() => _server.Dispose()).Wait(5000);
+            // The server stays up: the connectors' last probes may still come after the close, and
+            // under Mono a listener closed while a request is in hand leaves them waiting for good.
             Directory.Delete(_dir, true);
         }
 
@@ -99,16 +99,18 @@ namespace Program.Tests
         {
             Assert.Equal(new[] { "b.txt", "c1.txt", "c2.txt" }, _docs.Fileshare.Context.mFileList.Select(f => f.PublicName).OrderBy(n => n));
             Assert.Equal(new[] { "-1", "1", "2" }, _requests.Where(r => r.Path == "/api/shares/s1/metadata").Select(r => r.Body.Split(':', ',')[1]));
+
+            // A journal that skips ticks asks for a catch-up; with nothing past tick 2 the share is ready again.
+            Receive(MessageType.ClientJournal, new ClientJournalEvent { ClientJournalEventType = ClientJournalEventType.Create, RfVirtualFile = new RfVirtualFile { ShareId = "s1", InternalName = "g1" }, ShareTick = 9 });
+            Assert.True(Wait(() => { lock (_requests) return _requests.Count(r => r.Path == "/api/shares/s1/metadata") == 4 && _docs.Status == ManagedShareStatusCodes.Active; }, 40));
         }
 
         [Fact]
         public void IncomingJournal_AddsTheFileToTheShareAndTheDrive()
         {
-            var connector = (GatewayConnector)_docs.GatewayConnector;
             var file = new RfVirtualFile { ShareId = "s1", ParrentId = "s1", InternalName = "n1", PublicName = "in.txt", UploadName = "un1", EndOfFile = 2, Tick = 3 };
             var journal = new ClientJournalEvent { ClientJournalEventType = ClientJournalEventType.Create, RfVirtualFile = file, ShareTick = 3, DeviceId = "other" };
-            var handler = (Action<Envelope, GatewayConnector>)typeof(GatewayConnector).GetProperty("ReceiverCallbackAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
-            handler(new Envelope { MessageType = MessageType.ClientJournal, Message = JsonConvert.SerializeObject(journal) }, connector);
+            Receive(MessageType.ClientJournal, journal);
 
             Assert.True(Wait(() => _docs.LastApplyedJournalTick == 3));
             Assert.Equal(2, _docs.VFileIdIndex["n1"].EndOfFile);
@@ -200,6 +202,14 @@ namespace Program.Tests
 
         private static string Page(int largestTick, params string[] files) =>
             $"{{\"Data\":{{\"LargestTick\":{largestTick},\"VirtualFiles\":[{string.Join(",", files)}]}}}}";
+
+        // Hands an envelope to the core as the connector's receive task does.
+        private void Receive(MessageType type, object message)
+        {
+            var connector = (GatewayConnector)_docs.GatewayConnector;
+            var handler = (Action<Envelope, GatewayConnector>)typeof(GatewayConnector).GetProperty("ReceiverCallbackAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
+            handler(new Envelope { MessageType = type, Message = JsonConvert.SerializeObject(message) }, connector);
+        }
 
         private static bool Wait(Func<bool> done, int seconds = 20)
         {
