@@ -695,7 +695,7 @@ namespace OblaRo
             // These run even after an exception, so the in-progress flag can never stay stuck.
             DownloadInProgress = false;
             SignalIdleDownload(managedShare.ShareId, false);
-            SendShareEventMessage(DownloadShare, ManagedShareEventType.CategoryProgress);
+            SendShareEventMessage(managedShare, ManagedShareEventType.CategoryProgress);
         }
 
         /// <summary>

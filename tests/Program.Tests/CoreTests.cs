@@ -111,11 +111,12 @@ namespace Program.Tests
 
             Assert.Equal(0, create.ResultCode + write.ResultCode);
             Assert.Equal(3, write.BytesWritten);
+            // Journals are compiled in order on the core's queue: once the delete is in, the write has reached the create.
+            Assert.NotNull(Journal("a.txt", ClientJournalEventType.Delete));
             var created = Journal("new.txt", ClientJournalEventType.Create).vFile;
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_config.Configuration.TempFilePath, "s1", created.DiskName)));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_config.Configuration.FilePath, created.UploadName)));
             Assert.Equal(@"\Docs\b.txt", Journal("c.txt", ClientJournalEventType.Rename).OldName);
-            Assert.NotNull(Journal("a.txt", ClientJournalEventType.Delete));
             Assert.Equal(3, _core.Shares.Single().LocalClientJournals.Count);
             Assert.Equal(3, _drive.Raise(new CbfsGetFileInfoEventArgs { FileName = @"\Docs\new.txt" }).Size);
             Assert.False(_drive.Raise(new CbfsGetFileInfoEventArgs { FileName = @"\Docs\b.txt" }).FileExists);
@@ -171,7 +172,8 @@ namespace Program.Tests
             public void LogError(string version, string message, params object[] formatArguments) { }
             public void LogInfo(string message, params object[] formatArguments) { }
             public void AddMessage(string itemId, LogSeverity severity, string message) { }
-            public void Publish(object message) { }
+            public readonly System.Collections.Concurrent.ConcurrentQueue<object> Published = new System.Collections.Concurrent.ConcurrentQueue<object>();
+            public void Publish(object message) => Published.Enqueue(message);
         }
     }
 }

@@ -8,6 +8,8 @@ using System.Text;
 using System.Threading;
 using callback.CBFSConnect;
 using ApiInterface;
+using BRIVABEX.ClientPC.IPC;
+using BRIVABEX.ClientPC.UIL;
 using Common;
 using Common.Skinning;
 using DataAccess.Interfaces;
@@ -38,6 +40,7 @@ namespace Program.Tests
         private readonly ClientPcConfigurationManager _config;
         private readonly GarleVo _core;
         private readonly Cbfs _drive;
+        private readonly CoreTests.Host _host = new CoreTests.Host();
         private readonly ManagedShare _docs;
         private int _uploads;
         private readonly Sessions _sessions = new Sessions();
@@ -61,10 +64,9 @@ namespace Program.Tests
             Directory.CreateDirectory(Path.Combine(_config.Configuration.TempFilePath, "s1"));
             File.WriteAllText(Path.Combine(_config.Configuration.TempFilePath, "s1", "ub1"), "hello");
 
-            var host = new CoreTests.Host();
             var tokens = new GatewayConnectTests.Tokens { PrimaryDomain = _server.Url.Substring(7).TrimEnd('/'), SecondaryDomains = new List<string>() };
             var labels = new SkinningLabels { ProductName = "IxreVex Drive", OAuthIsEnabled = true, UploadChunkSizeMb = 1 };
-            _core = new GarleVo(host, _sessions, tokens, new DeviceIdProvider(labels, _config), host, new FolderIconSetter(new FolderIconManager(), _config),
+            _core = new GarleVo(_host, _sessions, tokens, new DeviceIdProvider(labels, _config), _host, new FolderIconSetter(new FolderIconManager(), _config),
                 _config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
             _core.StartServices();
             _core.StartLogin();
@@ -117,6 +119,18 @@ namespace Program.Tests
             var e = new CbfsEnumerateDirectoryEventArgs { DirectoryName = @"\Docs", Mask = "in.txt", Restart = true };
             Assert.True(_drive.Raise(e).FileFound);
             Assert.Equal("in.txt", e.FileName);
+        }
+
+        [Fact]
+        public void MenuDownload_FetchesTheFileIntoTheCache_AndReportsTheSharesProgress()
+        {
+            var service = new IxreVexServiceImplementation(_core, new RFMessageBox(null), new SkinningLabels(), _config,
+                new FolderIconSetter(new FolderIconManager(), _config), new Caliburn.Micro.EventAggregator());
+            service.Download(@"Y:\Docs\c1.txt");
+
+            var cached = Path.Combine(_config.Configuration.TempFilePath, "s1", "uc1");
+            Assert.True(Wait(() => File.Exists(cached) && File.ReadAllText(cached) == "data"));
+            Assert.True(Wait(() => _host.Published.OfType<ShareEventMessage>().Any(m => m.Path == @"Y:\Docs" && m.Type == ManagedShareEventType.CategoryProgress)));
         }
 
         [Fact]
@@ -187,6 +201,8 @@ namespace Program.Tests
                 case "/upload/1":
                     response.StatusCode = ++_uploads == 1 ? 400 : 200;
                     return _uploads == 1 ? "{\"Code\":\"BadRange\",\"Data\":{\"CurrentPosition\":1}}" : "{\"Code\":\"Success\",\"Data\":{\"ClientJournalEvent\":{\"RfVirtualFile\":{\"Tick\":1}}}}";
+                case "/api/shares/s1/files/uc1/content":
+                    return "data";
                 case "/api/shares/s1/files/ub1/content":
                     response.StatusCode = 206;
                     return " world";
@@ -233,7 +249,16 @@ namespace Program.Tests
     }
 
     [CollectionDefinition(nameof(SyncTests), DisableParallelization = true)]
-    public class SyncTestsCollection
+    public class SyncTestsCollection : ICollectionFixture<SyncTestsCollection.LastProbes>
     {
+        /// <summary>
+        /// After the last test: a connector that lost its hub probes the server once more, up to
+        /// 5 s after the close. It is let finish while the server still answers, because a probe
+        /// left open when the tests unload holds the run for good.
+        /// </summary>
+        public sealed class LastProbes : IDisposable
+        {
+            public void Dispose() => Thread.Sleep(8000);
+        }
     }
 }
