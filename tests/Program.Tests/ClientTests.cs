@@ -154,10 +154,13 @@ namespace Program.Tests
                 var links = new PublicLinkManager(events, new ClientGatewayApiClient(new AccessTokenHandler()), new UserGatewayApiClient(new AccessTokenHandler()));
                 var message = new CreatePublicLinkMessage { UserDomain = new UserDomain { Domain = new Domain { Url = server.Address } }, VirtualFile = new VirtualFile("a.txt") };
 
+                // Each toast is awaited from before its call: the link is made on another thread.
+                var next = toasts.Next;
                 links.CreatePublicLink(new CreatePublicLinkDto { InternalName = "f1" }, message);
-                var made = await toasts.Next;
+                var made = await next;
+                next = toasts.Next;
                 links.CreatePublicLink(new CreatePublicLinkDto { InternalName = "f2" }, message);
-                var refused = await toasts.Next;
+                var refused = await next;
 
                 Assert.Equal(("FILE600", ToastEventType.Information, Resources.FILE601), (made.MessageId, made.ToastEventType, made.Data1));
                 Assert.Equal((ToastEventType.Warn, Resources.FileNotUploadedYet), (refused.ToastEventType, refused.Data1));
