@@ -142,6 +142,12 @@ namespace Program.Tests
             Assert.Contains($",{Resources.l_FileCreate},\"a,b.txt\",Docs,", lines[2]);
         }
 
+        /// <summary>
+        /// The aggregator holds its subscribers weakly, and a test that awaits a toast is held only
+        /// through that subscriber: this field keeps it while the link is made.
+        /// </summary>
+        private static Toasts _toasts;
+
         [Fact]
         public async Task PublicLink_IsCopiedWithAToast_AndARefusedOneWarns()
         {
@@ -149,7 +155,7 @@ namespace Program.Tests
             {
                 SetAppSetting("ClientGatewayUrl", "http://");
                 var events = new EventAggregator();
-                var toasts = new Toasts();
+                var toasts = _toasts = new Toasts();
                 events.Subscribe(toasts);
                 var links = new PublicLinkManager(events, new ClientGatewayApiClient(new AccessTokenHandler()), new UserGatewayApiClient(new AccessTokenHandler()));
                 var message = new CreatePublicLinkMessage { UserDomain = new UserDomain { Domain = new Domain { Url = server.Address } }, VirtualFile = new VirtualFile("a.txt") };

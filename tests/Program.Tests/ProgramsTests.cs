@@ -9,6 +9,9 @@ using Xunit;
 namespace Program.Tests
 {
     // The small programs, run under Mono from a folder of their own as they are installed.
+    // They run alone: under Mono, a process that ends while UpdateSettings lists the processes
+    // throws there (Windows lists a snapshot), and the other tests start and end processes.
+    [Collection(nameof(ProgramsTests))]
     public class ProgramsTests
     {
         static string NewFolder()
@@ -86,5 +89,10 @@ namespace Program.Tests
             Assert.NotNull(Registry.ClassesRoot.OpenSubKey(@"Directory\shell\KeepMe"));
             Registry.ClassesRoot.DeleteSubKeyTree(@"Directory\shell\KeepMe");
         }
+    }
+
+    [CollectionDefinition(nameof(ProgramsTests), DisableParallelization = true)]
+    public class ProgramsTestsCollection
+    {
     }
 }
