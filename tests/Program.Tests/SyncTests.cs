@@ -227,11 +227,20 @@ namespace Program.Tests
             handler(new Envelope { MessageType = type, Message = JsonConvert.SerializeObject(message) }, connector);
         }
 
+        /// <summary>
+        /// Polls until done; a file the core still has open for writing counts as not done yet.
+        /// </summary>
         private static bool Wait(Func<bool> done, int seconds = 20)
         {
             for (var i = 0; i < seconds * 10; i++, Thread.Sleep(100))
-                if (done())
-                    return true;
+                try
+                {
+                    if (done())
+                        return true;
+                }
+                catch (IOException)
+                {
+                }
             return false;
         }
 
