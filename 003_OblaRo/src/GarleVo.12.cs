@@ -87,6 +87,10 @@ namespace OblaRo
                         && j.LocalJournalType == ClientJournalEventType.Create && j.vFile.InternalName == localJournal.vFile.InternalName);
                     if (waitingCreate != null && localJournal.LocalJournalType == ClientJournalEventType.Update)
                     {
+                        // The replaced record's upload copy and its .RFMETA are named by no journal any more.
+                        if (!string.IsNullOrEmpty(waitingCreate.vFile.UploadName) && waitingCreate.vFile.UploadName != localJournal.vFile.UploadName)
+                            foreach (var copy in Directory.GetFiles(_configurationManager.Configuration.FilePath, waitingCreate.vFile.UploadName + "*"))
+                                File.Delete(copy);
                         waitingCreate.vFile = localJournal.vFile;
                         waitingCreate.JournalCreate = localJournal.JournalCreate;
                         return;

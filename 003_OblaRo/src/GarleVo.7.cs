@@ -542,7 +542,7 @@ namespace OblaRo
                 Log.LogInfo("Getting primary URL");
                 using (var client = new AdvancedWebClient())
                 {
-                    var strUri = "https://global.ixrevex.example/getuserdomain.aspx";
+                    var strUri = (ConfigurationManager.AppSettings["GlobalUrl"] ?? "https://global.ixrevex.example/") + "getuserdomain.aspx";
                     client.Headers.Add("useremail", _configurationManager.Configuration.UserId);
                     var s = RetryHelper.Execute(() => client.DownloadString(strUri));
                     if (String.IsNullOrEmpty(s))

@@ -371,7 +371,7 @@ namespace OblaRo
                                                 if (clientJournalEvent.ShareTick == managedShare.LastApplyedJournalTick + 1)
                                                 {
                                                     ShareLog.AddMessage(managedShare.AliasName, LogSeverity.Error, "We got the next one  clientJournalEvent.ShareTick == managedShare.LastApplyedJournalTick + 1");
-                                                    bool showToast = clientJournalEvent.DeviceId != _deviceIdProvider.GetDeviceId() && !_configurationManager.Configuration.DisableIncomingFilesToasts.Value;
+                                                    bool showToast = clientJournalEvent.DeviceId != _deviceIdProvider.GetDeviceId() && !(_configurationManager.Configuration.DisableIncomingFilesToasts ?? false);
 
                                                     if (ApplyJournal2(managedShare, clientJournalEvent, showToast, false, isTeam))
                                                     {

@@ -99,23 +99,28 @@ namespace Program.Tests
         public void CreateWriteClose_StoresTheFile_AndRenameAndDelete_AreJournaledForUpload()
         {
             var create = _drive.Raise(new CbfsCreateFileEventArgs { FileName = @"\Docs\new.txt", Attributes = (long)FileAttributes.Normal });
-            _drive.Raise(new CbfsSetFileSizeEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, Size = 3 });
+            // Written in two parts, as programs write: each write that reaches the end queues an update.
             var data = Marshal.AllocHGlobal(3);
             Marshal.Copy(new byte[] { 1, 2, 3 }, 0, data, 3);
-            var write = _drive.Raise(new CbfsWriteFileEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, BytesToWrite = 3, Buffer = data });
+            _drive.Raise(new CbfsSetFileSizeEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, Size = 2 });
+            var write = _drive.Raise(new CbfsWriteFileEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, BytesToWrite = 2, Buffer = data });
+            _drive.Raise(new CbfsSetFileSizeEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, Size = 3 });
+            var write2 = _drive.Raise(new CbfsWriteFileEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext, Position = 2, BytesToWrite = 1, Buffer = data + 2 });
             Marshal.FreeHGlobal(data);
             _drive.Raise(new CbfsCloseFileEventArgs { FileName = @"\Docs\new.txt", FileContext = create.FileContext });
             _drive.Raise(new CbfsRenameOrMoveFileEventArgs { FileName = @"\Docs\b.txt", NewFileName = @"\Docs\c.txt" });
             Assert.True(_drive.Raise(new CbfsCanFileBeDeletedEventArgs { FileName = @"\Docs\a.txt" }).CanBeDeleted);
             _drive.Raise(new CbfsDeleteFileEventArgs { FileName = @"\Docs\a.txt" });
 
-            Assert.Equal(0, create.ResultCode + write.ResultCode);
-            Assert.Equal(3, write.BytesWritten);
+            Assert.Equal(0, create.ResultCode + write.ResultCode + write2.ResultCode);
+            Assert.Equal(3, write.BytesWritten + write2.BytesWritten);
             // Journals are compiled in order on the core's queue: once the delete is in, the write has reached the create.
             Assert.NotNull(Journal("a.txt", ClientJournalEventType.Delete));
             var created = Journal("new.txt", ClientJournalEventType.Create).vFile;
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_config.Configuration.TempFilePath, "s1", created.DiskName)));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_config.Configuration.FilePath, created.UploadName)));
+            // The create carries the last write's copy; the copies it replaced are gone.
+            Assert.Equal(new[] { created.UploadName, created.UploadName + "-new.txt.RFMETA" }, Directory.GetFiles(_config.Configuration.FilePath).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(@"\Docs\b.txt", Journal("c.txt", ClientJournalEventType.Rename).OldName);
             Assert.Equal(3, _core.Shares.Single().LocalClientJournals.Count);
             Assert.Equal(3, _drive.Raise(new CbfsGetFileInfoEventArgs { FileName = @"\Docs\new.txt" }).Size);

@@ -6,9 +6,11 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using callback.CBFSConnect;
 using ApiInterface;
 using BRIVABEX.ClientPC.IPC;
+using BRIVABEX.ClientPC.Login;
 using BRIVABEX.ClientPC.UIL;
 using Common;
 using Common.Skinning;
@@ -53,7 +55,6 @@ namespace Program.Tests
             ApiInterfaceTests.SetAppSetting("DownloadUrlPath", "http://{0}/api/shares/{1}/files/{2}/content");
             _config = new ClientPcConfigurationManager(null, Path.Combine(_dir, "ClientPcConfiguration.cfg"));
             _config.Configuration.DriveLetter = "Y:";
-            _config.Configuration.DisableIncomingFilesToasts = true;
             var docs = new VirtualFile("Docs") { Attributes = FileAttributes.Directory };
             docs.AddFile(new VirtualFile("b.txt") { InternalName = "b1", UploadName = "ub1", EndOfFile = 11, Attributes = FileAttributes.Offline });
             docs.AddFile(new VirtualFile("old.txt") { InternalName = "o1", UploadName = "uo1", EndOfFile = 1 });
@@ -216,7 +217,7 @@ namespace Program.Tests
         private static string Entry(string id, int tick, bool deleted = false) =>
             JsonConvert.SerializeObject(new RfVirtualFileJsonData { Id = id, ParentId = "s1", ShareId = "s1", PublicName = id + ".txt", UploadName = "u" + id, EndOfFile = 4, ShareTick = tick, Deleted = deleted });
 
-        private static string Page(int largestTick, params string[] files) =>
+        internal static string Page(int largestTick, params string[] files) =>
             $"{{\"Data\":{{\"LargestTick\":{largestTick},\"VirtualFiles\":[{string.Join(",", files)}]}}}}";
 
         // Hands an envelope to the core as the connector's receive task does.
@@ -230,7 +231,7 @@ namespace Program.Tests
         /// <summary>
         /// Polls until done; a file the core still has open for writing counts as not done yet.
         /// </summary>
-        private static bool Wait(Func<bool> done, int seconds = 20)
+        internal static bool Wait(Func<bool> done, int seconds = 20)
         {
             for (var i = 0; i < seconds * 10; i++, Thread.Sleep(100))
                 try
@@ -244,7 +245,7 @@ namespace Program.Tests
             return false;
         }
 
-        private class Sessions : ISessionEventManager
+        internal class Sessions : ISessionEventManager
         {
             public readonly List<SessionEvent> Pushed = new List<SessionEvent>();
             public void PushSessionEvent(SessionEvent sessionEvent, bool start) { lock (Pushed) Pushed.Add(sessionEvent); }
@@ -254,6 +255,61 @@ namespace Program.Tests
             public void Stop() { }
             public void SaveSessionLogs(string fileName, IList<ActionType> actionTypes, bool onlyErrors, bool isIncomplete) { }
             public void ClearSessionEvents() { }
+        }
+    }
+
+    /// <summary>
+    /// The default skin's sign-in: the client's password login, then the core started as the client
+    /// starts it looks up the user's domain, logs in to the gateway with the domain's token and
+    /// mounts the share of the gateway's answer.
+    /// </summary>
+    [Collection(nameof(SyncTests))]
+    public class PasswordLoginSyncTests
+    {
+        [Fact]
+        public async Task PasswordLogin_LetsTheCoreLogInToTheGateway_AndMountTheShareOfItsAnswer()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string domain = null;
+            // Left open, as SyncTests leave theirs: the connector may still probe it after the close.
+            var server = new ApiInterfaceTests.Listener(r =>
+                r.Path == "/getuserdomain.aspx" ? (200, "ann@example.com," + domain) :
+                r.Path.StartsWith("/api/devices/") ? (201, "") :
+                r.Path == "/api/domaintokens/" ? (200, "{\"Data\":{\"DomainTokens\":[{\"DomainUrl\":\"" + domain + "\",\"DomainToken\":\"t1\"}]}}") :
+                r.Path == "/ClientLogin.aspx" && r.Query.Contains("token=t1") ? (200, "{\"LoginToken\":\"TokenOK\",\"Cookie\":\"c1\",\"SharingCompanies\":[],\"ManagedShares\":["
+                    + "{\"ShareId\":\"s3\",\"ShareName\":\"Home\",\"SharePath\":\"s3\",\"ShareAcl\":{}}]}") :
+                r.Path == "/api/shares/s3/metadata" ? (200, SyncTests.Page(0)) :
+                (r.Path == "/" ? 200 : 404, ""));
+            domain = server.Address;
+            ApiInterfaceTests.SetAppSetting("GlobalUrl", $"http://{domain}/");
+            ApiInterfaceTests.SetAppSetting("ClientGatewayUrl", "http://");
+            var config = new ClientPcConfigurationManager(null, Path.Combine(dir, "ClientPcConfiguration.cfg"));
+            config.Configuration.DriveLetter = "Z:";
+            var labels = new SkinningLabels { ProductName = "IxreVex Drive" };
+            var tokens = new AccessTokenHandler();
+            var deviceIds = new DeviceIdProvider(labels, config);
+            var login = new LoginAuthenticator(new ClientGatewayApiClient(tokens), config, deviceIds, tokens);
+            Assert.Equal(AuthenticationResult.Authenticated, await login.Login("ann@example.com", "pw"));
+            config.Configuration.UserId = "ann@example.com"; // as the login screen saves a new user
+
+            var host = new CoreTests.Host();
+            var core = new GarleVo(host, new SyncTests.Sessions(), tokens, deviceIds, host, new FolderIconSetter(new FolderIconManager(), config),
+                config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
+            core.StartServices();
+            core.StartLogin();
+            core.Started = true;
+            try
+            {
+                Assert.True(SyncTests.Wait(() => core.Shares.Any(s => s.ShareId == "s3" && s.Status == ManagedShareStatusCodes.Active), 40));
+                Assert.Contains(server.Requests, r => r.Path == "/getuserdomain.aspx" && r.Query == "");
+                var drive = Cbfs.Mounted.Single(d => d.MountingPoints.Any(m => m.StartsWith("Z:")));
+                Assert.True(drive.Raise(new CbfsGetFileInfoEventArgs { FileName = @"\Home" }).FileExists);
+            }
+            finally
+            {
+                core.CloseGarleVo(true);
+                Directory.Delete(dir, true);
+            }
         }
     }
 

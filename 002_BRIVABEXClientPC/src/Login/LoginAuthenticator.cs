@@ -56,6 +56,9 @@ namespace BRIVABEX.ClientPC.Login
             _tokenHandler.PrimaryDomain = PrimaryDomainUrl;
             _tokenHandler.SecondaryDomains = _tokens.Tokens.Select(t => t.DomainUrl).Where(d => d != PrimaryDomainUrl).ToList();
             _tokenHandler.SetAccessToken(_tokens.PrimaryDomainToken?.DomainToken, DateTime.MaxValue);
+            // The core's login check (GarleVo.CheckLogin) goes on only for a valid user.
+            _configManager.Configuration.UserValid = "U100";
+            _configManager.SaveClientPcConfigFile();
             return AuthenticationResult.Authenticated;
         }
 
