@@ -23,25 +23,26 @@ namespace Common
     {
         Automatic,
         Info,
-        Information,
         Notification,
         Success,
-        Warn,
         Warning,
         Error,
-        ErrorNotification,
         UpToDate,
         Welcome,
         Deleted,
-        DeletedLocalFile,
-        MovedNotUploadedFile,
         SyncCompletedFilesAvailable,
         Merge,
         FailedOptionalDownload,
-        FileEvent,
-        Generic,
-        GenericFile,
-        EtSharesChanged
+        // The names the core and the link manager publish for the same toasts.
+        Information = Info,
+        Warn = Info,
+        ErrorNotification = Error,
+        DeletedLocalFile = Automatic,
+        MovedNotUploadedFile = Automatic,
+        FileEvent = SyncCompletedFilesAvailable,
+        Generic = Info,
+        GenericFile = Error,
+        EtSharesChanged = Notification
     }
 
     /// <summary>
@@ -111,11 +112,12 @@ namespace Common
         DownloadAll,
         Upload,
         UploadDone,
-        Update,
-        Cancelled,
         MarkForDestroy,
-        System,
-        Other
+        Other,
+        // The core's names for the same progress toasts.
+        Update = Upload,
+        Cancelled = Download,
+        System = Download
     }
 
     public enum TransferType

@@ -13,6 +13,9 @@ using BRIVABEX.ClientPC.Logging;
 using BRIVABEX.ClientPC.Login;
 using BRIVABEX.ClientPC.Managers;
 using BRIVABEX.ClientPC.UIL;
+using BRIVABEX.ClientPC.ViewModels;
+using BRIVABEX.ClientPC.Models;
+using BRIVABEX.ClientPC.Interfaces;
 using Caliburn.Micro;
 using Common;
 using Common.Events.Messages;
@@ -24,6 +27,7 @@ using OblaRo;
 using OblaRo.DeviceId;
 using Xunit;
 using static Program.Tests.ApiInterfaceTests;
+using SessionEvent = DataAccess.Models.SessionEvent;
 
 namespace Program.Tests
 {
@@ -98,6 +102,7 @@ namespace Program.Tests
             Assert.Equal(SyncType.DownloadOnce, c.Sync);
             Assert.Contains(c, docs.DownloadList);
 
+            // The share comes from the core with None: the menu offers "on", and the toggle turns it on.
             var p = pics.Fileshare.Context.mFileList.Single();
             Invoke("ToggleSynchronization", @"X:\Pics");
             Assert.True(SpinWait.SpinUntil(() => p.Sync == SyncType.Yes, 5000));
@@ -131,6 +136,9 @@ namespace Program.Tests
             manager.PushSessionEvent(new SessionEvent { ActionType = ActionType.DownloadFile, FileName = "c.txt", StartTime = DateTime.Now, ErrorMessage = "no space" }, true);
 
             Assert.Equal(new[] { "c.txt", "a,b.txt" }, manager.GetSessionEvents(null, false, false, 1, 10, true).Select(e => e.FileName));
+            var log = new SessionLogViewModel(new EventAggregator(), manager, new RFMessageBox(null), new SkinningLabels());
+            log.SelectedEventType = log.EventTypes.Single(t => t.EventType == EventTypeEnum.Upload);
+            Assert.Equal("a,b.txt", log.FileEvents.Single().FileName);
             Assert.Equal("c.txt", manager.GetSessionEvents(null, true, false, 1, 10, true).Single().FileName);
 
             var csv = Path.Combine(_config.UserConfigPath, "log.csv");
@@ -174,6 +182,33 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void Toasts_AsTheCoreAndTheLinkManagerPublishThem_ReachTheToastList()
+        {
+            var events = new EventAggregator();
+            var handler = new ToastEventHandler();
+            var container = new ToastContainerViewModel(new SkinningLabels { ProductName = "IxreVex" }, _config, events, handler);
+            var manager = new ToastManager(container, events, _config, handler);
+            var shown = new List<IToastUiInfo>();
+            container.Toasts.CollectionChanged += (s, e) => { lock (shown) shown.AddRange(e.NewItems?.Cast<IToastUiInfo>() ?? new IToastUiInfo[0]); };
+            manager.Start();
+
+            // The core publishes through the client's EventPublisher, the link manager on the aggregator.
+            var core = new EventPublisher(events);
+            foreach (var name in new[] { "a.txt", "b.txt" })
+                core.Publish(new ToastEvent { MessageId = "FILE101", ToastEventType = ToastEventType.FileEvent, IsFromNetwork = true, HandleType = ToastHandleType.Open,
+                    VirtualFile = new VirtualFile(name) { FolderPath = @"Y:\Docs" } });
+            core.Publish(new FileProgressToastEvent { Type = FileToastEventType.System, Percentage = 40, FileName = "c.txt" });
+            events.PublishOnUIThread(new ToastEvent { ToastEventType = ToastEventType.Warn, Data1 = Resources.FileNotUploadedYet });
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (shown) return shown.Count == 3; }, 10000));
+            manager.Stop();
+            var toasts = shown.OfType<ToastEventUiInfo>().ToList();
+            Assert.Contains(toasts, t => new[] { t.Line1, t.Line2 }.OrderBy(n => n).SequenceEqual(new[] { "a.txt", "b.txt" }));
+            Assert.Contains(toasts, t => t.Line1 == Resources.FileNotUploadedYet);
+            Assert.Contains(shown, t => t is FileProgressToastUiInfo p && p.Type == FileToastEventType.Download && p.Line1 == "c.txt");
+        }
+
+        [Fact]
         public void Logging_WritesTheLogFilesUnderTheConfigPath()
         {
             var logs = new SeriLogInterfacer(_config);
@@ -205,7 +240,6 @@ namespace Program.Tests
             sub.AddFile(new VirtualFile("c.txt") { InternalName = "c1", EndOfFile = 3 * gb });
             var docs = Share("s1", "Docs", ACLType.R, new VirtualFile("a.txt") { InternalName = "a1", EndOfFile = gb, Local = true }, sub);
             var pics = Share("s2", "Pics", ACLType.Unknown, new VirtualFile("p.jpg") { InternalName = "p1", EndOfFile = gb });
-            pics.Fileshare.Sync = SyncType.No;
             core.MountShare(docs);
             core.MountShare(pics);
             return (core, list, docs, pics);

@@ -87,9 +87,9 @@ namespace BRIVABEX.ClientPC.IPC {
             var vFile = GetVirtualFileByLocalPath(path);
             if (vFile == null) return;
 
-            // Any state other than No (including DownloadOnce) toggles to No; only No toggles to
-            // Yes.
-            var newSyncLevel = vFile.Sync == SyncType.No ? SyncType.Yes : SyncType.No;
+            // As the menu labels it: Yes toggles to No; any other state (None, No, DownloadOnce)
+            // toggles to Yes.
+            var newSyncLevel = vFile.Sync == SyncType.Yes ? SyncType.No : SyncType.Yes;
             // The recursive walk runs on the thread pool so the menu call returns at once.
             // DenyChildAttach keeps tasks started inside from attaching to this one.
             Task.Factory.StartNew(() => {

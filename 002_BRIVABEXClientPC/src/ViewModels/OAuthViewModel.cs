@@ -406,6 +406,8 @@ namespace BRIVABEX.ClientPC.ViewModels
                     BrowserIsVisible = false;
                     InputIsVisible = true;
                     ErrorMessage = Resources.OpeningBrowser;
+                    // Login then runs the system-browser flow with the user id typed in.
+                    _authMethod = AuthMethod.SystemBrowser;
                     break;
                 default:
                     // Any result value added later must get its own case here, or it throws.

@@ -235,11 +235,11 @@ namespace BRIVABEX.ClientPC.ViewModels
             else if (SelectedEventType.EventType == EventTypeEnum.Upload)
                 return new List<ActionType>
                 {
-                    ActionType.ClipboardFileUploaded, ActionType.ClipboardFileUploadError, ActionType.ClipboardFileUploadErrorInvalidData,
-                    ActionType.ClipboardFileUploadErrorUnknown, ActionType.ClipboardFileUploadDeleted, ActionType.ClipboardFileUploadFailed, ActionType.ClipboardFileAvailableToDownload
+                    ActionType.NotKnow, ActionType.LocalAddFile, ActionType.LocalAddFolder, ActionType.LocalMoveFile,
+                    ActionType.LocalChangeFolder, ActionType.LocalDeleteFile, ActionType.LocalDeleteFolder, ActionType.LocalUpdateFile
                 };
             else if (SelectedEventType.EventType == EventTypeEnum.Download)
-                return new List<ActionType> { ActionType.ClipboardFileDownloaded };
+                return new List<ActionType> { ActionType.Download, ActionType.DownloadFile };
             else
                 return null;
         }

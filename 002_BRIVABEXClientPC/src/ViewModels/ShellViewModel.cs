@@ -59,7 +59,11 @@ namespace BRIVABEX.ClientPC.ViewModels
                                   IHandle<ShareEventMessage>,
                                   IHandle<OldLoginFinishedMessage>,
                                   IHandle<CreatePublicLinkMessage>,
-                                  IHandle<DebugMessage>
+                                  IHandle<DebugMessage>,
+                                  IHandle<CancelDownloadMessage>,
+                                  IHandle<PauseUploadMessage>,
+                                  IHandle<ResumeUploadMessage>,
+                                  IHandle<OpenExplorerMessage>
     {
         private const string NewClientExecutable = "BRIVABEX.ClientPC.exe";
         private const string UserInvalid = "U000";
@@ -315,6 +319,16 @@ namespace BRIVABEX.ClientPC.ViewModels
                     break;
             }
         }
+
+        // The progress toasts' buttons.
+        public void Handle(CancelDownloadMessage message) => _garleVo.CancelDownload();
+
+        public void Handle(PauseUploadMessage message) => _garleVo.PauseOrContinueUpload();
+
+        public void Handle(ResumeUploadMessage message) => _garleVo.PauseOrContinueUpload();
+
+        // A click on a file toast shows its files in Explorer.
+        public void Handle(OpenExplorerMessage message) => message.Paths?.ForEach(path => Process.Start("explorer.exe", $"/select,\"{path}\""));
 
         public void Handle(LanguageChangedMessage message)
         {
