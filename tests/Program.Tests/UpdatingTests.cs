@@ -81,6 +81,8 @@ namespace Program.Tests
             var skin = Paths.SkinningPath;
             var versionFile = Path.Combine(Paths.ProgramDataPath, "OemVersion.txt");
             File.Delete(versionFile);
+            if (Directory.Exists(skin)) // the build ships the skin's icon there
+                Directory.Delete(skin, true);
             Directory.CreateDirectory(skin);
             File.WriteAllText(Path.Combine(skin, "logo.png"), "old");
             File.WriteAllText(Path.Combine(skin, "program-name.ini"), "ProductName=Old");
