@@ -67,11 +67,7 @@ namespace Program.Tests
 
             var tokens = new GatewayConnectTests.Tokens { PrimaryDomain = _server.Url.Substring(7).TrimEnd('/'), SecondaryDomains = new List<string>() };
             var labels = new SkinningLabels { ProductName = "IxreVex Drive", OAuthIsEnabled = true, UploadChunkSizeMb = 1 };
-            _core = new GarleVo(_host, _sessions, tokens, new DeviceIdProvider(labels, _config), _host, new FolderIconSetter(new FolderIconManager(), _config),
-                _config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
-            _core.StartServices();
-            _core.StartLogin();
-            _core.Started = true;
+            _core = StartCore(_host, _sessions, tokens, labels, _config);
             _drive = Cbfs.Mounted.Single(d => d.MountingPoints.Any(m => m.StartsWith("Y:")));
             _docs = _core.Shares.Single(s => s.ShareId == "s1");
             Assert.True(Wait(() => _docs.LastApplyedJournalTick == 2 && _docs.Status == ManagedShareStatusCodes.Active), "login and catch-up");
@@ -217,6 +213,19 @@ namespace Program.Tests
         private static string Entry(string id, int tick, bool deleted = false) =>
             JsonConvert.SerializeObject(new RfVirtualFileJsonData { Id = id, ParentId = "s1", ShareId = "s1", PublicName = id + ".txt", UploadName = "u" + id, EndOfFile = 4, ShareTick = tick, Deleted = deleted });
 
+        /// <summary>
+        /// The core built as the client's container builds it, started as ShellViewModel starts it.
+        /// </summary>
+        internal static GarleVo StartCore(CoreTests.Host host, ISessionEventManager sessions, ITokenHandler tokens, SkinningLabels labels, ClientPcConfigurationManager config)
+        {
+            var core = new GarleVo(host, sessions, tokens, new DeviceIdProvider(labels, config), host, new FolderIconSetter(new FolderIconManager(), config),
+                config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
+            core.StartServices();
+            core.StartLogin();
+            core.Started = true;
+            return core;
+        }
+
         internal static string Page(int largestTick, params string[] files) =>
             $"{{\"Data\":{{\"LargestTick\":{largestTick},\"VirtualFiles\":[{string.Join(",", files)}]}}}}";
 
@@ -287,20 +296,15 @@ namespace Program.Tests
             config.Configuration.DriveLetter = "Z:";
             var labels = new SkinningLabels { ProductName = "IxreVex Drive" };
             var tokens = new AccessTokenHandler();
-            var deviceIds = new DeviceIdProvider(labels, config);
-            var login = new LoginAuthenticator(new ClientGatewayApiClient(tokens), config, deviceIds, tokens);
+            var login = new LoginAuthenticator(new ClientGatewayApiClient(tokens), config, new DeviceIdProvider(labels, config), tokens);
             Assert.Equal(AuthenticationResult.Authenticated, await login.Login("ann@example.com", "pw"));
             config.Configuration.UserId = "ann@example.com"; // as the login screen saves a new user
 
-            var host = new CoreTests.Host();
-            var core = new GarleVo(host, new SyncTests.Sessions(), tokens, deviceIds, host, new FolderIconSetter(new FolderIconManager(), config),
-                config, labels, new ClientGatewayApiClient(tokens), new FileCacheApiClient(tokens)) { UpdateShareStatusList = (s, add) => { } };
-            core.StartServices();
-            core.StartLogin();
-            core.Started = true;
+            var core = SyncTests.StartCore(new CoreTests.Host(), new SyncTests.Sessions(), tokens, labels, config);
             try
             {
                 Assert.True(SyncTests.Wait(() => core.Shares.Any(s => s.ShareId == "s3" && s.Status == ManagedShareStatusCodes.Active), 40));
+                // The core's own lookup (the user in a header, not in the query as the client's).
                 Assert.Contains(server.Requests, r => r.Path == "/getuserdomain.aspx" && r.Query == "");
                 var drive = Cbfs.Mounted.Single(d => d.MountingPoints.Any(m => m.StartsWith("Z:")));
                 Assert.True(drive.Raise(new CbfsGetFileInfoEventArgs { FileName = @"\Home" }).FileExists);
