@@ -64,7 +64,8 @@ namespace BRIVABEX.ClientPC.IPC {
                 vFile.ManagedShare.ShareChanged = true;
                 _spaceManager.FilesystemChanged = true;
             } else {
-                vFile.Sync = SyncType.DownloadOnce;
+                if (vFile.Sync != SyncType.Yes)
+                    vFile.Sync = SyncType.DownloadOnce;
                 AddInDownloadQueue(vFile);
                 vFile.ManagedShare.ShareChanged = true;
                 _spaceManager.FilesystemChanged = true;
