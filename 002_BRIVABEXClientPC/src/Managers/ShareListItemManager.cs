@@ -331,11 +331,11 @@ namespace BRIVABEX.ClientPC.Managers
     private string CalculateProperShareName(ShareListItem newShareItemInfo)
     {
       var pattern = @"\(\d*\)$";
-      // Conflicts are other shares with the same name, or names containing it that end in "(n)";
+      // Conflicts are other shares with the same name, or that name followed by " (n)";
       // the share being renamed is excluded.
       var shareList = Shares.Where(s =>
         s.Id != newShareItemInfo.Id && (s.Name == newShareItemInfo.Name ||
-                                        (s.Name.Contains(newShareItemInfo.Name) && Regex.IsMatch(s.Name, pattern)))).ToArray();
+                                        Regex.IsMatch(s.Name, "^" + Regex.Escape(newShareItemInfo.Name) + " " + pattern))).ToArray();
       if (shareList.Length == 0) return newShareItemInfo.Name;
 
       var maxIndex = shareList.Select(c =>
