@@ -276,6 +276,8 @@ namespace BRIVABEX.ClientPC.UIL
       else
         RemoveManagedShare(share);
 
+      CreateFreeSpaceShare();
+
       // Asking for the profile again refreshes _userInMultipleCompanies, which governs the
       // CompanyName of added shares.
       RequestUserInfo();
