@@ -142,6 +142,9 @@ namespace BRIVABEX.ClientPC.ViewModels
             catch (Exception e)
             {
                 Log.Error(e, "Error when logging in");
+                // A failed request shows the error on this screen whoever started the login: it
+                // is no reason to log out and clear the saved user.
+                NotifyUiLoginFail(true, Resources.l_U101_message);
                 return false;
             }
         }
@@ -241,22 +244,23 @@ namespace BRIVABEX.ClientPC.ViewModels
         }
 
         /// <summary>
-        /// With no saved user yet, the id and profile are written first; the credential store is
-        /// then updated unless the id and password already match what is stored.
+        /// When no user or another user is saved, the id and profile are written first; the
+        /// credential store is then updated unless the id and password already match what is
+        /// stored.
         /// </summary>
         private void SaveNewUser(string password)
         {
             var userId = _configurationManager.Configuration.UserId;
             var userPassword = _credentialManager.GetCredentials("IxreVex")?.Password;
-            if (string.IsNullOrEmpty(userId))
+            if (string.IsNullOrEmpty(userId) || userId != _userProfile.Id)
             {
                 _configurationManager.Configuration.UserId = _userProfile.Id;
                 _configurationManager.SaveClientPcConfigFile();
                 SaveProfileInfo();
             }
 
-            // After the first-run branch above, userId still holds the old empty value, so a first
-            // login always reaches SaveCredentials.
+            // After the branch above, userId still holds the old value (empty, or the previous
+            // user's id), so a first login or a change of user always reaches SaveCredentials.
             if (userId == _userProfile.Id && userPassword == password)
             {
                 SaveProfileInfo();
