@@ -267,10 +267,10 @@ namespace BRIVABEX.ClientPC.ViewModels
 
             PopulateExpirationOptions();
             // The selection follows the company default expiry; if no option matches that value,
-            // it is null and Ok will throw on SelectedExpirationOption.Value.
+            // the first option is selected.
             SelectedExpirationOption = 
                 CompanyInfo != null 
-                ? ExpirationOptions.FirstOrDefault(eo => eo.Value == CompanyInfo.CompanyDefault.PublicLinkExpireDefault) 
+                ? ExpirationOptions.FirstOrDefault(eo => eo.Value == CompanyInfo.CompanyDefault.PublicLinkExpireDefault) ?? ExpirationOptions.FirstOrDefault()
                 : ExpirationOptions.FirstOrDefault();
 
             LinkTypeIsVisible = isEnabled;

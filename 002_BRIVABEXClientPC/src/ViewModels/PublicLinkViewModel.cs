@@ -140,7 +140,7 @@ namespace BRIVABEX.ClientPC.ViewModels
         {
             PopulateExpirationOptions();
             SelectedExpirationOption = ExpirationOptions.FirstOrDefault(eo =>
-                eo.Value == CompanyInfo.CompanyDefault.PublicLinkExpireDefault);
+                eo.Value == CompanyInfo.CompanyDefault.PublicLinkExpireDefault) ?? ExpirationOptions.FirstOrDefault();
             PersonalMessage = string.Empty;
             PasswordEnabled = false;
             Password = string.Empty;
