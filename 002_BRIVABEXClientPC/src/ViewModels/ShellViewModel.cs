@@ -390,9 +390,10 @@ namespace BRIVABEX.ClientPC.ViewModels
             }
             else
             {
-                // After Dispose the field still points to the disposed event, and the next Showing
-                // message will update that same object rather than create a new one.
+                // After Dispose the field is cleared, so the next Showing message creates a new
+                // event.
                 _contextMenuDownloadToastEvent?.Dispose();
+                _contextMenuDownloadToastEvent = null;
             }
         }
 
