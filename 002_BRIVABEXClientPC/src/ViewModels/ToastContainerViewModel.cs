@@ -303,7 +303,7 @@ namespace BRIVABEX.ClientPC.ViewModels
                          && (!disableOutgoingSync || toastEvent.HandleType != ToastHandleType.Outgoing))
                         || toastEvent.HandleType == ToastHandleType.Other
                         )
-                        _fileInfoToasts.Add(toastEvent);
+                        lock (_fileInfoToasts) _fileInfoToasts.Add(toastEvent);
                     break;
                 case ToastEventType.Merge:
                     toast = new ToastEventUiInfo(_eventAggregator)
@@ -350,27 +350,30 @@ namespace BRIVABEX.ClientPC.ViewModels
         /// </summary>
         private void ShowFileOperations(bool fromNetwork)
         {
-            // An empty batch returns before the settings are read, so nothing is shown.
-            if (!(_fileInfoToasts.Count > 0)) return;
-
             var fileOperationsToasts = new List<ToastEvent>();
 
-            fileOperationsToasts = _fileInfoToasts.Where(t => t.IsFromNetwork == fromNetwork).ToList();
+            lock (_fileInfoToasts)
+            {
+                // An empty batch returns before the settings are read, so nothing is shown.
+                if (!(_fileInfoToasts.Count > 0)) return;
 
-            var disableIncomingSync = _configurationManager.Configuration.DisableIncomingFilesToasts ?? false;
-            var disableOutgoingSync = _configurationManager.Configuration.DisableOutgoingFilesToasts ?? false;
+                fileOperationsToasts = _fileInfoToasts.Where(t => t.IsFromNetwork == fromNetwork).ToList();
 
-            // The mute settings are applied again here because they may have changed since the
-            // event was queued.
-            if (disableIncomingSync)
-                fileOperationsToasts.RemoveAll(t => t.HandleType == ToastHandleType.Incoming);
+                var disableIncomingSync = _configurationManager.Configuration.DisableIncomingFilesToasts ?? false;
+                var disableOutgoingSync = _configurationManager.Configuration.DisableOutgoingFilesToasts ?? false;
 
-            if (disableOutgoingSync)
-                fileOperationsToasts.RemoveAll(t => t.HandleType == ToastHandleType.Outgoing);
+                // The mute settings are applied again here because they may have changed since the
+                // event was queued.
+                if (disableIncomingSync)
+                    fileOperationsToasts.RemoveAll(t => t.HandleType == ToastHandleType.Incoming);
 
-            // Only the events about to be shown leave the batch. Muted ones stay in
-            // _fileInfoToasts.
-            fileOperationsToasts.ForEach(t => _fileInfoToasts.Remove(t));
+                if (disableOutgoingSync)
+                    fileOperationsToasts.RemoveAll(t => t.HandleType == ToastHandleType.Outgoing);
+
+                // Only the events about to be shown leave the batch. Muted ones stay in
+                // _fileInfoToasts.
+                fileOperationsToasts.ForEach(t => _fileInfoToasts.Remove(t));
+            }
 
             ToastEventUiInfo tost = null;
 
