@@ -239,9 +239,20 @@ namespace BRIVABEX.ClientPC.Views
             StartConnectionChecker();
             Execute.OnUIThread(() => Browser.Address = _options.StartUrl);
 
-            // Cancellation throws OperationCanceledException here and leaves the connection timer
-            // running.
-            await _signal.WaitAsync(cancellationToken);
+            // Cancellation throws OperationCanceledException here; the connection timer is stopped
+            // before it propagates.
+            try
+            {
+                await _signal.WaitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                _connectionCheckTimer.Stop();
+                _connectionCheckTimer.Elapsed -= ConnectionCheckElapsed;
+                _connectionCheckTimer.Dispose();
+                _connectionCheckCounter = 0;
+                throw;
+            }
             return _result;
         }
 
