@@ -29,10 +29,11 @@ namespace OblaRo
         {
             lock (_lock)
             {
-                // The match also accepts any stored name that contains the query, so a short name
-                // can return a different file's entry. The first match in insertion order wins;
-                // null is returned if nothing matches.
-                return _items.FirstOrDefault(i => i.FileName == fileName || i.FileName.Contains(fileName));
+                // The stored name matches when it equals the query, or when its last path segment
+                // equals a bare file name (the lock-removed journal passes PublicName). Part of a
+                // name does not match. The first match in insertion order wins; null is returned
+                // if nothing matches.
+                return _items.FirstOrDefault(i => i.FileName == fileName || i.FileName.EndsWith("\\" + fileName));
             }
         }
 
