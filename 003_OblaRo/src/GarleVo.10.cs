@@ -94,12 +94,14 @@ namespace OblaRo
                             if (vFile.PublicName.ToUpper().EndsWith(".IDENTIFIER"))
                             {
                                 // Remove the file
-                                var parentVFile = managedShare.VFileIdIndex[vFile.InternalName];
-                                // The zone-marker entry is removed from its own share's index and
+                                // When indexed, the zone-marker entry is removed from its own share's index and
                                 // from the tree before its journal is dropped. It is never sent to
                                 // the server.
-                                parentVFile.ManagedShare.VFileIdIndex.Remove(parentVFile.InternalName);
-                                Remove(parentVFile);
+                                if (managedShare.VFileIdIndex.TryGetValue(vFile.InternalName, out VirtualFile parentVFile))
+                                {
+                                    parentVFile.ManagedShare.VFileIdIndex.Remove(parentVFile.InternalName);
+                                    Remove(parentVFile);
+                                }
 
                                 // Remove local journal 
                                 managedShare.LocalClientJournals.Remove(localJournal);
