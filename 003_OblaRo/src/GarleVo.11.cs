@@ -350,9 +350,9 @@ namespace OblaRo
                         byte[] buffer = new byte[102400];
                         int length = 0;
 
-                        // Reads 100 KB at a time. The progress bar is only updated when the whole
-                        // percent value changes.
-                        while ((length = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                        // Reads up to 100 KB at a time, never past the chunk end. The progress bar
+                        // is only updated when the whole percent value changes.
+                        while ((length = fileStream.Read(buffer, 0, (int)Math.Min(buffer.Length, (long)chunkEndPoint - totalRead))) > 0)
                         {
                             requestStream.Write(buffer, 0, length);
                             totalRead = totalRead + length;
