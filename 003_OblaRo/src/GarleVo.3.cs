@@ -425,8 +425,8 @@ namespace OblaRo
             // string results when the parent id is not in the index.
             var share = Shares.FirstOrDefault(s => s.ShareId == rfVirtualFile.ShareId);
             VirtualFile parent = null;
-            // When the share id is not in Shares, share is null and this line throws.
-            if (share.VFileIdIndex.TryGetValue(rfVirtualFile.ParrentId, out parent))
+            // When the share id is not in Shares, share is null and an empty string results.
+            if (share != null && share.VFileIdIndex.TryGetValue(rfVirtualFile.ParrentId, out parent))
                 return GetVirtuelPath(parent);
             return string.Empty;
         }
@@ -766,9 +766,9 @@ namespace OblaRo
             var found = FindVirtualFile(path, ref virtualFile);
 
             var publicLinkMessage = new CreatePublicLinkMessage { ShowDialog = true, VirtualFile = virtualFile, Email = email };
-            // The connector is read before the found check, so a path that resolves to no file
-            // fails here rather than taking the Failed branch.
-            var connector = virtualFile.ManagedShare.GatewayConnector as GatewayConnector;
+            // The connector is read before the found check; a path outside every share gives a
+            // null connector, and it and a path that resolves to no file take the Failed branch.
+            var connector = virtualFile?.ManagedShare?.GatewayConnector as GatewayConnector;
 
             if (!found || SharingCompanies == null || connector == null)
             {
