@@ -64,7 +64,10 @@ namespace OblaRo
                         var virtualParent = FindParent(virtualFile);
                         virtualFile = virtualParent;
                     }
-                    virtualFile = virtualFile?.Parent;
+                    else
+                    {
+                        virtualFile = virtualFile?.Parent;
+                    }
                     if (virtualFile == null)
                     {
                         return "NO FOUND";
@@ -557,7 +560,9 @@ namespace OblaRo
                     Log.LogInfo($"Regenerating upload queue after finding no files in queue");
                     ReGenerateUploadQueue();
                     Log.LogInfo($"Regenerated upload queue after finding no files in queue");
-                    Log.LogInfo($"Rechecking queue without recalculating it after regeneration");
+                    Log.LogInfo($"Rechecking queue after regeneration");
+                    // The regenerated journals wait in the compile queue before they count.
+                    uploadFileCount = calculateTotalUpload() + _compileJournalsQueue.Count;
                     if (uploadFileCount == 0)
                     {
                         Log.LogInfo($"Finally no uploads found, Proceeding to clean up");
