@@ -614,6 +614,7 @@ namespace OblaRo
             }
             catch (Exception exception)
             {
+                e.ResultCode = 5;
                 result = e.Logify();
                 DebugLogEvent("CreateFile", sas, eventArgs, result,
                     $"Failed: {exception.Message}", operationId);
