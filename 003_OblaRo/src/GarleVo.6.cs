@@ -72,15 +72,8 @@ namespace OblaRo
                 // if the file exists, remove it.
                 var newfileNameOnly = GetFileName(e.NewFileName);
 
-                // Any entry in the destination folder with the target name is deleted before the
-                // move, so a rename onto an existing name replaces it rather than failing.
-                var duplicateFileNameFound = destinationDir.Context.mFileList.FirstOrDefault(f => f.PublicName == newfileNameOnly);
-                if (duplicateFileNameFound != null)
-                    if (duplicateFileNameFound.PublicName == newfileNameOnly)
-                        DeleteFile(duplicateFileNameFound);
-
-                // This runs after the duplicate at the target name has already been deleted, so a
-                // refused move still loses that file.
+                // This runs before the duplicate at the target name is deleted, so a
+                // refused move keeps that file.
                 if (!AreOperationsAllowed(destinationDir, vFile.PublicName, vFile)) //this is to check for drop equipped scenarios.
                 {
                     DebugLogEvent("RenameOrMoveFile", shortFileName, eventArgsBeforeChange, "-", "Throwing access denied custom CBFS exception because operations not allowed", gid);
@@ -99,6 +92,13 @@ namespace OblaRo
                     DebugLogEvent("RenameOrMoveFile", shortFileName, eventArgsBeforeChange, "-", "Throwing access denied custom CBFS exception because file was moved to another share", gid);
                     throw new CBFSConnectCustomException(5);
                 }
+
+                // Any entry in the destination folder with the target name is deleted before the
+                // move, so a rename onto an existing name replaces it rather than failing.
+                var duplicateFileNameFound = destinationDir.Context.mFileList.FirstOrDefault(f => f.PublicName == newfileNameOnly);
+                if (duplicateFileNameFound != null)
+                    if (duplicateFileNameFound.PublicName == newfileNameOnly)
+                        DeleteFile(duplicateFileNameFound);
 
                 if (!vFile.Attributes.HasFlag(FileAttributes.Directory))
                 {
@@ -216,14 +216,15 @@ namespace OblaRo
             }
             catch (CBFSConnectCustomException ccfex)
             {
-                // Only custom exceptions set ResultCode. Any other exception leaves ResultCode at
-                // its incoming value, with only a log entry.
+                // Custom exceptions set their own ResultCode. Any other exception sets the
+                // handler-failed code and is logged.
                 e.ResultCode = ccfex.ErrorCode;
                 eventArgsAfterChange = e.Logify();
                 DebugLogEvent("RenameOrMoveFile", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Failed cbfs custom: {ccfex.Message}", gid);
             }
             catch (Exception ex)
             {
+                e.ResultCode = 59; //HandlerFailed
                 eventArgsAfterChange = e.Logify();
                 DebugLogEvent("RenameOrMoveFile", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Failed: {ex.Message}", gid);
                 Log.LogException(Assembly.GetExecutingAssembly().GetName().Version.ToString(), ex, "ELDOS105:CbFsRenameOrMoveFile failed.");
@@ -448,6 +449,7 @@ namespace OblaRo
                         {
                             desktopOn.CopyTo(readBuf, 0);
                             e.BytesRead = desktopOn.Length;
+                            System.Runtime.InteropServices.Marshal.Copy(readBuf, 0, e.Buffer, (int)e.BytesRead);
                             eventArgsAfterChange = e.Logify();
                             DebugLogEvent("ReadFile2", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Exiting because desktop ini (on) was provided", gid);
                             return;
@@ -456,6 +458,7 @@ namespace OblaRo
                         {
                             desktopShare.CopyTo(readBuf, 0);
                             e.BytesRead = desktopShare.Length;
+                            System.Runtime.InteropServices.Marshal.Copy(readBuf, 0, e.Buffer, (int)e.BytesRead);
                             eventArgsAfterChange = e.Logify();
                             DebugLogEvent("ReadFile2", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Exiting because desktop ini (share) was provided", gid);
                             return;
@@ -465,6 +468,7 @@ namespace OblaRo
                     {
                         desktopOn.CopyTo(readBuf, 0);
                         e.BytesRead = desktopOn.Length;
+                        System.Runtime.InteropServices.Marshal.Copy(readBuf, 0, e.Buffer, (int)e.BytesRead);
                         eventArgsAfterChange = e.Logify();
                         DebugLogEvent("ReadFile2", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Exiting because desktop ini (on) was provided in case of non-root file", gid);
                         return;
@@ -686,6 +690,7 @@ namespace OblaRo
             {
                 Log.LogException(Assembly.GetExecutingAssembly().GetName().Version.ToString(), ex, $"ELDOS106: {e.FileName}");
                 e.BytesRead = 0;
+                e.ResultCode = 59; //HandlerFailed
 
                 eventArgsAfterChange = e.Logify();
                 DebugLogEvent("ReadFile2", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Failed: {ex.Message}", gid);
@@ -803,12 +808,12 @@ namespace OblaRo
                     // An empty log id is passed here, unlike ReadFile2.
                     e.FileContext = e.FileContext.Equals(System.IntPtr.Zero) ? GetNewFileContext(e.FileName, ref vFile, "") : GetCorrectFileContext(e.FileContext, e.FileName, ref vFile, "");
 
-                    if (vFile.PublicName.EndsWith("Thumbs.db"))
+                    if (vFile == null || vFile.PublicName.EndsWith("Thumbs.db"))
                     {
                         e.BytesWritten = 0;
                         e.ResultCode = 2;
                         eventArgsAfterChange = e.Logify();
-                        DebugLogEvent("WriteFile", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, "Exiting because it's thumbs.db", gid);
+                        DebugLogEvent("WriteFile", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, "Exiting because it's not found or thumbs.db", gid);
                         return;
                     }
 
@@ -836,6 +841,8 @@ namespace OblaRo
                     long lBytesWritten = 0;
 
                     Write(writeBuf, e.Position, e.BytesToWrite, ref lBytesWritten, vFile);
+                    if (lBytesWritten != e.BytesToWrite)
+                        throw new CBFSConnectCustomException(59);
                     e.BytesWritten = lBytesWritten;
 
                     vFile.ChangeTrigger = true;
@@ -864,6 +871,8 @@ namespace OblaRo
                 }
                 catch (Exception ex)
                 {
+                    e.BytesWritten = 0;
+                    e.ResultCode = 59; //HandlerFailed
                     eventArgsAfterChange = e.Logify();
                     DebugLogEvent("WriteFile", shortFileName, eventArgsBeforeChange, eventArgsAfterChange, $"Failed: {ex.Message}", gid);
                     Log.LogException(Assembly.GetExecutingAssembly().GetName().Version.ToString(), ex, "ELDOS105:WriteFile failed");
