@@ -208,9 +208,8 @@ namespace OblaRo
                         localJournal.vFile = ShallowVfile(virtualFile);
                     }
 
-                    // LocalJournalType is read here before it is assigned below, so this branch
-                    // sees the value a new LocalJournal starts with, not clientJournalEventType.
-                    if (localJournal.LocalJournalType == ClientJournalEventType.Create)
+                    // The delay follows the event type passed in, clientJournalEventType.
+                    if (clientJournalEventType == ClientJournalEventType.Create)
                     {
                         localJournal.JournalCreate = DateTime.Now.AddSeconds(EventDelay);
                     }
@@ -326,10 +325,8 @@ namespace OblaRo
 
                 var localJournal = new LocalJournal();
                 localJournal.vFile = ShallowVfile(virtualFile);
-                // As in AddLocalJournalEvent, LocalJournalType is tested before it is assigned
-                // below, so the delay follows the initial value of a new LocalJournal rather than
-                // the Create/Update choice made from Tick.
-                if (localJournal.LocalJournalType == ClientJournalEventType.Create)
+                // The delay follows the same Create/Update choice that is made from Tick below.
+                if (virtualFile.Tick == 0)
                 {
                     localJournal.JournalCreate = DateTime.Now.AddSeconds(EventDelay);
                 }
@@ -394,7 +391,7 @@ namespace OblaRo
                 {
                     var fullFilePath = Path.Combine(RestorePathName, directoryPath);
                     //If we didn't find on the server, find it locally in upload folder
-                    var from = Path.Combine(_configurationManager.Configuration.FilePath, virtualFile.UploadName);
+                    var from = Path.Combine(_configurationManager.Configuration.FilePath, virtualFile.UploadName ?? string.Empty);
                     var fileInfo = new FileInfo(from);
 
                     //Is the file in the cache?
@@ -793,34 +790,28 @@ namespace OblaRo
                         try
                         {
                             var filePath = Path.Combine(_configurationManager.Configuration.UserConfigPath, managedShare.SharePath, "Share.bin");
-                            try
+
+                            if (File.Exists(filePath))
                             {
 
-                                if (File.Exists(filePath))
+                                var info = new FileInfo(filePath);
+                                // An EFS-encrypted Share.bin is decrypted before it is
+                                // overwritten.
+                                if (info.Attributes.HasFlag(FileAttributes.Encrypted))
                                 {
+                                    DecryptFile(filePath, 0);
 
-                                    var info = new FileInfo(filePath);
-                                    // An EFS-encrypted Share.bin is decrypted before it is
-                                    // overwritten.
-                                    if (info.Attributes.HasFlag(FileAttributes.Encrypted))
-                                    {
-                                        DecryptFile(filePath, 0);
-
-                                    }
                                 }
-                                //Create a new directory
-                                var directoryPath = Path.GetDirectoryName(filePath);
-                                if (!Directory.Exists(directoryPath))
-                                    Directory.CreateDirectory(directoryPath);
+                            }
+                            //Create a new directory
+                            var directoryPath = Path.GetDirectoryName(filePath);
+                            if (!Directory.Exists(directoryPath))
+                                Directory.CreateDirectory(directoryPath);
 
-                                var shareInJson = JsonConvert.SerializeObject(managedShare);
-                                // The whole share is serialized and replaces Share.bin in one
-                                // write.
-                                File.WriteAllText(filePath, shareInJson);
-                            }
-                            catch (Exception ex)
-                            {
-                            }
+                            var shareInJson = JsonConvert.SerializeObject(managedShare);
+                            // The whole share is serialized and replaces Share.bin in one
+                            // write.
+                            File.WriteAllText(filePath, shareInJson);
 
                             break;
                         }
