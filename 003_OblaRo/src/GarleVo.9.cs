@@ -259,19 +259,19 @@ namespace OblaRo
                         }
                     }
 
-                    // Returns rather than continues, so the first sibling that touches neither the
-                    // file nor its parent ends the loop and later siblings are not checked.
+                    // A sibling that touches neither the file nor its parent is skipped, and later
+                    // siblings are still checked.
                     if (!isFileInSubshare && !isParentSubshare)
                     {
-                        return;
+                        continue;
                     }
 
                     // Ticks only move forward: an event at or below the sibling's last applied
-                    // tick is treated as already applied, and the loop ends here as well.
+                    // tick is treated as already applied, and only this sibling is skipped.
                     if (subshare.LastApplyedJournalTick >= clientJournalEvent.ShareTick)
                     {
                         AppendSubShareLog(6, subshare, clientJournalEvent);
-                        return;
+                        continue;
                     }
 
                     if (isFileInSubshare && isParentSubshare)
