@@ -448,8 +448,8 @@ namespace OblaRo
         }
 
         /// <summary>
-        /// Resizes a file. The virtual size is updated first and then the local copy, if one
-        /// exists, is made the same length.
+        /// Resizes a file. The local copy, if one exists, is resized first and then the virtual
+        /// size is updated to the same length.
         /// </summary>
         private void CbFsSetEndOfFile(object sender, callback.CBFSConnect.CbfsSetFileSizeEventArgs e)
         {
@@ -478,8 +478,6 @@ namespace OblaRo
 
                 SetParentFolderPath(vfile);
 
-                vfile.EndOfFile = e.Size;
-                vfile.ChangeTrigger = true;
                 // Only files with a local copy (DiskName set) touch the disk. When the lengths
                 // already match, the local copy is left alone.
                 if (vfile.DiskName != null)
@@ -497,6 +495,8 @@ namespace OblaRo
                         }
                     }
                 }
+                vfile.EndOfFile = e.Size;
+                vfile.ChangeTrigger = true;
                 if (!vfile.Attributes.HasFlag(FileAttributes.Directory))
                 {
                     // Some editors, Word among them, first set the size to 0 and then write the
@@ -523,6 +523,7 @@ namespace OblaRo
             }
             catch (Exception ex)
             {
+                e.ResultCode = 59; //HandlerFailed
                 output = e.Logify();
                 DebugLogEvent("SetEndOfFile", fileName, input, output, $"Failed: {ex.Message}", callerOperationId);
                 Log.LogException(Assembly.GetExecutingAssembly().GetName().Version.ToString(), ex, "Setting end of file failed.");
