@@ -58,10 +58,10 @@ namespace OblaRo
                                 try
                                 {
                                     // The entry is fetched again from VFileIdIndex on every pass.
-                                    // If the key is missing, TryGetValue sets virtualFile to null.
-                                    // The next line then throws, and the outer catch ends the
-                                    // loop.
-                                    virtualFile.ManagedShare.VFileIdIndex.TryGetValue(rfVirtualFile.InternalName, out virtualFile);
+                                    // If the key is missing, the current virtualFile is kept.
+                                    VirtualFile indexedFile;
+                                    if (virtualFile.ManagedShare.VFileIdIndex.TryGetValue(rfVirtualFile.InternalName, out indexedFile) && indexedFile != null)
+                                        virtualFile = indexedFile;
 
                                     if (!string.IsNullOrEmpty(virtualFile.DiskName))
                                     {
