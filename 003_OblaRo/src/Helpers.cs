@@ -20,7 +20,7 @@ namespace OblaRo {
             // UriBuilder fills in a scheme when the input has none, so a bare host name still
             // yields an absolute Uri.
             WebRequest request = WebRequest.Create(uri.Uri );
-            WebResponse response = request.GetResponse();
+            using (WebResponse response = request.GetResponse()) { }
 
             return true;
         }
