@@ -148,6 +148,7 @@ namespace Utils.ShellContextMenu
             // Every command id given to the shell is an item Location offset by this value;
             // InvokeCommand receives that offset back out.
             basePosition = (int)idCmdFirst;
+            currentPosition = 0;
 
             // Adds items for a normal menu or an Explorer tree menu, and skips calls that ask only
             // for the default verb or only for verbs.
@@ -167,6 +168,8 @@ namespace Utils.ShellContextMenu
 
                     // AssembleMenu must run before ShouldDisplayMenu because subclasses may set
                     // their display flag inside it.
+                    hsIDCommand.Clear();
+                    menus.Clear();
                     AssembleMenu();
 
                     if (ShouldDisplayMenu(FileName))
