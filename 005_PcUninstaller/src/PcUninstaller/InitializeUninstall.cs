@@ -149,10 +149,10 @@ namespace PcUninstaller
                                 }
                             }
                             virtualFile.ArchivedFullName = "FilesMissingFolder";
-                            // For long paths, the public name is the full meta path with the
+                            // For long paths, the public name is the meta file name with the
                             // upload name and ".RFMETA" removed. The file then goes into
                             // FilesMissingFolder.
-                            virtualFile.PublicName = metaFile.Replace(virtualFile.UploadName, "").Replace(".RFMETA", "");
+                            virtualFile.PublicName = Path.GetFileName(metaFile).Replace(virtualFile.UploadName, "").Replace(".RFMETA", "");
                         }
                         else
                         {
@@ -728,7 +728,7 @@ namespace PcUninstaller
             catch (Exception ex)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Removing file from RfUserData: " + Config.FilePath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
+                WriteTolog("FAIL: Removing file from RfUserData: " + Config?.FilePath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
             }
         }
 
@@ -785,7 +785,7 @@ namespace PcUninstaller
             catch (Exception ex)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Removing files from TempFilePath: " + Config.TempFilePath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
+                WriteTolog("FAIL: Removing files from TempFilePath: " + Config?.TempFilePath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
             }
         }
 
@@ -814,7 +814,7 @@ namespace PcUninstaller
             catch (Exception ex)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Delete DeleteFileCacheFolder " + Config.TempFilePath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
+                WriteTolog("FAIL: Delete DeleteFileCacheFolder " + Config?.TempFilePath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
             }
         }
 
@@ -852,7 +852,7 @@ namespace PcUninstaller
             catch (Exception ex)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Delete DeleteLogRfFolder " + Config.UserConfigPath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
+                WriteTolog("FAIL: Delete DeleteLogRfFolder " + Config?.UserConfigPath + Environment.NewLine + " threw exection: " + ex.GetBaseException());
             }
         }
 
