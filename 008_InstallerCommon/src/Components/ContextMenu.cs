@@ -118,7 +118,11 @@ namespace Installer.Common.Components
           {
             Log.WriteMessage("New version menu detected: " + newVersion);
             Log.WriteMessage("Uninstall old version");
-            Uninstall();
+            var uninstallResult = Uninstall();
+            if (uninstallResult != OperationResult.Ok)
+            {
+              return uninstallResult;
+            }
           }
         }
 
@@ -138,8 +142,8 @@ namespace Installer.Common.Components
     }
 
     /// <summary>
-    /// As with the overlay, an existing file is only deleted in this pass; the copy happens only
-    /// when no file is present. Errors from either path are logged, not thrown.
+    /// An existing file is deleted first and the library is then copied. A deletion error is
+    /// logged; a copy error is logged and thrown.
     /// </summary>
     private void CopyExtensionDll()
     {
@@ -155,20 +159,19 @@ namespace Installer.Common.Components
           Log.WriteError(string.Format("Could not delete current file ({0})", m_destinationExtensionFile), ex);
         }
       }
-      else
-      {
-        Log.WriteMessage("Menu copy starts");
-        Log.WriteMessage(string.Format("From {0} to {1}{2}", m_sourceExtensionFile, Environment.NewLine,
-          m_destinationExtensionFile));
 
-        try
-        {
-          RetryHelper.Execute(() => m_fileSystemHelper.CopyFile(m_sourceExtensionFile, m_destinationExtensionFile));
-        }
-        catch (Exception ex)
-        {
-          Log.WriteError(string.Format("Could not copy file ({0})", m_destinationExtensionFile), ex);
-        }
+      Log.WriteMessage("Menu copy starts");
+      Log.WriteMessage(string.Format("From {0} to {1}{2}", m_sourceExtensionFile, Environment.NewLine,
+        m_destinationExtensionFile));
+
+      try
+      {
+        RetryHelper.Execute(() => m_fileSystemHelper.CopyFile(m_sourceExtensionFile, m_destinationExtensionFile));
+      }
+      catch (Exception ex)
+      {
+        Log.WriteError(string.Format("Could not copy file ({0})", m_destinationExtensionFile), ex);
+        throw;
       }
     }
 
