@@ -122,8 +122,8 @@ namespace Installer.Common.Components
                     }
                 }
 
-                // Registration runs even when the copy logged a failure, because copy errors are
-                // swallowed.
+                // Registration runs only after the copy succeeds, because copy errors are
+                // rethrown.
                 this.CopyExtensionDlls();
                 this.Log.WriteMessage("OverlayFileLockIcon copy finish, install starts");
                 this.RegisterShell();
@@ -138,8 +138,8 @@ namespace Installer.Common.Components
         }
 
         /// <summary>
-        /// If either library already exists, this pass only deletes them and copies nothing; the
-        /// copy happens only when both destination files are absent.
+        /// If either library already exists, both are deleted first; the libraries are then
+        /// copied from the source.
         /// </summary>
         private void CopyExtensionDlls()
         {
@@ -148,25 +148,24 @@ namespace Installer.Common.Components
                 this.RemoveCurrentDll(this.DestinationHandlerDllPath);
                 this.RemoveCurrentDll(this.DestinationSharpShellDllPath);
             }
-            else
-            {
-                Log.WriteMessage("OverlayFileLockIcon Extensions copy starts");
-                Log.WriteMessage(string.Format("From {0} to {1}{2}", (object)this.SourceHandlerDllPath, (object)Environment.NewLine, (object)this.DestinationHandlerDllPath));
-                this.CopyDll(this.SourceHandlerDllPath, this.DestinationHandlerDllPath);
-                this.CopyDll(this.SourceSharpShellDllPath, this.DestinationSharpShellDllPath);
-            }
+
+            Log.WriteMessage("OverlayFileLockIcon Extensions copy starts");
+            Log.WriteMessage(string.Format("From {0} to {1}{2}", (object)this.SourceHandlerDllPath, (object)Environment.NewLine, (object)this.DestinationHandlerDllPath));
+            this.CopyDll(this.SourceHandlerDllPath, this.DestinationHandlerDllPath);
+            this.CopyDll(this.SourceSharpShellDllPath, this.DestinationSharpShellDllPath);
         }
 
         private void CopyDll(string sourcePath, string destinationPath)
         {
             try
             {
-                // The copy is retried through RetryHelper; a failure is logged and not rethrown.
+                // The copy is retried through RetryHelper; a failure is logged and rethrown.
                 RetryHelper.Execute((Action)(() => this.m_fileSystemHelper.CopyFile(sourcePath, destinationPath)));
             }
             catch (Exception ex)
             {
                 this.Log.WriteError(string.Format("Could not copy file ({0})", (object)destinationPath), ex);
+                throw;
             }
         }
 
