@@ -104,8 +104,8 @@ namespace Installer.Common.Components {
                 }
                 this.CopyExtensionDll();
                 this.RegisterShell(clsidPath);
-                // The WOW6432Node key is only written on a 64-bit OS. On 32-bit systems
-                // HasRegistryEntry still checks it, so CheckInstalled returns false there.
+                // The WOW6432Node key is only written on a 64-bit OS, and HasRegistryEntry
+                // only checks it there.
                 if (Environment.Is64BitOperatingSystem) {
                     this.RegisterShell(sysWowClsidPath);
                 }
@@ -114,16 +114,16 @@ namespace Installer.Common.Components {
             }
             catch (Exception ex) {
                 this.Log.WriteError("Menu not added ", ex);
-                // Rethrows after logging, so the caller sees the failure. Errors inside
-                // CopyExtensionDll are only logged and never reach this point.
+                // Rethrows after logging, so the caller sees the failure, including a failed
+                // copy inside CopyExtensionDll.
                 throw;
             }
             return OperationResult.Ok;
         }
 
         /// <summary>
-        /// Delete and copy failures are logged but swallowed, so registration proceeds even if the
-        /// file was not replaced.
+        /// Delete failures are logged but swallowed; a copy failure is logged and rethrown, so
+        /// registration does not proceed when the file was not replaced.
         /// </summary>
         private void CopyExtensionDll() {
             if (this.m_fileSystemHelper.FileExists(this.m_destinationExtensionFile)) {
@@ -150,16 +150,17 @@ namespace Installer.Common.Components {
             }
             catch (Exception ex) {
                 this.Log.WriteError($"Could not copy file ({this.m_destinationExtensionFile})", ex);
+                throw;
             }
         }
 
         /// <summary>
-        /// All three class-ID paths must be present in all four hive views; any single missing key
-        /// means not registered.
+        /// All class-ID paths must be present in all four hive views (the WOW6432Node path only on a
+        /// 64-bit OS); any single missing key means not registered.
         /// </summary>
         private bool HasRegistryEntry() {
             var has = this.ShellIsRegistered(clsidPath);
-            var hasInom = this.ShellIsRegistered(sysWowClsidPath);
+            var hasInom = !Environment.Is64BitOperatingSystem || this.ShellIsRegistered(sysWowClsidPath);
             var hasShort = this.ShellIsRegistered(shortClsidPath);
             return has && hasInom && hasShort;
         }
