@@ -946,7 +946,7 @@ namespace GatewayConnect
 
                     try
                     {
-                        string strWebRequest = String.Format("{0}ClientLogin.aspx?userEmail={1}&token={2}&api={3}", this.ParentHub, _clientInfo.UserId, Token, 1);
+                        string strWebRequest = String.Format("{0}ClientLogin.aspx?userEmail={1}&token={2}&api={3}", this.ParentHub, Uri.EscapeDataString(_clientInfo.UserId ?? String.Empty), Uri.EscapeDataString(Token ?? String.Empty), 1);
 
                         if (_auth)
                         {
@@ -956,7 +956,7 @@ namespace GatewayConnect
                             SetAuthorizationHeader(webClient);
                         }
 
-                        AddHubLog($"Cookie from:{strWebRequest.Replace("token=" + Token, "token=***")}", LogSeverity.TRACE);
+                        AddHubLog($"Cookie from:{strWebRequest.Replace("token=" + Uri.EscapeDataString(Token ?? String.Empty), "token=***")}", LogSeverity.TRACE);
                         // Retries only when the error is an unauthorized status, and refreshes the
                         // bearer header before each retry.
                         WebRequest = RetryHelper.Execute(
