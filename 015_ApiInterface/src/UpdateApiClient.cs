@@ -142,11 +142,13 @@ namespace ApiInterface
 			{
 				using (var webClient = new WebClient())
 				{
-					// The stream is only opened to read headers and is never read or disposed
+					// The stream is only opened to read headers and is never read
 					// here.
-					webClient.OpenRead(url);
-					// A missing Content-Length converts to 0.
-					return Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
+					using (webClient.OpenRead(url))
+					{
+						// A missing Content-Length converts to 0.
+						return Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
+					}
 				}
 			});
 
