@@ -29,6 +29,7 @@ namespace DataAccess
         /// </summary>
         private const int SessionDurationInHours = 12;
         private List<SessionEvent> _cache;
+        private bool _cacheStale;
 
         public SessionDataAccess(ClientPcConfigurationManager configurationManager)
         {
@@ -104,7 +105,7 @@ namespace DataAccess
 
                             var item = context.SessionEvents.Add(sessionEvent);
 
-                            _cache.Add(item);
+                            ClearCache();
                         }
                         else
                         {
@@ -148,7 +149,7 @@ namespace DataAccess
                             // An end with no matching open row is stored as its own row.
                             var item = context.SessionEvents.Add(sessionEvent);
 
-                            _cache.Add(item);
+                            ClearCache();
                         }
                     }
 
@@ -218,46 +219,50 @@ namespace DataAccess
             // nothing.
             var take = (skip + pageLength > TopNumberOfEntries) ? TopNumberOfEntries - skip : pageLength;
 
-            try
+            lock (_lock)
             {
-                // The parameters are stored before the query runs, so a failed query leaves the
-                // old cache answering later identical calls.
-                if (noCache || _actionTypesParamValue != actionTypes || _onlyErrorsParamValue != onlyErrors || _incompleteParamValue != incomplete || _pageNumberParamValue != pageNumber || _pageLengthParamValue != pageLength)
+                try
                 {
-                    _actionTypesParamValue = actionTypes;
-                    _onlyErrorsParamValue = onlyErrors;
-                    _incompleteParamValue = incomplete;
-                    _pageNumberParamValue = pageNumber;
-                    _pageLengthParamValue = pageLength;
-
-                    using (var context = new SqLiteDbContext(_configurationManager.Configuration.LocalStorageConnectionString))
+                    // The parameters are stored before the query runs, so a failed query leaves the
+                    // old cache answering later identical calls, unless the cache was marked stale.
+                    if (noCache || _cacheStale || _actionTypesParamValue != actionTypes || _onlyErrorsParamValue != onlyErrors || _incompleteParamValue != incomplete || _pageNumberParamValue != pageNumber || _pageLengthParamValue != pageLength)
                     {
-                        DateTime minimumDate = GetSessionStartingDate();
+                        _actionTypesParamValue = actionTypes;
+                        _onlyErrorsParamValue = onlyErrors;
+                        _incompleteParamValue = incomplete;
+                        _pageNumberParamValue = pageNumber;
+                        _pageLengthParamValue = pageLength;
 
-                        // Pending transfers always show, whatever their age. Other rows show if
-                        // they started or were created within the session window.
-                        IQueryable<SessionEvent> sessionLogEvents = context.SessionEvents.Where(
-                            s => !s.IsDeleted && (s.IsPendingTransfer || s.StartTime >= minimumDate || s.CreationDate >= minimumDate));
+                        using (var context = new SqLiteDbContext(_configurationManager.Configuration.LocalStorageConnectionString))
+                        {
+                            DateTime minimumDate = GetSessionStartingDate();
 
-                        if (actionTypes != null) sessionLogEvents = sessionLogEvents.Where(s => actionTypes.Contains(s.ActionType));
+                            // Pending transfers always show, whatever their age. Other rows show if
+                            // they started or were created within the session window.
+                            IQueryable<SessionEvent> sessionLogEvents = context.SessionEvents.Where(
+                                s => !s.IsDeleted && (s.IsPendingTransfer || s.StartTime >= minimumDate || s.CreationDate >= minimumDate));
 
-                        if (onlyErrors) sessionLogEvents = sessionLogEvents.Where(s => !string.IsNullOrEmpty(s.ErrorMessage));
+                            if (actionTypes != null) sessionLogEvents = sessionLogEvents.Where(s => actionTypes.Contains(s.ActionType));
 
-                        if (incomplete) sessionLogEvents = sessionLogEvents.Where(s => s.EndTime == DateTime.MinValue && !s.Cancelled);
+                            if (onlyErrors) sessionLogEvents = sessionLogEvents.Where(s => !string.IsNullOrEmpty(s.ErrorMessage));
 
-                        _cache = sessionLogEvents.OrderByDescending(s => s.CreationDate)
-                            .Skip(skip).Take(take)
-                            .ToList();
+                            if (incomplete) sessionLogEvents = sessionLogEvents.Where(s => s.EndTime == DateTime.MinValue && !s.Cancelled);
+
+                            _cache = sessionLogEvents.OrderByDescending(s => s.CreationDate)
+                                .Skip(skip).Take(take)
+                                .ToList();
+                            _cacheStale = false;
+                        }
                     }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
 
-            }
+                }
 
-            var result = _cache.Take(take).ToList();
-            return result;
+                var result = _cache.Take(take).ToList();
+                return result;
+            }
         }
 
         /// <summary>
@@ -306,12 +311,12 @@ namespace DataAccess
         /// </summary>
         public void Clear()
         {
-            ClearCache();
-
             try
             {
                 lock (_lock)
                 {
+                    ClearCache();
+
                     using (var context = new SqLiteDbContext(_configurationManager.Configuration.LocalStorageConnectionString))
                     {
                         context.SessionEvents.RemoveRange(context.SessionEvents);
@@ -348,6 +353,7 @@ namespace DataAccess
         private void ClearCache()
         {
             _cache.Clear();
+            _cacheStale = true;
         }
     }
 }
