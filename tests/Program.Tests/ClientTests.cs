@@ -45,13 +45,14 @@ namespace Program.Tests
         public async Task PasswordLogin_GivesTheDomainTokenToTheApiClients_AndReadsTheProfile()
         {
             string domain = null;
+            var profileDown = false;
             using (var server = new Listener(r =>
                 r.Path == "/getuserdomain.aspx" ? (200, "ann@example.com," + domain) :
                 r.Path.StartsWith("/api/devices/") ? (201, "") :
                 r.Path == "/api/domaintokens/" ? (r.Body.Contains("\"Password\":\"pw\"")
                     ? (200, "{\"Data\":{\"DomainTokens\":[{\"DomainUrl\":\"second.example\",\"DomainToken\":\"t2\"},{\"DomainUrl\":\"" + domain + "\",\"DomainToken\":\"t1\"}]}}")
                     : (400, "")) :
-                r.Path == "/api/users/userprofile/" ? (200, "{\"Data\":{\"Id\":\"u1\",\"FirstName\":\"Ann\",\"PrimaryCompany\":{\"Name\":\"Acme\"}}}") :
+                r.Path == "/api/users/userprofile/" ? (profileDown ? (500, "") : (200, "{\"Data\":{\"Id\":\"u1\",\"FirstName\":\"Ann\",\"PrimaryCompany\":{\"Name\":\"Acme\"}}}")) :
                 (404, "")))
             {
                 domain = server.Address;
@@ -70,6 +71,12 @@ namespace Program.Tests
                 Assert.Equal("Bearer t1", server.Requests.Last().Auth);
                 Assert.Equal(("Ann", "Acme", true), (profile.FirstName, profile.Company, profile.UserInMultipleCompanies));
                 Assert.False(string.IsNullOrEmpty(_config.Configuration.DeviceId));
+
+                // The login screen: a profile request that fails shows the error and lets the user try again.
+                profileDown = true;
+                var screen = new LoginViewModel(new EventAggregator(), login, _config, new WindowsCredentialManagerHelper(), new SkinningLabels());
+                Assert.False(await screen.Login("ann@example.com", "pw", true));
+                Assert.Equal((true, Resources.l_U101_message), (screen.CanLogin, screen.ErrorMessage));
             }
         }
 
@@ -101,6 +108,11 @@ namespace Program.Tests
             Invoke("Download", @"X:\Docs\Sub\c.txt");
             Assert.Equal(SyncType.DownloadOnce, c.Sync);
             Assert.Contains(c, docs.DownloadList);
+            // A file that is kept in sync stays so when it is downloaded.
+            var a = docs.Fileshare.Context.mFileList.Single(f => f.PublicName == "a.txt");
+            a.Sync = SyncType.Yes;
+            Invoke("Download", @"X:\Docs\a.txt");
+            Assert.Equal(SyncType.Yes, a.Sync);
 
             // The share comes from the core with None: the menu offers "on", and the toggle turns it on.
             var p = pics.Fileshare.Context.mFileList.Single();
@@ -122,6 +134,10 @@ namespace Program.Tests
 
             Assert.Equal("Docs (1)", core.Shares.Single(s => s.ShareId == "s2").AliasName);
             Assert.Equal("Docs (1)", list.Shares.Single(s => s.Id == "s2").Name);
+
+            // A name that is only part of another share's numbered name is free.
+            list.RenameShare(new BRIVABEX.ClientPC.Models.ShareListItem { Id = "s1", Name = "Doc" });
+            Assert.Equal("Doc", core.Shares.Single(s => s.ShareId == "s1").AliasName);
         }
 
         [Fact]

@@ -59,6 +59,13 @@ namespace Program.Tests
             Assert.Equal((14, "secret", LinkTypes.Preview, 3, LinkSharingOptions.CollaboratorsOnly),
                 (link.DaysToExpire, link.Password, link.PublicLinkType, link.DownloadLimit, link.SharingOptions));
             Assert.Equal("ann@example.com", link.Collaborators.Single().Email);
+
+            // A company default that no option offers: the first option is taken and the link is made.
+            var unlisted = new PublicLinkCreateViewModel(new SkinningLabels(), new MailListViewModel())
+                { CompanyInfo = new CompanyDto { CompanyDefault = new CompanyDefaultDto { PublicLinkExpireDefault = 90 } } };
+            ((IScreen)unlisted).Activate();
+            unlisted.Ok();
+            Assert.Equal(1, unlisted.PublicLinkSettings.DaysToExpire);
         }
 
         /// <summary>

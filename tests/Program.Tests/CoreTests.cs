@@ -128,6 +128,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void RefusedRenameAndFailedWrite_AreReported_AndLoseNoFile()
+        {
+            // a.txt is locked by another device: renaming it onto b.txt is refused, and b.txt stays.
+            var a = _core.Shares.Single().Fileshare.Context.mFileList.Single(f => f.PublicName == "a.txt");
+            a.IsFileLocked = true;
+            a.FileLock = new FileLock { IsLocked = true, DeviceId = "other" };
+            Assert.Equal(5, _drive.Raise(new CbfsRenameOrMoveFileEventArgs { FileName = @"\Docs\a.txt", NewFileName = @"\Docs\b.txt" }).ResultCode);
+            Assert.True(_drive.Raise(new CbfsGetFileInfoEventArgs { FileName = @"\Docs\b.txt" }).FileExists);
+
+            // b.txt's cache file can't be opened (a folder stands there): the write fails.
+            Directory.CreateDirectory(Path.Combine(_config.Configuration.TempFilePath, "s1", "b1"));
+            var data = Marshal.AllocHGlobal(1);
+            var write = _drive.Raise(new CbfsWriteFileEventArgs { FileName = @"\Docs\b.txt", BytesToWrite = 1, Buffer = data });
+            Marshal.FreeHGlobal(data);
+            Assert.NotEqual(0, write.ResultCode);
+
+            // A link asked for outside every share is refused, not thrown.
+            _core.CreatePublicLink(@"\Gone\x.txt", false);
+        }
+
+        [Fact]
         public void CloseGarleVo_UnmountsAndRemovesTheDrive()
         {
             _core.CloseGarleVo(false);

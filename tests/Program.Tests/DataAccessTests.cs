@@ -50,6 +50,24 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void CachedPage_ShowsNewAndDeletedEvents()
+        {
+            var log = new SessionDataAccess(_config);
+            var now = DateTime.Now;
+            log.Save(Event("f1", ActionType.Upload, now.AddMinutes(-2)), true);
+            Assert.Equal(new[] { "f1" }, Names(log.GetCurrentSessionEvents(null, false, false, 1, 10, false)));
+
+            // The same page asked for again, as the session log refreshes it: newest first.
+            log.Save(Event("f2", ActionType.Upload, now.AddMinutes(-1)), true);
+            Assert.Equal(new[] { "f2", "f1" }, Names(log.GetCurrentSessionEvents(null, false, false, 1, 10, false)));
+
+            var deleted = Event("f2", ActionType.Upload, DateTime.MinValue);
+            deleted.IsDeleted = true;
+            log.Save(deleted, false);
+            Assert.Equal(new[] { "f1" }, Names(log.GetCurrentSessionEvents(null, false, false, 1, 10, false)));
+        }
+
+        [Fact]
         public void Save_MergesIntoOpenRows()
         {
             var log = new SessionDataAccess(_config);

@@ -73,6 +73,23 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void Login_SendsAnAddressAndATokenWithPlusSignsAsTheyAre()
+        {
+            using (var server = new TestServer(c => c.Request.Url.AbsolutePath == "/" ? new byte[0] :
+                c.Request.QueryString["userEmail"] == "ann+1@example.com" && c.Request.QueryString["token"] == "a+b/c=" ? Encoding.UTF8.GetBytes(Profile) : null))
+            {
+                var connector = Connector(server.Url, false, _ => { });
+                connector.Token = "a+b/c=";
+                connector.StartConnection(new ClientInfo { UserId = "ann+1@example.com" }, 60000);
+
+                var cookie = connector.GetCookie();
+                connector.StopConnection();
+
+                Assert.Equal("auth-1", cookie?.Value);
+            }
+        }
+
         private static GatewayConnector Connector(string url, bool oauth, Action<GatewayConnector> loginOk) =>
             new GatewayConnector(new Log(), new Log(), url, _ => { }, loginOk, (e, c) => { }, oauth, new Tokens())
             {

@@ -48,6 +48,10 @@ namespace Program.Tests
             Assert.True(File.Exists(Path.Combine(dst, "ShellContextMenu.dll")));
             Assert.Contains("Installer finished.", File.ReadAllText(Path.Combine(dst, "log.txt")));
 
+            // Installing again over the same version keeps the menu's library in place.
+            Assert.Equal(ApplicationComponents.None, Run(false, src, dst).FailedComponents);
+            Assert.True(File.Exists(Path.Combine(dst, "ShellContextMenu.dll")));
+
             var removed = Run(true, src, dst);
             Assert.True(removed.Success);
             Assert.Equal(new[] { false, false, false }, Installed(src, dst));

@@ -146,6 +146,17 @@ namespace Program.Tests
             Assert.Contains("\"PublicName\":\"new.txt\"", post.Body);
             Assert.Equal(new[] { "abc", "bc" }, _requests.Where(r => r.Path == "/upload/1").Select(r => r.Body));
             lock (_sessions.Pushed) Assert.Contains(_sessions.Pushed, s => s.FileName == "new.txt" && s.ActionType == ActionType.LocalAddFile);
+
+            // A file over one chunk (1 MB here, 1,000,000 bytes): no request carries more than the chunk.
+            var big = _drive.Raise(new CbfsCreateFileEventArgs { FileName = @"\Docs\big.txt", Attributes = (long)FileAttributes.Normal });
+            _drive.Raise(new CbfsSetFileSizeEventArgs { FileName = @"\Docs\big.txt", FileContext = big.FileContext, Size = 1100000 });
+            data = Marshal.AllocHGlobal(1100000);
+            Marshal.Copy(Enumerable.Repeat((byte)'x', 1100000).ToArray(), 0, data, 1100000);
+            _drive.Raise(new CbfsWriteFileEventArgs { FileName = @"\Docs\big.txt", FileContext = big.FileContext, BytesToWrite = 1100000, Buffer = data });
+            Marshal.FreeHGlobal(data);
+            _drive.Raise(new CbfsCloseFileEventArgs { FileName = @"\Docs\big.txt", FileContext = big.FileContext });
+            Assert.True(Wait(() => _uploads >= 3, 30));
+            lock (_requests) Assert.All(_requests.Where(r => r.Path == "/upload/1"), r => Assert.True(r.Body.Length <= 1000000));
         }
 
         [Fact]

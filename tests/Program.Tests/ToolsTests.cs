@@ -102,5 +102,29 @@ namespace Program.Tests
             Assert.Null(User(mountPoints + "##ours"));
             Assert.NotNull(User(mountPoints + "##other"));
         }
+
+        [Fact]
+        public void Uninstaller_recovers_cached_files_with_long_paths_and_goes_on_without_a_configuration()
+        {
+            typeof(InitializeUninstall).GetField("LogPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.GetTempFileName());
+            var uninstall = new InitializeUninstall();
+            var config = typeof(InitializeUninstall).GetField("Config", BindingFlags.NonPublic | BindingFlags.Static);
+            void Call(string method) => typeof(InitializeUninstall).GetMethod(method, Private).Invoke(uninstall, null);
+
+            // A cached upload whose meta file's path is over 249 characters goes to the recovered files.
+            var root = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N"));
+            var cache = Directory.CreateDirectory(Path.Combine(root, new string('c', 150))).FullName;
+            var upload = new string('u', 74);
+            File.WriteAllText(Path.Combine(cache, upload), "content");
+            File.WriteAllText(Path.Combine(cache, upload + "-report.pdf.RFMETA"), "");
+            config.SetValue(null, new Common.ClientPcConfiguration { FilePath = cache, DataDrive = root });
+            Call("DeleteFromFilePath");
+            Assert.Equal("content", File.ReadAllText(Path.Combine(root, "IxrevexFileCache", "FilesMissingFolder", "-report.pdf")));
+
+            // A configuration that could not be read: each step logs its failure and the uninstall goes on.
+            config.SetValue(null, null);
+            foreach (var step in new[] { "DeleteFromFilePath", "DeleteFromTmpFolder", "DeleteFileCacheFolder", "DeleteLogRfFolder" })
+                Call(step);
+        }
     }
 }
