@@ -75,12 +75,12 @@ namespace Installer.Common.Components
         /// </summary>
         public bool CheckInstalled()
         {
-            this.Log.WriteMessage(string.Format("--- {0}: checking if installed", (object)this.Name));
+            this.Log.WriteMessage(string.Format("--- {0}: checking if installed", this.Name));
             if (!this.m_fileSystemHelper.FileExists(this.DestinationHandlerDllPath) || !this.m_fileSystemHelper.FileExists(this.DestinationSharpShellDllPath))
             {
-                this.Log.WriteMessage(string.Format("--- {0}: one of the dlls is missing", (object)this.Name));
-                this.Log.WriteMessage(string.Format("IconHandler dll path checked: {0}", (object)this.DestinationHandlerDllPath));
-                this.Log.WriteMessage(string.Format("SharpShell dll path checked: {0}", (object)this.DestinationSharpShellDllPath));
+                this.Log.WriteMessage(string.Format("--- {0}: one of the dlls is missing", this.Name));
+                this.Log.WriteMessage(string.Format("IconHandler dll path checked: {0}", this.DestinationHandlerDllPath));
+                this.Log.WriteMessage(string.Format("SharpShell dll path checked: {0}", this.DestinationSharpShellDllPath));
                 return false;
             }
             // Only the handler's version is compared; the SharpShell library is checked for
@@ -94,7 +94,7 @@ namespace Installer.Common.Components
                 return false;
             }
               
-            this.Log.WriteMessage(string.Format("--- {0}: checking if registered", (object)this.Name));
+            this.Log.WriteMessage(string.Format("--- {0}: checking if registered", this.Name));
             return this.IsShellRegistered();
         }
 
@@ -150,7 +150,7 @@ namespace Installer.Common.Components
             }
 
             Log.WriteMessage("OverlayFileLockIcon Extensions copy starts");
-            Log.WriteMessage(string.Format("From {0} to {1}{2}", (object)this.SourceHandlerDllPath, (object)Environment.NewLine, (object)this.DestinationHandlerDllPath));
+            Log.WriteMessage(string.Format("From {0} to {1}{2}", this.SourceHandlerDllPath, Environment.NewLine, this.DestinationHandlerDllPath));
             this.CopyDll(this.SourceHandlerDllPath, this.DestinationHandlerDllPath);
             this.CopyDll(this.SourceSharpShellDllPath, this.DestinationSharpShellDllPath);
         }
@@ -160,11 +160,11 @@ namespace Installer.Common.Components
             try
             {
                 // The copy is retried through RetryHelper; a failure is logged and rethrown.
-                RetryHelper.Execute((Action)(() => this.m_fileSystemHelper.CopyFile(sourcePath, destinationPath)));
+                RetryHelper.Execute(() => this.m_fileSystemHelper.CopyFile(sourcePath, destinationPath));
             }
             catch (Exception ex)
             {
-                this.Log.WriteError(string.Format("Could not copy file ({0})", (object)destinationPath), ex);
+                this.Log.WriteError(string.Format("Could not copy file ({0})", destinationPath), ex);
                 throw;
             }
         }
@@ -177,12 +177,12 @@ namespace Installer.Common.Components
                 // helper.
                 if (!File.Exists(dllPath))
                     return;
-                Log.WriteMessage(string.Format("Trying to delete existing file ({0})", (object)dllPath));
-                RetryHelper.Execute((Action)(() => this.m_fileSystemHelper.DeleteFile(dllPath)));
+                Log.WriteMessage(string.Format("Trying to delete existing file ({0})", dllPath));
+                RetryHelper.Execute(() => this.m_fileSystemHelper.DeleteFile(dllPath));
             }
             catch (Exception ex)
             {
-                this.Log.WriteError(string.Format("Could not delete current file ({0})", (object)dllPath), ex);
+                this.Log.WriteError(string.Format("Could not delete current file ({0})", dllPath), ex);
             }
         }
 
@@ -215,27 +215,27 @@ namespace Installer.Common.Components
                 {
                     if (subKey == null)
                     {
-                        this.Log.WriteMessage(string.Format("--- {0}: {1} not found", (object)this.Name, (object)FileIconOverlay.regPathOverlay));
+                        this.Log.WriteMessage(string.Format("--- {0}: {1} not found", this.Name, FileIconOverlay.regPathOverlay));
                         return false;
                     }
                 }
                 // Doubled braces in the format string produce literal braces, for example
                 // {2D54C9B5-...}.
-                using (IRegistryKey subKey = view.OpenSubKey(string.Format(@"Software\Classes\CLSID\{{{0}}}", (object)FileIconOverlay.typeGuid), false))
+                using (IRegistryKey subKey = view.OpenSubKey(string.Format(@"Software\Classes\CLSID\{{{0}}}", FileIconOverlay.typeGuid), false))
                 {
                     if (subKey == null)
                     {
-                        this.Log.WriteMessage(string.Format("--- {0}: classes key not found", (object)this.Name));
+                        this.Log.WriteMessage(string.Format("--- {0}: classes key not found", this.Name));
                         return false;
                     }
                     using (IRegistryKey openSubKey = subKey.OpenSubKey("InprocServer32", false))
                     {
                         if (openSubKey != null)
                         {
-                            this.Log.WriteMessage(string.Format("--- {0}: classes key found and complete", (object)this.Name));
+                            this.Log.WriteMessage(string.Format("--- {0}: classes key found and complete", this.Name));
                             return true;
                         }
-                        this.Log.WriteMessage(string.Format("--- {0}: classes key found, but incomplete", (object)this.Name));
+                        this.Log.WriteMessage(string.Format("--- {0}: classes key found, but incomplete", this.Name));
                         return false;
                     }
                 }
@@ -249,7 +249,7 @@ namespace Installer.Common.Components
                 Log.WriteMessage("InstallServer -> OpenBaseKey RegistryHive.LocalMachine");
                 using (var key = this.m_registry.OpenMachineHiveNoWow(true))
                 {
-                    string strReg = string.Format(@"Software\Classes\CLSID\{{{0}}}", (object)FileIconOverlay.typeGuid);
+                    string strReg = string.Format(@"Software\Classes\CLSID\{{{0}}}", FileIconOverlay.typeGuid);
 
                     RegisterServer(key, strReg);
 
@@ -258,17 +258,17 @@ namespace Installer.Common.Components
                     if (Environment.Is64BitOperatingSystem)
                     {
                         Log.WriteMessage("Registering in WOW node.");
-                        strReg = string.Format(@"Software\WOW6432Node\Classes\CLSID\{{{0}}}", (object)FileIconOverlay.typeGuid);
+                        strReg = string.Format(@"Software\WOW6432Node\Classes\CLSID\{{{0}}}", FileIconOverlay.typeGuid);
 
                         RegisterServer(key, strReg);
                     }
                     Log.WriteMessage(@"RegisterOverlayIdentifiers -> Create Key -> strReg: SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\  FileIconOverlayHandler");
-                    using (var subKey = key.CreateSubKey((string)FileIconOverlay.regPathOverlay))
+                    using (var subKey = key.CreateSubKey(FileIconOverlay.regPathOverlay))
                     {
                         Log.WriteMessage(@"RegisterOverlayIdentifiers -> Set value -> strReg:SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\  FileIconOverlayHandler");
                         // The overlay identifier's default value holds the braced CLSID that
                         // points back to the registration above.
-                        subKey?.SetValue("", (object)string.Format("{{{0}}}", (object)FileIconOverlay.typeGuid));
+                        subKey?.SetValue("", string.Format("{{{0}}}", FileIconOverlay.typeGuid));
                     }
                 }
             }
@@ -288,31 +288,31 @@ namespace Installer.Common.Components
             using (var subKey1 = root.CreateSubKey(subkeyPath))
             {
                 Log.WriteMessage("InstallServer -> SetValue -> strReg:" + subkeyPath);
-                subKey1?.SetValue("", (object)"FileIconOverlayHandler.FileIconOverlayHandler");
+                subKey1?.SetValue("", "FileIconOverlayHandler.FileIconOverlayHandler");
 
                 // Lines on subKey1 after the first are not null-conditional, so a null from
                 // CreateSubKey would throw here and fail the install.
                 var categoriesKey = subKey1.CreateSubKey("Implemented Categories");
-                categoriesKey?.CreateSubKey(string.Format("{{{0}}}", (object)"62C8FE65-4EBB-45e7-B440-6E39B2CDBF29"));
+                categoriesKey?.CreateSubKey(string.Format("{{{0}}}", "62C8FE65-4EBB-45e7-B440-6E39B2CDBF29"));
 
                 var serverKey = subKey1.CreateSubKey("InprocServer32");
-                serverKey?.SetValue("", (object)"mscoree.dll");
-                serverKey?.SetValue("Assembly", (object)"FileIconOverlayHandler, Version=1.1.1.0, Culture=neutral, PublicKeyToken=0bc5f75fd53a6fe4");
-                serverKey?.SetValue("Class", (object)"FileIconOverlayHandler.FileIconOverlayHandler");
-                serverKey?.SetValue("CodeBase", (object)string.Format("file:///{0}", (object)this.DestinationHandlerDllPath));
-                Log.WriteMessage(string.Format("Registered dll {0}", (object)this.DestinationHandlerDllPath));
-                serverKey?.SetValue("RuntimeVersion", (object)"v4.0.30319");
-                serverKey?.SetValue("ThreadingModel", (object)"Both");
+                serverKey?.SetValue("", "mscoree.dll");
+                serverKey?.SetValue("Assembly", "FileIconOverlayHandler, Version=1.1.1.0, Culture=neutral, PublicKeyToken=0bc5f75fd53a6fe4");
+                serverKey?.SetValue("Class", "FileIconOverlayHandler.FileIconOverlayHandler");
+                serverKey?.SetValue("CodeBase", string.Format("file:///{0}", this.DestinationHandlerDllPath));
+                Log.WriteMessage(string.Format("Registered dll {0}", this.DestinationHandlerDllPath));
+                serverKey?.SetValue("RuntimeVersion", "v4.0.30319");
+                serverKey?.SetValue("ThreadingModel", "Both");
 
                 var versionKey = serverKey?.CreateSubKey("1.1.1.0");
                 versionKey?.SetValue("Assembly", "FileIconOverlayHandler, Version=1.1.1.0, Culture=neutral, PublicKeyToken=0bc5f75fd53a6fe4");
                 versionKey?.SetValue("Class", "FileIconOverlayHandler.FileIconOverlayHandler");
-                versionKey?.SetValue("CodeBase", string.Format("file:///{0}", (object)this.DestinationHandlerDllPath));
-                Log.WriteMessage(string.Format("Registered dll {0}", (object)this.DestinationHandlerDllPath));
+                versionKey?.SetValue("CodeBase", string.Format("file:///{0}", this.DestinationHandlerDllPath));
+                Log.WriteMessage(string.Format("Registered dll {0}", this.DestinationHandlerDllPath));
                 versionKey?.SetValue("RuntimeVersion", "v4.0.30319");
 
                 var progIdKey = subKey1.CreateSubKey("ProgId");
-                progIdKey?.SetValue("", (object)"FileIconOverlayHandler.FileIconOverlayHandler");
+                progIdKey?.SetValue("", "FileIconOverlayHandler.FileIconOverlayHandler");
             }
         }
 
@@ -324,7 +324,7 @@ namespace Installer.Common.Components
         {
             try
             {
-                string strReg = string.Format(@"Software\Classes\CLSID\{{{0}}}", (object)FileIconOverlay.typeGuid);
+                string strReg = string.Format(@"Software\Classes\CLSID\{{{0}}}", FileIconOverlay.typeGuid);
 
                 using (IRegistryKey registryKey = this.m_registry.OpenMachineHiveNoWow(true))
                 {
@@ -335,7 +335,7 @@ namespace Installer.Common.Components
                     Log.WriteMessage("UninstallServer  -> Key Deleted");
                     if (Environment.Is64BitOperatingSystem)
                     {
-                        strReg = string.Format(@"Software\WOW6432Node\Classes\CLSID\{{{0}}}", (object)FileIconOverlay.typeGuid);
+                        strReg = string.Format(@"Software\WOW6432Node\Classes\CLSID\{{{0}}}", FileIconOverlay.typeGuid);
                         Log.WriteMessage("UninstallServer  -> Delete SpecialKey for 64 serReg: " + strReg);
                         registryKey.DeleteSubKeyTree(strReg, false);
                         Log.WriteMessage("UninstallServer  -> SpecialKey Deleted");
