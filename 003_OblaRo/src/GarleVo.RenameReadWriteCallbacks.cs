@@ -54,7 +54,6 @@ namespace OblaRo
 
                 pubName = vFile.PublicName;
 
-                //3. What happens if a file is renamed with extension filename.~tmp?
                 bool hasTildeExtension = pubName.Contains('~');
 
                 // The lock handover runs before any checks, so it happens even when the rename is
