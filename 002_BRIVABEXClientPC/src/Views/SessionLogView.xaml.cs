@@ -4,11 +4,7 @@ using BRIVABEX.ClientPC.ViewModels;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows;
-using System.Windows.Data;
-using BRIVABEX.ClientPC.ViewModels;
 using BRIVABEX.ClientPC.UIL;
-using BRIVABEX.ClientPC.Models;
-using BRIVABEX.ClientPC.Controls;
 
 namespace BRIVABEX.ClientPC.Views
 {
