@@ -260,7 +260,7 @@ namespace OblaRo
             long totalRead = 0;
 
             //how far we are with uploading ( so we dont update the bar every 102400 loop
-            int lastPercentWOakk = 0;
+            int lastPercentShown = 0;
 
             //How far have if reached before we ask for more
             double ChunkSizeInBytes = ByteSize.FromMegaBytes(_skinningLabels.UploadChunkSizeMb).Bytes;
@@ -357,14 +357,14 @@ namespace OblaRo
                             requestStream.Write(buffer, 0, length);
                             totalRead = totalRead + length;
 
-                            int lastPprocent = totalRead == 0 ? 0 : (int)Math.Floor(((double)totalRead / (double)actualLength) * 100);
+                            int percent = totalRead == 0 ? 0 : (int)Math.Floor(((double)totalRead / (double)actualLength) * 100);
 
-                            if (lastPprocent != lastPercentWOakk)
+                            if (percent != lastPercentShown)
                             {
-                                lastPercentWOakk = lastPprocent;
-                                lastProcentToBar = lastPercentWOakk;
+                                lastPercentShown = percent;
+                                lastProcentToBar = lastPercentShown;
 
-                                SetBarMovingToUi(totalRead, lastPercentWOakk, managedShare, fileJournalEvent.RfVirtualFile.PublicName);
+                                SetBarMovingToUi(totalRead, lastPercentShown, managedShare, fileJournalEvent.RfVirtualFile.PublicName);
                             }
 
                             // The first request of a file over 3 MB stops after the first 100 KB
@@ -385,7 +385,7 @@ namespace OblaRo
                             // sent, and the next position is taken from the stream.
                             if (blnPauseUpload == true)
                             {
-                                SetBarMovingToUi(totalRead, lastPercentWOakk, managedShare, fileJournalEvent.RfVirtualFile.PublicName);
+                                SetBarMovingToUi(totalRead, lastPercentShown, managedShare, fileJournalEvent.RfVirtualFile.PublicName);
                                 isPartlyUpload = true;
                                 stopwatchUpload.Reset();
                                 break;

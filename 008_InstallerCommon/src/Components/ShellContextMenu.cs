@@ -159,10 +159,10 @@ namespace Installer.Common.Components {
         /// 64-bit OS); any single missing key means not registered.
         /// </summary>
         private bool HasRegistryEntry() {
-            var has = this.ShellIsRegistered(clsidPath);
-            var hasInom = !Environment.Is64BitOperatingSystem || this.ShellIsRegistered(sysWowClsidPath);
-            var hasShort = this.ShellIsRegistered(shortClsidPath);
-            return has && hasInom && hasShort;
+            var hasClsid = this.ShellIsRegistered(clsidPath);
+            var hasWowClsid = !Environment.Is64BitOperatingSystem || this.ShellIsRegistered(sysWowClsidPath);
+            var hasShortClsid = this.ShellIsRegistered(shortClsidPath);
+            return hasClsid && hasWowClsid && hasShortClsid;
         }
 
         /// <summary>
