@@ -458,8 +458,8 @@ namespace PcUninstaller
         {
             try
             {
-                string base2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
-                string parentPath = GetParentPath(base2);
+                string baseDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
+                string parentPath = GetParentPath(baseDirectory);
                 parentPath = GetParentPath(parentPath);
                 WriteTolog("GetInstallationPath -> path: " + parentPath);
                 return parentPath;
@@ -480,22 +480,21 @@ namespace PcUninstaller
         /// </summary>
         private string GoBackInPath(int steps, string originalPath)
         {
-            string text = string.Empty;
+            string shortenedPath = string.Empty;
             try
             {
-                text = (from s1 in originalPath.Split(Path.DirectorySeparatorChar).Reverse()
-                        .Skip(steps)
-                        .Reverse()
-                        select s1)
-                       .Aggregate((string s1, string s2) => $"{s1}{Path.DirectorySeparatorChar}{s2}");
+                shortenedPath = (from s1 in originalPath.Split(Path.DirectorySeparatorChar).Reverse()
+                                 .Skip(steps)
+                                 .Reverse()
+                                 select s1)
+                                .Aggregate((string s1, string s2) => $"{s1}{Path.DirectorySeparatorChar}{s2}");
             }
             catch (Exception ex)
             {
                 failedList.Add(1);
                 WriteTolog("FAIL: GoBackInPath " + ex);
             }
-            string result = text;
-            return result;
+            return shortenedPath;
         }
 
         private ClientPcConfiguration LoadConfig()
@@ -503,21 +502,21 @@ namespace PcUninstaller
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
             // This resolves to <parent of install folder>\RfUserData\ClientPcConfiguration.cfg,
             // the same folder that DeleteRfUserData reaches through "..\..".
-            string text = GoBackInPath(3, path);
-            text = Path.Combine(text, rFUserData, "ClientPcConfiguration.cfg");
+            string configFilePath = GoBackInPath(3, path);
+            configFilePath = Path.Combine(configFilePath, rFUserData, "ClientPcConfiguration.cfg");
             ClientPcConfigurationManager clientPcConfigurationManager = new ClientPcConfigurationManager(new WindowsCredentialManagerHelper(), null);
             // The manager's configuration is used when the file does not exist. A read or parse
             // failure returns null, and then every Config-based deletion step fails inside its own
             // catch.
             ClientPcConfiguration result = clientPcConfigurationManager.Configuration;
-            WriteTolog("Loading Config File from: " + text);
+            WriteTolog("Loading Config File from: " + configFilePath);
             try
             {
-                if (File.Exists(text))
+                if (File.Exists(configFilePath))
                 {
-                    string text2 = File.ReadAllText(text);
-                    WriteTolog("Reading config file " + text2);
-                    result = JsonConvert.DeserializeObject<ClientPcConfiguration>(text2);
+                    string configJson = File.ReadAllText(configFilePath);
+                    WriteTolog("Reading config file " + configJson);
+                    result = JsonConvert.DeserializeObject<ClientPcConfiguration>(configJson);
                 }
             }
             catch (Exception ex)
@@ -632,19 +631,19 @@ namespace PcUninstaller
                 {
                     while (enumerator.MoveNext())
                     {
-                        string text = enumerator.Current;
+                        string folder = enumerator.Current;
                         // FirstTime is kept because it holds the running uninstaller. Any folder
                         // whose name ends in "Logs" is kept too.
-                        if (text.Equals(Path.Combine(InstallationLocation, "FirstTime")))
+                        if (folder.Equals(Path.Combine(InstallationLocation, "FirstTime")))
                         {
                             WriteTolog("FirstTime folder skipped: contains uninstaller.exe");
                         }
-                        else if (!text.EndsWith("Logs"))
+                        else if (!folder.EndsWith("Logs"))
                         {
-                            WriteTolog("Deleting folder: " + text);
+                            WriteTolog("Deleting folder: " + folder);
                             // One failing folder aborts the rest of the loop, because the try
                             // surrounds the whole enumeration.
-                            Directory.Delete(text, true);
+                            Directory.Delete(folder, true);
                         }
                     }
                 }
@@ -739,28 +738,26 @@ namespace PcUninstaller
                 string[] directories = Directory.GetDirectories(Config.FilePath);
                 if (directories.Any())
                 {
-                    string[] array = directories;
-                    foreach (string directory in array)
+                    foreach (string directory in directories)
                     {
                         string[] files = Directory.GetFiles(directory);
-                        string[] array2 = files;
-                        foreach (string text in array2)
+                        foreach (string file in files)
                         {
                             try
                             {
-                                FileInfo fileInfo = new FileInfo(text);
+                                FileInfo fileInfo = new FileInfo(file);
                                 // A file is moved up only if no file with the same name is already
                                 // there. Files left behind are deleted with FilePath.
-                                string text2 = Path.Combine(Config.FilePath, fileInfo.Name);
-                                if (!File.Exists(text2))
+                                string targetFile = Path.Combine(Config.FilePath, fileInfo.Name);
+                                if (!File.Exists(targetFile))
                                 {
-                                    File.Move(text, text2);
+                                    File.Move(file, targetFile);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 failedList.Add(1);
-                                WriteTolog("FAIL: Moving files for FilesToRecover -> path:" + text + Environment.NewLine + " execption: " + ex.GetBaseException());
+                                WriteTolog("FAIL: Moving files for FilesToRecover -> path:" + file + Environment.NewLine + " execption: " + ex.GetBaseException());
                             }
                         }
                     }
@@ -798,17 +795,17 @@ namespace PcUninstaller
             try
             {
                 string parentPath = GetParentPath(Config.FilePath);
-                string parentPath2 = GetParentPath(parentPath);
-                if (string.IsNullOrEmpty(parentPath2))
+                string fileCacheFolder = GetParentPath(parentPath);
+                if (string.IsNullOrEmpty(fileCacheFolder))
                 {
                     failedList.Add(1);
                     WriteTolog("FAIL: DeleteLogRfFolder -> Can't find Ixrevex file cache folder path ");
                     return;
                 }
-                if (Directory.Exists(parentPath2))
+                if (Directory.Exists(fileCacheFolder))
                 {
-                    WriteTolog("DeleteLogRfFolder -> Remove DeleteFileCacheFolder path: " + parentPath2);
-                    Directory.Delete(parentPath2, true);
+                    WriteTolog("DeleteLogRfFolder -> Remove DeleteFileCacheFolder path: " + fileCacheFolder);
+                    Directory.Delete(fileCacheFolder, true);
                 }
             }
             catch (Exception ex)
@@ -875,7 +872,7 @@ namespace PcUninstaller
 
         private void RemoveShortCuts()
         {
-            string text = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string shortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             string name = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + dirName;
             try
             {
@@ -884,17 +881,17 @@ namespace PcUninstaller
                 RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(name, true);
                 if (registryKey != null)
                 {
-                    string text2 = registryKey.GetValue("DisplayName").ToString();
-                    WriteTolog("RemoveShortCuts at: Desktop  path: " + text2);
-                    if (!string.IsNullOrEmpty(text2))
+                    string displayName = registryKey.GetValue("DisplayName").ToString();
+                    WriteTolog("RemoveShortCuts at: Desktop  path: " + displayName);
+                    if (!string.IsNullOrEmpty(displayName))
                     {
-                        text = text + "\\" + text2 + ".lnk";
-                        if (File.Exists(text))
+                        shortcutPath = shortcutPath + "\\" + displayName + ".lnk";
+                        if (File.Exists(shortcutPath))
                         {
-                            File.Delete(text);
+                            File.Delete(shortcutPath);
                         }
                     }
-                    RemoveFavIcon(text2);
+                    RemoveFavIcon(displayName);
                 }
             }
             catch (Exception ex)
@@ -906,10 +903,10 @@ namespace PcUninstaller
 
         private void RemoveFavIcon(string name)
         {
-            string text = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Links\\" + name + ".lnk";
-            if (File.Exists(text))
+            string linkPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Links\\" + name + ".lnk";
+            if (File.Exists(linkPath))
             {
-                File.Delete(text);
+                File.Delete(linkPath);
             }
         }
 
@@ -972,21 +969,19 @@ namespace PcUninstaller
                 string[] subKeyNames = registryKey?.GetSubKeyNames();
                 if (subKeyNames != null)
                 {
-                    string[] array = subKeyNames;
-                    foreach (string text in array)
+                    foreach (string subKeyName in subKeyNames)
                     {
-                        using (RegistryKey registryKey2 = registryKey.OpenSubKey(text, true))
+                        using (RegistryKey subKey = registryKey.OpenSubKey(subKeyName, true))
                         {
-                            string[] valueNames = registryKey2?.GetValueNames();
+                            string[] valueNames = subKey?.GetValueNames();
                             if (valueNames != null)
                             {
-                                string[] array2 = valueNames;
-                                foreach (string name in array2)
+                                foreach (string name in valueNames)
                                 {
-                                    object value = registryKey2.GetValue(name);
+                                    object value = subKey.GetValue(name);
                                     if (value != null && (string)value == "IxreVex")
                                     {
-                                        registryKey.DeleteSubKeyTree(text);
+                                        registryKey.DeleteSubKeyTree(subKeyName);
                                         break;
                                     }
                                 }
@@ -999,7 +994,7 @@ namespace PcUninstaller
 
         private void RemoveApplicationRegistryKeys()
         {
-            string[] array = new string[4]
+            string[] registryKeyPaths = new string[4]
             {
                 "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\IxrevexV2",
                 "Software\\Microsoft\\Windows\\CurrentVersion\\Run\\IxrevexV2",
@@ -1008,12 +1003,12 @@ namespace PcUninstaller
             };
             // Order: Run, the application key and the Office key first, and the Uninstall entry
             // last.
-            List<string> list = new List<string>();
-            list.Add(array[1]);
-            list.Add(array[2]);
-            list.Add(array[3]);
-            list.Add(array[0]);            
-            foreach (string regDir in list)
+            List<string> orderedKeyPaths = new List<string>();
+            orderedKeyPaths.Add(registryKeyPaths[1]);
+            orderedKeyPaths.Add(registryKeyPaths[2]);
+            orderedKeyPaths.Add(registryKeyPaths[3]);
+            orderedKeyPaths.Add(registryKeyPaths[0]);            
+            foreach (string regDir in orderedKeyPaths)
             {
                 WriteTolog("RemoveRegistryKeys -> Remove in reg:  CurrentUser-" + regDir);
                 RemoveRegistryKey(regDir);
@@ -1178,17 +1173,17 @@ namespace PcUninstaller
 
         private void RemovingCheck(string strReg1, string strReg2, string strReg3)
         {
-            List<string> list = new List<string>();
-            list.Add(strReg1);
-            list.Add(strReg2);
-            list.Add(strReg3);
-            foreach (string text in list)
+            List<string> keyPaths = new List<string>();
+            keyPaths.Add(strReg1);
+            keyPaths.Add(strReg2);
+            keyPaths.Add(strReg3);
+            foreach (string keyPath in keyPaths)
             {
-                WriteTolog("Removing check:" + text);
-                if (!CheckRegistryKeyIsDeleted(text))
+                WriteTolog("Removing check:" + keyPath);
+                if (!CheckRegistryKeyIsDeleted(keyPath))
                 {
                     failedList.Add(1);
-                    WriteTolog("CHECK DETECT: FileLockOverlay has NOT been removed: " + text);
+                    WriteTolog("CHECK DETECT: FileLockOverlay has NOT been removed: " + keyPath);
                 }
             }
         }
@@ -1206,9 +1201,9 @@ namespace PcUninstaller
                     result = registryKey == null;
                 }
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                WriteTolog("FAIL: CheckRegistryKeyIsDeleted  " + Environment.NewLine + arg.GetBaseException());
+                WriteTolog("FAIL: CheckRegistryKeyIsDeleted  " + Environment.NewLine + ex.GetBaseException());
             }
             return result;
         }
@@ -1263,20 +1258,20 @@ namespace PcUninstaller
             {
                 try
                 {
-                    string text = commandLineArgs[i].ToLower();
-                    if (text.Equals("/s") || text.Equals("/abort"))
+                    string argument = commandLineArgs[i].ToLower();
+                    if (argument.Equals("/s") || argument.Equals("/abort"))
                     {
-                        arguments.Add(text, string.Empty);
+                        arguments.Add(argument, string.Empty);
                     }
                     else if (i >= 0 && i < commandLineArgs.Length)
                     {
-                        string text2 = commandLineArgs[i].ToLower();
+                        string name = commandLineArgs[i].ToLower();
                         string value = commandLineArgs[i + 1].ToLower();
-                        if (text2.StartsWith("/"))
+                        if (name.StartsWith("/"))
                         {
-                            text2 = text2.Replace("/", string.Empty);
+                            name = name.Replace("/", string.Empty);
                         }
-                        arguments.Add(text2, value);
+                        arguments.Add(name, value);
                         i++;
                     }
                     else
@@ -1305,14 +1300,14 @@ namespace PcUninstaller
         {
             try
             {
-                string str = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
-                string str2 = $"NewIxreVexUninstallerLog{DateTime.Now.ToString("yyyy-MM-dd_HH_mm_ss")}.txt";
-                LogPath = str + "RfUninstallerLogs\\";
-                string text = LogPath;
-                text += str2;
-                if (File.Exists(text))
+                string systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+                string fileName = $"NewIxreVexUninstallerLog{DateTime.Now.ToString("yyyy-MM-dd_HH_mm_ss")}.txt";
+                LogPath = systemRoot + "RfUninstallerLogs\\";
+                string logFile = LogPath;
+                logFile += fileName;
+                if (File.Exists(logFile))
                 {
-                    FileStream fileStream = File.Create(text);
+                    FileStream fileStream = File.Create(logFile);
                     fileStream.Close();
                 }
                 else
@@ -1322,10 +1317,10 @@ namespace PcUninstaller
                         DirectoryInfo directoryInfo = Directory.CreateDirectory(LogPath);
                         directoryInfo.Attributes = (FileAttributes.Hidden | FileAttributes.Directory);
                     }
-                    FileStream fileStream2 = File.Create(text);
-                    fileStream2.Close();
+                    FileStream fileStream = File.Create(logFile);
+                    fileStream.Close();
                 }
-                LogPath += str2;
+                LogPath += fileName;
             }
             catch (Exception ex)
             {
@@ -1362,15 +1357,15 @@ namespace PcUninstaller
                 WriteTolog("CHECK DETECT: key NOT has been removed in REG , path: " + strReg);
             WriteTolog("Uninstall  RightClickMenu -> Unregister remaining");
 
-            List<string> list = new List<string>();
-            list.Add("*");
-            list.Add("Directory");
-            list.Add("Drive");
+            List<string> types = new List<string>();
+            types.Add("*");
+            types.Add("Directory");
+            types.Add("Drive");
             
             Unregister("*", "5C145051-5E59-4E7B-A256-4A589D283A86");
             Unregister("Directory", "5C145051-5E59-4E7B-A256-4A589D283A86");
             Unregister("Drive", "5C145051-5E59-4E7B-A256-4A589D283A86");
-            foreach (string item in list)
+            foreach (string item in types)
             {                
                 CheckUnregister(item, "5C145051-5E59-4E7B-A256-4A589D283A86");
             }
@@ -1389,13 +1384,13 @@ namespace PcUninstaller
             {
                 using (RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, (Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)))
                 {
-                    RegistryKey registryKey2 = registryKey.OpenSubKey(strReg);
-                    result = registryKey2 == null;
+                    RegistryKey serverKey = registryKey.OpenSubKey(strReg);
+                    result = serverKey == null;
                 }
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                WriteTolog("check failed : " + arg);
+                WriteTolog("check failed : " + ex);
             }
             return result;
         }

@@ -14,8 +14,7 @@ namespace UpdateSettings
 		private static bool GetProcess()
 		{
 			Process[] processes = Process.GetProcesses();
-			Process[] array = processes;
-			foreach (Process process in array)
+			foreach (Process process in processes)
 			{
 				if (process.ProcessName == ixrevexProcessName && process.SessionId == Process.GetCurrentProcess().SessionId)
 				{
