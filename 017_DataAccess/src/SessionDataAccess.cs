@@ -103,7 +103,7 @@ namespace DataAccess
                             // its start time.
                             sessionEvent.CreationDate = sessionEvent.StartTime;
 
-                            var item = context.SessionEvents.Add(sessionEvent);
+                            context.SessionEvents.Add(sessionEvent);
 
                             ClearCache();
                         }
@@ -147,7 +147,7 @@ namespace DataAccess
                         else
                         {
                             // An end with no matching open row is stored as its own row.
-                            var item = context.SessionEvents.Add(sessionEvent);
+                            context.SessionEvents.Add(sessionEvent);
 
                             ClearCache();
                         }
