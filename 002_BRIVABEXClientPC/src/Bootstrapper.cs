@@ -121,10 +121,6 @@ namespace BRIVABEX.ClientPC
 			Log.Information("First log");
 
 
-			// The temp folder is deleted before the instance check, so a second launch also
-			// deletes it before exiting.
-			ClearTemp();
-
 			Log.Information("Bootstrapper ctor: Checking if another instance is running");
 			//ONLY make 1 instance
 			if (CheckIfOtherInstanceIsAlreadyRunning())
@@ -133,6 +129,10 @@ namespace BRIVABEX.ClientPC
 				Environment.Exit(0);
 			}
 			Log.Information("Bootstrapper ctor: Another instance is not running. Initializing");
+
+			// The temp folder is deleted only after the instance check, so a second launch leaves
+			// the running instance's files alone.
+			ClearTemp();
 
 			// Do not worry about other installations, even if there are several, C++ runtime is cumulative
 			Log.Information("Bootstrapper ctor: Ensuring VCPP");
