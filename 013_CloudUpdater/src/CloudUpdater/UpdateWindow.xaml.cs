@@ -296,6 +296,7 @@ namespace CloudUpdater
                         {
                             var amount = zip.Entries.Count;
                             var done = 0;
+                            var allExtracted = true;
                             foreach (var zipEntry in zip)
                             {
                                 var sleeptimes = 0;
@@ -317,6 +318,7 @@ namespace CloudUpdater
                                         if (sleeptimes > 5)
                                         {
                                             Log($"Failed to overwrite file after 5 tries {zipEntry.FileName}{e.Message}");
+                                            allExtracted = false;
                                             break;
                                         }
 
@@ -356,7 +358,7 @@ namespace CloudUpdater
                                 }
                             }
 
-                            success = true;
+                            success = allExtracted;
                         }
                     }
                     catch (Exception e)
