@@ -51,6 +51,7 @@ namespace Program.Tests
                 r.Path.StartsWith("/api/devices/") ? (201, "") :
                 r.Path == "/api/domaintokens/" ? (r.Body.Contains("\"Password\":\"pw\"")
                     ? (200, "{\"Data\":{\"DomainTokens\":[{\"DomainUrl\":\"second.example\",\"DomainToken\":\"t2\"},{\"DomainUrl\":\"" + domain + "\",\"DomainToken\":\"t1\"}]}}")
+                    : r.Body.Contains("\"Password\":\"pw2\"") ? (200, "{\"Data\":{\"DomainTokens\":[{\"DomainUrl\":\"second.example\",\"DomainToken\":\"t2\"}]}}")
                     : (400, "")) :
                 r.Path == "/api/users/userprofile/" ? (profileDown ? (500, "") : (200, "{\"Data\":{\"Id\":\"u1\",\"FirstName\":\"Ann\",\"PrimaryCompany\":{\"Name\":\"Acme\"}}}")) :
                 (404, "")))
@@ -62,6 +63,8 @@ namespace Program.Tests
                 var login = new LoginAuthenticator(new ClientGatewayApiClient(tokens), _config, new DeviceIdProvider(new SkinningLabels(), _config), tokens);
 
                 Assert.Equal(AuthenticationResult.Failed, await login.Login("ann@example.com", "wrong"));
+                // Tokens that hold none for the primary domain are no login.
+                Assert.Equal(AuthenticationResult.Failed, await login.Login("ann@example.com", "pw2"));
                 Assert.Equal(AuthenticationResult.Authenticated, await login.Login("ann@example.com", "pw"));
                 var profile = await login.GetUserProfile("ann@example.com");
 

@@ -49,9 +49,11 @@ namespace BRIVABEX.ClientPC.Login
                 return AuthenticationResult.Failed;
 
             // Tokens for every domain the user belongs to are kept; the primary one is looked up
-            // by URL and is null when no token matches PrimaryDomainUrl.
+            // by URL, and without a token for PrimaryDomainUrl the login fails.
             _tokens = new TokenContainer(tokenResult.DomainTokens);
             _tokens.PrimaryDomainToken = _tokens[PrimaryDomainUrl];
+            if (_tokens.PrimaryDomainToken == null)
+                return AuthenticationResult.Failed;
             // The API clients and the core authenticate with the primary domain's token.
             _tokenHandler.PrimaryDomain = PrimaryDomainUrl;
             _tokenHandler.SecondaryDomains = _tokens.Tokens.Select(t => t.DomainUrl).Where(d => d != PrimaryDomainUrl).ToList();
