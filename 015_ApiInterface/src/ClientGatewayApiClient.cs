@@ -58,9 +58,10 @@ namespace ApiInterface
 			}
 			catch (WebException we)
 			{
-				// Only connect and DNS failures count as undetermined; any other WebException
-				// keeps the Invalid result.
-				if (we.Status == WebExceptionStatus.ConnectFailure || we.Status == WebExceptionStatus.NameResolutionFailure)
+				// Connect, DNS, send and time-out failures count as undetermined; any other
+				// WebException keeps the Invalid result.
+				if (we.Status == WebExceptionStatus.ConnectFailure || we.Status == WebExceptionStatus.NameResolutionFailure
+					|| we.Status == WebExceptionStatus.SendFailure || we.Status == WebExceptionStatus.Timeout)
 					domainUrl = UndeterminedDomainUrl;
 			}
 			return domainUrl;
