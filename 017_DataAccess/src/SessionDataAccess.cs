@@ -223,8 +223,8 @@ namespace DataAccess
             {
                 try
                 {
-                    // The parameters are stored before the query runs, so a failed query leaves the
-                    // old cache answering later identical calls, unless the cache was marked stale.
+                    // The parameters are stored before the query runs; a failed query clears the
+                    // cache and marks it stale, so the next call asks again.
                     if (noCache || _cacheStale || _actionTypesParamValue != actionTypes || _onlyErrorsParamValue != onlyErrors || _incompleteParamValue != incomplete || _pageNumberParamValue != pageNumber || _pageLengthParamValue != pageLength)
                     {
                         _actionTypesParamValue = actionTypes;
@@ -257,7 +257,7 @@ namespace DataAccess
                 }
                 catch (Exception)
                 {
-
+                    ClearCache();
                 }
 
                 var result = _cache.Take(take).ToList();

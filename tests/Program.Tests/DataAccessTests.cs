@@ -65,6 +65,10 @@ namespace Program.Tests
             deleted.IsDeleted = true;
             log.Save(deleted, false);
             Assert.Equal(new[] { "f1" }, Names(log.GetCurrentSessionEvents(null, false, false, 1, 10, false)));
+
+            // A page whose query fails shows nothing, not the page before it.
+            _config.Configuration.LocalStorageConnectionString = Path.Combine(_config.Configuration.LocalStorageConnectionString, "missing.db");
+            Assert.Empty(log.GetCurrentSessionEvents(null, false, false, 2, 10, false));
         }
 
         [Fact]
