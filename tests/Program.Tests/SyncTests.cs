@@ -241,9 +241,10 @@ namespace Program.Tests
             $"{{\"Data\":{{\"LargestTick\":{largestTick},\"VirtualFiles\":[{string.Join(",", files)}]}}}}";
 
         // Hands an envelope to the core as the connector's receive task does.
-        private void Receive(MessageType type, object message)
+        private void Receive(MessageType type, object message) => Receive((GatewayConnector)_docs.GatewayConnector, type, message);
+
+        internal static void Receive(GatewayConnector connector, MessageType type, object message)
         {
-            var connector = (GatewayConnector)_docs.GatewayConnector;
             var handler = (Action<Envelope, GatewayConnector>)typeof(GatewayConnector).GetProperty("ReceiverCallbackAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
             handler(new Envelope { MessageType = type, Message = JsonConvert.SerializeObject(message) }, connector);
         }
@@ -314,7 +315,15 @@ namespace Program.Tests
             var core = SyncTests.StartCore(new CoreTests.Host(), new SyncTests.Sessions(), tokens, labels, config);
             try
             {
-                Assert.True(SyncTests.Wait(() => core.Shares.Any(s => s.ShareId == "s3" && s.Status == ManagedShareStatusCodes.Active), 40));
+                Assert.True(SyncTests.Wait(() => core.Shares.Any(s => s.ShareId == "s3"), 40));
+                // No SignalR hub runs here, and each failed attempt to reach it takes the new share
+                // offline; the hub's answer to the connected client is handed in as it would come.
+                var connector = (GatewayConnector)core.Shares.Single(s => s.ShareId == "s3").GatewayConnector;
+                Assert.True(SyncTests.Wait(() =>
+                {
+                    SyncTests.Receive(connector, MessageType.ClientResponse, new ClientInfo { ConnectionUrl = $"http://{domain}/" });
+                    return core.Shares.Single(s => s.ShareId == "s3").Status == ManagedShareStatusCodes.Active;
+                }));
                 // The core's own lookup (the user in a header, not in the query as the client's).
                 Assert.Contains(server.Requests, r => r.Path == "/getuserdomain.aspx" && r.Query == "");
                 var drive = Cbfs.Mounted.Single(d => d.MountingPoints.Any(m => m.StartsWith("Z:")));
