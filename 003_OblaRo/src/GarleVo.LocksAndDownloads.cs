@@ -511,6 +511,8 @@ namespace OblaRo
                             // later call can resume from there. For example a 4 MB file stopped at
                             // 1 MB resumes at 1 MB.
                             virtualFile.LocalPos = fi.Length;
+                            _eventPublisher.Publish(new SetShareStateMessage(virtualFile.ShareId, false, ShareState.SyncingNow));
+                            LogSessionDownloadEnd(virtualFile, "Download ended before the end of the file");
                         }
                     }
                 }

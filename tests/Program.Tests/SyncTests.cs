@@ -169,6 +169,12 @@ namespace Program.Tests
             Assert.Equal(11, e.BytesRead);
             Assert.Equal("hello world", File.ReadAllText(Path.Combine(_config.Configuration.TempFilePath, "s1", "ub1")));
             Assert.Equal("bytes=5-", _requests.Single(r => r.Path == "/api/shares/s1/files/ub1/content").Range);
+
+            // A download that stalls short of the file's size ends its session with an error.
+            buffer = Marshal.AllocHGlobal(4);
+            _drive.Raise(new CbfsReadFileEventArgs { FileName = @"\Docs\c2.txt", BytesToRead = 4, Buffer = buffer });
+            Marshal.FreeHGlobal(buffer);
+            Assert.True(Wait(() => { lock (_sessions.Pushed) return _sessions.Pushed.Any(s => s.FileName == "c2.txt" && s.ErrorMessage != null); }, 30));
         }
 
         [Fact]
@@ -211,6 +217,8 @@ namespace Program.Tests
                     return _uploads == 1 ? "{\"Code\":\"BadRange\",\"Data\":{\"CurrentPosition\":1}}" : "{\"Code\":\"Success\",\"Data\":{\"ClientJournalEvent\":{\"RfVirtualFile\":{\"Tick\":1}}}}";
                 case "/api/shares/s1/files/uc1/content":
                     return "data";
+                case "/api/shares/s1/files/uc2/content":
+                    return "da";
                 case "/api/shares/s1/files/ub1/content":
                     response.StatusCode = 206;
                     return " world";
