@@ -57,7 +57,7 @@ namespace BRIVABEX.ClientPC.Login
             // The API clients and the core authenticate with the primary domain's token.
             _tokenHandler.PrimaryDomain = PrimaryDomainUrl;
             _tokenHandler.SecondaryDomains = _tokens.Tokens.Select(t => t.DomainUrl).Where(d => d != PrimaryDomainUrl).ToList();
-            _tokenHandler.SetAccessToken(_tokens.PrimaryDomainToken?.DomainToken, DateTime.MaxValue);
+            _tokenHandler.SetAccessToken(_tokens.PrimaryDomainToken.DomainToken, DateTime.MaxValue);
             // The core's login check (GarleVo.CheckLogin) goes on only for a valid user.
             _configManager.Configuration.UserValid = "U100";
             _configManager.SaveClientPcConfigFile();
